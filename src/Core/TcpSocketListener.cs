@@ -438,7 +438,7 @@ public class TcpSocketListener : WebSocketListenerBase, TcpSocketListener.IEndPo
 
                     if (request.Status != 200 || string.IsNullOrEmpty(request.Host))
                     {
-                        Tracing.Log.Core.TraceWarning(m_tcms, $"Rejected because {nameof(request.IsWebSocketRequest)} is false. Returning: {HttpStatusCode.BadRequest}");
+                        Tracing.Log.Core.TraceWarning(m_tcms, $"Rejected because IsWebSocketRequest is false. Returning: {HttpStatusCode.BadRequest}");
                         await WebSocketHandshake.SendPlainTextResponseAsync(stream, (int)HttpStatusCode.BadRequest, "WebSocket handshake request expected").ConfigureAwait(false);
                         continue;
                     }

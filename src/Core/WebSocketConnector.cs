@@ -55,21 +55,18 @@ public class WebSocketConnector : Connector
 
     #region Properties
 
-    [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static bool DefaultPreferDotNet
     {
         get => s_defaultPreferDotNet;
         set => s_defaultPreferDotNet = value;
     }
 
-    [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public bool PreferDotNet
     {
         get => m_preferDotNet;
         set => m_preferDotNet = value;
     }
 
-    [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public Socket Socket
     {
         get => m_socket;
@@ -86,14 +83,12 @@ public class WebSocketConnector : Connector
         }
     }
 
-    [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public Uri ProxyUri
     {
         get => m_proxyUri;
         set => m_proxyUri = value;
     }
 
-    [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public SecureString ProxyArgs
     {
         get => m_proxyArgs;
@@ -112,7 +107,6 @@ public class WebSocketConnector : Connector
         }
     }
 
-    [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public unsafe string ProxyArgsUnsecureString
     {
         get => m_proxyArgs?.ToUnsecureString();
@@ -143,7 +137,6 @@ public class WebSocketConnector : Connector
         set => m_isTls = value ?? DefaultIsTls;
     }
 
-    [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static Func<WebSocketConnector, Stream, Task<Stream>> DefaultProxyStreamHookAsync
     {
         get => s_defaultProxyStreamHookAsync;
@@ -151,7 +144,6 @@ public class WebSocketConnector : Connector
     }
     static Func<WebSocketConnector, Stream, Task<Stream>> s_defaultProxyStreamHookAsync = DefaultProxyTlsStreamHookAsync;
 
-    [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public Func<WebSocketConnector, Stream, Task<Stream>> ProxyStreamHookAsync
     {
         get => m_proxyStreamHookAsync;
@@ -168,7 +160,6 @@ public class WebSocketConnector : Connector
         return sslStream;
     }
 
-    [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static bool DefaultDisableMasking
     {
         get => s_defaultDisableMasking;
@@ -179,7 +170,7 @@ public class WebSocketConnector : Connector
     #region Methods
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public Task<WebSocket> ConnectAsync(CancellationToken timeoutToken)
+    public Task<System.Net.WebSockets.WebSocket> ConnectAsync(CancellationToken timeoutToken)
     {
         // The .NET client cannot take a caller-supplied socket or stream, or the SOCKS ticket. So
         // any of these forces the custom path even when PreferDotNet is set.
@@ -234,7 +225,7 @@ public class WebSocketConnector : Connector
         return ConnectCustomAsync(timeoutToken);
     }
 
-    private async Task<WebSocket> HookedConnectDotNetRpcSteAsync(
+    private async Task<System.Net.WebSockets.WebSocket> HookedConnectDotNetRpcSteAsync(
         IWebSocketClient owner, Support support, string tcms,
         Uri uri, ConnectOptions connectOptions,
         Boolean bytesEnabled,
@@ -245,7 +236,7 @@ public class WebSocketConnector : Connector
         return await m_webSocketHookAsync(this, webSocket).ConfigureAwait(false);
     }
 
-    private async Task<WebSocket> HookedConnectDotNetSteAsync(
+    private async Task<System.Net.WebSockets.WebSocket> HookedConnectDotNetSteAsync(
         IWebSocketClient owner, Support support, string tcms,
         Uri uri, ConnectOptions connectOptions,
         CancellationToken timeoutToken)
@@ -255,7 +246,7 @@ public class WebSocketConnector : Connector
         return await m_webSocketHookAsync(this, webSocket).ConfigureAwait(false);
     }
 
-    internal static async Task<WebSocket> ConnectDotNetRpcSteAsync(
+    internal static async Task<System.Net.WebSockets.WebSocket> ConnectDotNetRpcSteAsync(
         IWebSocketClient owner, Support support, string tcms,
         Uri uri, ConnectOptions connectOptions,
         bool bytesEnabled,
@@ -326,7 +317,7 @@ public class WebSocketConnector : Connector
         return webSocket;
     }
 
-    internal static async Task<WebSocket> ConnectDotNetSteAsync(
+    internal static async Task<System.Net.WebSockets.WebSocket> ConnectDotNetSteAsync(
         IWebSocketClient owner, Support support, string tcms,
         Uri uri, ConnectOptions connectOptions,
         CancellationToken timeoutToken)
@@ -528,7 +519,7 @@ public class WebSocketConnector : Connector
         }
     }
 
-    protected async Task<WebSocket> ConnectCustomAsync(CancellationToken timeoutToken)
+    protected async Task<System.Net.WebSockets.WebSocket> ConnectCustomAsync(CancellationToken timeoutToken)
     {
         /* According to the spec, the upgrade header MUST be checked for 'websocket' when starting from HTTP:
      
@@ -622,16 +613,16 @@ public class WebSocketConnector : Connector
                         };
 
                         using (HttpRequestMessage request = new HttpRequestMessage(s_connectMethod, uriBuilder.Uri))
-                        using (HttpResponseMessage response = await httpClient.SendAsync(
+                        using (HttpResponseMessage proxyResponse = await httpClient.SendAsync(
                             request, HttpCompletionOption.ResponseHeadersRead))
                         {
-                            if (!response.IsSuccessStatusCode)
+                            if (!proxyResponse.IsSuccessStatusCode)
                             {
                                 throw new InvalidOperationException(
-                                    $"Proxy connection failed with status code: {response.StatusCode}");
+                                    $"Proxy connection failed with status code: {proxyResponse.StatusCode}");
                             }
 
-                            if (await response.Content.ReadAsStreamAsync() is not NetworkStream networkStream)
+                            if (await proxyResponse.Content.ReadAsStreamAsync() is not NetworkStream networkStream)
                             {
                                 throw new InvalidOperationException(
                                     $"The content stream is not a NetworkStream.");

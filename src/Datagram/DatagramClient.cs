@@ -264,7 +264,7 @@ namespace Obrotro.Networking.WebSocket.Datagram
             OnDatagramReceived(datagramConnection, stream, isText);
         }
         //==========================================================================================================
-        protected virtual async Task OnConnectedAsync(DatagramConnection datagramConnection, WebSocketContext webSocketContext)
+        protected virtual async Task OnConnectedAsync(DatagramConnection datagramConnection, System.Net.WebSockets.WebSocketContext webSocketContext)
         {
             using var logScope = Log.Datagram.TraceEntryExit(m_tcms, $"{nameof(DatagramClient)}.{nameof(OnConnectedAsync)}");
 

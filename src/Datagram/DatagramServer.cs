@@ -128,7 +128,7 @@ namespace Obrotro.Networking.WebSocket.Datagram
                 m_webSocketListener = webSocketListener;
                 // Starting inside the lock means a concurrent stop cannot see a published listener
                 // that has not yet been started.
-                m_webSocketListener.Start(listenerThreads, logCounters: 0);
+                m_webSocketListener.Start(listenerThreads, backlog: 0);
             }
         }
 

@@ -1,5 +1,6 @@
 using System.Linq;
 using Obrotro.Networking.WebSocket.Rpc;
+using Obrotro.Networking.WebSocket.Core;
 
 namespace Obrotro.Networking.WebSocket.Hub;
 

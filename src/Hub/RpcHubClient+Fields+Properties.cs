@@ -3,11 +3,9 @@ using System.Collections.ObjectModel;
 using System.Net;
 using System.Threading.Tasks;
 using Obrotro.Diagnostics.Tracing;
-using Obrotro.Networking.WebSocket.Client;
 using Obrotro.Networking.WebSocket.Core;
 using Obrotro.Networking.WebSocket.Rpc;
 using Obrotro.Networking.WebSocket.Tracing;
-using HttpRequestHeaders = Obrotro.Networking.WebSocket.Http.HttpRequestHeaders;
 
 namespace Obrotro.Networking.WebSocket.Hub;
 

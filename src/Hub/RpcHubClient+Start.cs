@@ -2,7 +2,6 @@ using Obrotro.Diagnostics.Tracing;
 using Obrotro.Networking.WebSocket.Core;
 using Obrotro.Networking.WebSocket.Rpc;
 using Obrotro.Networking.WebSocket.Tracing;
-using HttpRequestHeaders = Obrotro.Networking.WebSocket.Http.HttpRequestHeaders;
 
 namespace Obrotro.Networking.WebSocket.Hub;
 

@@ -10,7 +10,6 @@ using Obrotro.Networking.WebSocket.Rpc;
 using Obrotro.Networking.WebSocket.Core;
 using Obrotro.Networking.WebSocket.Tracing;
 using Obrotro.Diagnostics.Tracing;
-using Obrotro.Networking.WebSocket.Client;
 
 
 #nullable enable
@@ -198,7 +197,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             var handler = ClientPropertiesReceivedAsync;
             if (handler != null)
             {
-                var eventArgs = new RpcHubClientPropertiesReceivedEventArgs(from, properties, scenario, doNotRespond: false);
+                var eventArgs = new RpcHubClientPropertiesReceivedEventArgs(from, properties, scenario, isOneWay: false);
                 // Unlike the other event raisers, a handler exception here is not caught; it
                 // propagates to the caller, so a failed handler yields no response rather than a
                 // logged error.
@@ -221,7 +220,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             {
                 try
                 {
-                    var eventArgs = new RpcHubClientPropertiesReceivedEventArgs(from, properties, scenario, doNotRespond: false);
+                    var eventArgs = new RpcHubClientPropertiesReceivedEventArgs(from, properties, scenario, isOneWay: false);
                     await handler.InvokeAsync(eventArgs).ConfigureAwait(false);
                 }
                 catch (Exception exception)

@@ -244,7 +244,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             {
                 // Updates are applied through the owner's main RPC client, with this client as the
                 // RPC destination.
-                m_rpcHubOwner.UpdateVirtualConnections(m_rpcHubOwner.m_rpcClient, isRpcDestination: true, m_rpcHubConnection, request);
+                m_rpcHubOwner.UpdateVirtualConnections(m_rpcHubOwner.m_rpcClient, isClient: true, m_rpcHubConnection, request);
             }
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -293,7 +293,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             {
                 // The hub connection captured in Connected is used, not the rpcConnection
                 // argument, and the result is discarded.
-                var _ = m_rpcHubOwner.OnBytesReceived(m_rpcHubConnection, stream);
+                m_rpcHubOwner.OnBytesReceived(m_rpcHubConnection, stream);
             }
 
             #endregion
@@ -483,7 +483,152 @@ namespace Obrotro.Networking.WebSocket.Hub
         /// </summary>
         protected virtual async Task InternalStopAsync(TimeSpan timeout)
         {
-            await m_rpcClient.StopAsync(timeout).ConfigureAwait(false);
+            using var et = Tracing.Log.RpcDebug.TraceEntryExit($"{nameof(RpcHubClient)}.{nameof(InternalStopAsync)}");
+
+            var tt = new TimeoutTracker(timeout)
+                { MinTimeLeft = Constants.TimeSpanOneSecond };
+
+            List<Exception> exceptions = null;
+
+            try
+            {
+                // Detached first so an address change during shutdown cannot restart the client
+                // that is being stopped.
+                System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged -= this.NetworkChange_NetworkAddressChanged;
+            }
+            catch (Exception e)
+            {
+                if (exceptions == null)
+                {
+                    exceptions = new List<Exception>();
+                }
+
+                exceptions.Add(e);
+            }
+
+            // The outer check skips the lock when there is no timer. The inner check is still
+            // needed because another stop may clear the field while this one waits for the lock.
+            if (this.m_sequencedTimer != null)
+            {
+                lock (this.ThisLock)
+                {
+                    if (this.m_sequencedTimer != null)
+                    {
+                        try
+                        {
+                            this.m_sequencedTimer.DispatchAsync -= this.OnSequencedTimerAsync;
+                        }
+                        catch (Exception e)
+                        {
+                            if (exceptions == null)
+                            {
+                                exceptions = new List<Exception>();
+                            }
+
+                            exceptions.Add(e);
+                        }
+
+                        try
+                        {
+                            try
+                            {
+                                this.m_sequencedTimer.Dispose();
+                            }
+                            catch (Exception e)
+                            {
+                                if (exceptions == null)
+                                {
+                                    exceptions = new List<Exception>();
+                                }
+
+                                exceptions.Add(e);
+                            }
+                        }
+                        finally
+                        {
+                            // Cleared even if Dispose throws, so a later stop does not dispose the
+                            // same timer again.
+                            this.m_sequencedTimer = null;
+                        }
+                    }
+                }
+            }
+
+            // Reads the client and clears the field in one atomic step. A second stop that finds
+            // it already cleared gets null and skips the stop and dispose. The address-change
+            // handler also stops finding a client to restart.
+            var tempRpcClient = Interlocked.CompareExchange(ref this.m_rpcClient, null, this.m_rpcClient); // Atomic
+
+            if (tempRpcClient != null)
+            {
+                try
+                {
+                    // Detached before StopAsync so no restart event reaches this hub while the
+                    // client is stopped and disposed.
+                    tempRpcClient.RestartedAsync -= this.RpcClient_RestartedAsync;
+                }
+                catch (Exception e)
+                {
+                    if (exceptions == null)
+                    {
+                        exceptions = new List<Exception>();
+                    }
+
+                    exceptions.Add(e);
+                }
+
+                try
+                {
+                    // The stop gets its time budget from the tracker built at the start.
+                    await tempRpcClient.StopAsync(tt.TimeLeft).ConfigureAwait(false);
+                }
+                catch (Exception e)
+                {
+                    if (exceptions == null)
+                    {
+                        exceptions = new List<Exception>();
+                    }
+
+                    exceptions.Add(e);
+                }
+
+                try
+                {
+                    await tempRpcClient.DisposeAsync().ConfigureAwait(false);
+                }
+                catch (Exception e)
+                {
+                    if (exceptions == null)
+                    {
+                        exceptions = new List<Exception>();
+                    }
+
+                    exceptions.Add(e);
+                }
+            }
+
+            try
+            {
+                this.ResetNonDisposables();
+            }
+            catch (Exception e)
+            {
+                if (exceptions == null)
+                {
+                    exceptions = new List<Exception>();
+                }
+
+                exceptions.Add(e);
+            }
+
+            if (exceptions != null)
+            {
+                // A single error is thrown as it is; two or more are wrapped together in an
+                // AggregateException.
+                throw (exceptions.Count == 1)
+                    ? exceptions[0]
+                    : new AggregateException(exceptions);
+            }
         }
 
         private void ResetNonDisposables()

@@ -21,7 +21,7 @@ namespace Obrotro.Networking.WebSocket.Hub
         /// it. Every exit path, including the early returns, goes through the finally block, which
         /// logs the counts and may schedule the restart.
         /// </summary>
-        private async Task OnSequencedTimerAsync(object sender, SequencedTimerEventArgs e)
+        protected virtual async Task OnSequencedTimerAsync(SequencedTimerEventArgs e)
         {
             var TCMS = m_tcms + ", Run=" + Interlocked.Increment(ref m_sequencedTimerRun).ToString(CultureInfo.InvariantCulture);
 
@@ -175,6 +175,80 @@ namespace Obrotro.Networking.WebSocket.Hub
                             {
                                 using (var semaphore = new SemaphoreSlim(Environment.ProcessorCount * 8))
                                 {
+                                    // Same steps as the sequential loop below, for one uri, with the
+                                    // counters updated atomically since the uris run concurrently.
+                                    async Task connectInParallelAsync(RpcHubUriInfo uriInfo)
+                                    {
+                                        await semaphore.WaitAsync().ConfigureAwait(false);
+                                        try
+                                        {
+                                            Log.Hub.TraceInformation(new TC(TCMS, 3620, nameof(OnSequencedTimerAsync)),
+                                                nameof(RpcHubClient) + "." + nameof(OnSequencedTimerAsync) + " - [Uri='{0}'] Connecting...", uriInfo.Uri);
+                                            var timestamp = DateTime.UtcNow;
+                                            var seqno = IncrementConnectSequence();
+
+                                            var connectOptions = new ConnectOptions()
+                                            {
+                                                Proxy = m_defaultWebProxy,
+                                                TraceExceptions = false
+                                            }.SetRequestHeader(RpcHubVersionHeaderKey, RpcHubVersion.ToString())
+                                            .SetRequestHeader(HostIdHeaderKey, m_hostId)
+                                            .SetRequestHeader(ConnectSequenceHeaderKey, seqno.ToString(CultureInfo.InvariantCulture))
+                                            .SetRequestHeader(ConnectTimeHeaderKey, timestamp.ToString("R", CultureInfo.InvariantCulture));
+
+                                            if (m_isGatewayClient)
+                                            {
+                                                connectOptions.SetRequestHeader(GatewayClientHeaderKey, bool.TrueString);
+                                            }
+
+                                            var connectingArgs = new RpcHubClientConnectingEventArgs(uriInfo.Uri, connectOptions, false, uriInfo.HostId, uriInfo.Properties, seqno, timestamp);
+                                            await OnClientConnectingAsync(connectingArgs).ConfigureAwait(false);
+
+                                            // A skipped uri counts as neither connected nor failed.
+                                            if (connectingArgs.Skip)
+                                            {
+                                                Log.Hub.TraceInformation(new TC(TCMS, 3640, nameof(OnSequencedTimerAsync)), nameof(RpcHubClient) + "." + nameof(OnSequencedTimerAsync)
+                                                    + " - Event handler requested to SKIP connection: [Uri='{0}']", uriInfo.Uri);
+                                                return;
+                                            }
+
+                                            try
+                                            {
+                                                var rpcConnection = await m_rpcClient.ConnectAsync(connectingArgs.Uri!, connectingArgs.ConnectOptions, connectingArgs)
+                                                    .ConfigureAwait(false);
+
+                                                if (!noHostIds)
+                                                {
+                                                    var connection = rpcConnection.Tag as RpcHubConnection;
+                                                    if (uriInfo.HostId != connection!.HostId)
+                                                    {
+                                                        throw new ConnectionRejectedException($"Connection [{connection}] has an unexpected HostId. Expected: '{uriInfo.HostId}'");
+                                                    }
+                                                }
+                                            }
+                                            catch (Exception ex)
+                                            {
+                                                DecrementConnectSequence();
+                                                var connectingFailedArgs = new RpcHubClientConnectingFailedEventArgs(uriInfo.Uri!, connectOptions, false, ex, seqno, timestamp);
+                                                await OnClientConnectingFailedAsync(connectingFailedArgs).ConfigureAwait(false);
+                                                if (connectingFailedArgs.ResetDelay > TimeSpan.Zero) { e.ResetDelay = connectingFailedArgs.ResetDelay; }
+                                                throw;
+                                            }
+
+                                            Interlocked.Increment(ref connectedCount);
+                                        }
+                                        catch (Exception ex)
+                                        {
+                                            Interlocked.Increment(ref failedCount);
+                                            if (!IsDisposed) { Log.Hub.TraceError(new TC(TCMS, 3670, nameof(OnSequencedTimerAsync)),
+                                                nameof(RpcHubClient) + "." + nameof(OnSequencedTimerAsync) + " - [Uri='{0}'] Error: {1}", uriInfo.Uri, ex); }
+                                        }
+                                        finally
+                                        {
+                                            semaphore.Release();
+                                        }
+                                    }
+
                                     await Task.WhenAll(from uriInfo in urisToConnectTo select connectInParallelAsync(uriInfo)).ConfigureAwait(false);
                                 }
                             }
@@ -351,7 +425,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
                                                 if (!connectingArgs.Skip)
                                                 {
-                                                    await m_rpcClient.ConnectOnceAsync(connectingArgs.Uri!, item.Key, connectingArgs.ConnectOptions)
+                                                    await m_rpcClient.ConnectOnceAsync(connectingArgs.Uri!, item.Key, connectingArgs.ConnectOptions, connectingArgs)
                                                         .ConfigureAwait(false);
                                                 }
                                             }

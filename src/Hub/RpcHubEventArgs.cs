@@ -4,7 +4,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
-using Obrotro.Networking.WebSocket.Common;
 using Obrotro.Networking.WebSocket.Core;
 using Obrotro.Networking.WebSocket.Rpc;
 

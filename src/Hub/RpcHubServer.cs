@@ -928,11 +928,11 @@ namespace Obrotro.Networking.WebSocket.Hub
 
                     var rpcHubConnection = new RpcHubConnection(
                         rpcHubVersion: rpcHubServerAcceptConnectionEventArgs.RpcHubVersion,
-                        rpcHubServer: this,
-                        connection: eventArgs.Connection,
+                        owner: this,
+                        rpcConnection: eventArgs.Connection,
                         hostId: rpcHubServerAcceptConnectionEventArgs.HostId,
                         requestUri: rpcHubServerAcceptConnectionEventArgs.RequestUri,
-                        serverConnectionProperties: rpcHubServerAcceptConnectionEventArgs.ServerConnectionProperties,
+                        properties: rpcHubServerAcceptConnectionEventArgs.ServerConnectionProperties,
                         connectSequence: rpcHubServerAcceptConnectionEventArgs.ConnectSequence,
                         connectTime: rpcHubServerAcceptConnectionEventArgs.ConnectTime
                     )

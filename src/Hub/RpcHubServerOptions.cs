@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Obrotro.Networking.WebSocket.Core;
-using Obrotro.Networking.WebSocket.Protocol.V2;
 using Obrotro.Networking.WebSocket.Rpc;
 
 namespace Obrotro.Networking.WebSocket.Hub

@@ -462,7 +462,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 //   ClientConnectingAsync/ClientConnectedAsync the application might want to perform
                 //   outgoing calls on that connection.
                 RpcConnection rpcConnection = rpcConnectionOnDemand == null
-                    ? new RpcConnection(owner: this, bytesEnabled, isClient: true, connectionId, webSocketTransport)
+                    ? new RpcConnection(rpcClient: this, bytesEnabled, isClient: true, connectionId, webSocketTransport)
                     : rpcConnectionOnDemand;
 
                 // An on-demand connection object is reused across reconnects and takes the new id
@@ -565,6 +565,50 @@ namespace Obrotro.Networking.WebSocket.Rpc
         internal Task<(RpcConnection, RpcClientConnectionAcceptedEventArgs)> ConnectExAsync(RpcConnectionOnDemand rpcConnectionOnDemand)
         {
             return ConnectExAsync(rpcConnectionOnDemand.RemoteUri, rpcConnectionOnDemand.ConnectOptions, rpcConnectionOnDemand.ConnectTimeout, rpcConnectionOnDemand.ConnectTag, rpcConnectionOnDemand);
+        }
+
+        /// <summary>
+        /// Probes whether the endpoint of <paramref name="uri"/> accepts a TCP connection within
+        /// <see cref="ConnectTimeout"/>. It never throws: a failed probe or a disposed client gives false.
+        /// </summary>
+        public async Task<bool> CheckConnectionAsync(Uri uri)
+        {
+            if (IsDisposed)
+            {
+                return false;
+            }
+
+            try
+            {
+                using (var timeoutTokenSource = new CancellationTokenSource(ConnectTimeout))
+                using (var socket = new System.Net.Sockets.Socket(System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp))
+                {
+                    await socket.ConnectAsync(uri.DnsSafeHost, uri.Port, timeoutTokenSource.Token).ConfigureAwait(continueOnCapturedContext: false);
+                    return true;
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Rpc.TraceVerbose("RpcClient.CheckConnectionAsync - [Uri='{0}'] Unreachable: {1}", uri, ex.Message, thisModuleTcms: m_tcms);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Connects to <paramref name="uri"/> in a single attempt, with no retry. When the connection
+        /// belongs to a hub and <paramref name="hostId"/> is given, a host answering with another HostId
+        /// is rejected with a <see cref="ConnectionRejectedException"/>.
+        /// </summary>
+        public async Task<RpcConnection> ConnectOnceAsync(Uri uri, string hostId, ConnectOptions connectOptions, object connectTag = null)
+        {
+            var rpcConnection = await ConnectAsync(uri, connectOptions, connectTag).ConfigureAwait(continueOnCapturedContext: false);
+            var rpcHubConnection = RpcHubConnection.FromRpc(rpcConnection);
+            if (hostId != null && rpcHubConnection != null && rpcHubConnection.HostId != hostId)
+            {
+                throw new ConnectionRejectedException($"Connection [{rpcHubConnection}] has an unexpected HostId. Expected: '{hostId}'");
+            }
+
+            return rpcConnection;
         }
 
         public virtual async Task RestartAsync()
@@ -1528,7 +1572,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     rpcService.ContractType,
                     rpcService.ServiceType,
                     rpcService.ServiceId,
-                    out OperationInvoker[] operationInvokers);
+                    out Dictionary<string, OperationInvoker> operationInvokers);
 
                 rpcService.m_operationInvokers = operationInvokers;
             }
@@ -2259,7 +2303,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     TrySetException(m_disconnectedException);
                 }
 
-                return Task.CompletedTask;
+                return System.Threading.Tasks.Task.CompletedTask;
             }
 
             void IDatagramHandler.AddBytesSent(long count)

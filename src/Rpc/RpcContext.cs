@@ -60,7 +60,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
             {
                 var current = _current.Value;
                 // Returns null unless the current item's semantic is Sync or higher.
-                return (current == null || current.Semantic < RpcCallSemantics.Sync) ? null : current;
+                return (current == null || current.Semantic < RpcSemantics.OneWayDispatch) ? null : current;
             }
         }
     }

@@ -656,10 +656,10 @@ namespace Obrotro.Networking.WebSocket.Rpc
             }
         }
 
-        public static Func<RpcClient, Uri, ConnectOptions, CancellationToken, Task<WebSocket>> DefaultCustomConnectWebSocketAsync { get; set; }
+        public static Func<RpcClient, Uri, ConnectOptions, CancellationToken, Task<System.Net.WebSockets.WebSocket>> DefaultCustomConnectWebSocketAsync { get; set; }
 
-        internal Func<RpcClient, Uri, ConnectOptions, CancellationToken, Task<WebSocket>> m_customConnectWebSocketAsync = DefaultCustomConnectWebSocketAsync;
-        public Func<RpcClient, Uri, ConnectOptions, CancellationToken, Task<WebSocket>> CustomConnectWebSocketAsync
+        internal Func<RpcClient, Uri, ConnectOptions, CancellationToken, Task<System.Net.WebSockets.WebSocket>> m_customConnectWebSocketAsync = DefaultCustomConnectWebSocketAsync;
+        public Func<RpcClient, Uri, ConnectOptions, CancellationToken, Task<System.Net.WebSockets.WebSocket>> CustomConnectWebSocketAsync
         {
             get { return m_customConnectWebSocketAsync; }
             set

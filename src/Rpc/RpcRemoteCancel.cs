@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Obrotro.Networking.WebSocket.Core;
 using Obrotro.Networking.WebSocket.Tracing;
-using Obrotro.Networking.WebSocket.Transport;
 
 namespace Obrotro.Networking.WebSocket.Rpc
 {

@@ -569,7 +569,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
             // out.
             var timeoutTracker = new TimeoutTracker(timeout) {MinTimeLeft = Constants.TimeSpanOneSecond};
 
-            using (TracePerformance("Stop listener"))
+            using (Log.Rpc.TracePerformance(new TC(m_tcms), "Stop listener"))
             {
                 // Atomically takes and clears the listener so that only one stop disposes it and a
                 // new start can store a fresh one.

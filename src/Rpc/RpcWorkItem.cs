@@ -130,7 +130,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
         /// <summary>
         /// Dispatch's side of the context.
         /// </summary>
-        public IRpcContextDispatchSide DispatchSide => Semantic < RpcSemantics.Result ? null : this;
+        public IRpcContextDispatchSide DispatchSide => Semantic < RpcSemantics.OneWayDispatch ? null : this;
 
         #region IRpcContextCallerSide
 
@@ -324,7 +324,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
         /// Stores the result and also sets ItemType, so an RpcFault result is sent as a fault
         /// instead of a normal result.
         /// </summary>
-        void IOnReplyOutArgs.SetResult(object result) { Reply.Result = result; Reply.ItemType = result is RpcFault ? RpcItemType.Fault : RpcItemType.Result; }
+        void IOnReplyOutArgs.SetResult(object result) { Reply.Result = result; Reply.ItemType = result is RpcFault ? RpcItemType.Fault : RpcItemType.Reply; }
         void IOnReplyOutArgs.SetOutboundReplyHeaders(IDictionary<string, string> outboundReplyHeaders) => Reply.Headers = outboundReplyHeaders;
 
         #endregion
