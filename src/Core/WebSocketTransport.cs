@@ -30,6 +30,11 @@ namespace Obrotro.Networking.WebSocket.Core
         protected string m_tcms = string.Empty;
 
         private Task m_receivePumpTask;
+        /// <summary>
+        /// The transport whose receive pump runs the current flow; CloseAsync called from there
+        /// (a handler's disconnect) must not wait for the pump that is waiting for it.
+        /// </summary>
+        private static readonly AsyncLocal<WebSocketTransport> s_receivePumpOwner = new AsyncLocal<WebSocketTransport>();
 
         #endregion
 
@@ -212,7 +217,7 @@ namespace Obrotro.Networking.WebSocket.Core
                 // Waits for the receive pump to finish, up to the time left, before Cleanup
                 // disposes the socket. The delay task is always cancelled so its timer does not
                 // linger.
-                if (m_receivePumpTask != null && m_receivePumpTask.Status >= TaskStatus.WaitingForActivation)
+                if (m_receivePumpTask != null && m_receivePumpTask.Status >= TaskStatus.WaitingForActivation && s_receivePumpOwner.Value != this)
                 {
                     // Wait (up to timeoutTracker.TimeLeft) for the receive pump to complete
                     var delayTaskCancel = StaticThreadPoolDeferredScheduler.Instance.Delay(timeoutTracker.TimeLeft);
@@ -352,6 +357,7 @@ namespace Obrotro.Networking.WebSocket.Core
             // grow it four slots at a time.
             int segmentsLengthIncrement = (!IsClient && (this is IRpcWebSocketTransport && (this as IRpcWebSocketTransport).IsGateway)) ? 1 : 4;
             ArraySegment<byte>[] segments = new ArraySegment<byte>[segmentsLengthIncrement];
+            s_receivePumpOwner.Value = this;
 
             try
             {
