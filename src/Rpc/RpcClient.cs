@@ -2199,7 +2199,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
             /// </summary>
             private readonly TaskCompletionSource<IDatagramHandler> m_connectionTcs = new TaskCompletionSource<IDatagramHandler>();
 
-            public ConnectHandler(RpcClient owner)
+            public ConnectHandler(RpcClient owner) : base(TaskCreationOptions.RunContinuationsAsynchronously)
             {
                 m_owner = owner;
             }
