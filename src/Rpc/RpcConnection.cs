@@ -2525,7 +2525,9 @@ public class RpcConnection : IDatagramHandler,
                         {
                            shortMessageType = bytes[sizeof(GatewayHeader)] << 8 | bytes[sizeof(GatewayHeader) + 1];
                            receiveStream.PositionAfterGatewayHeader();
-                           hubServer.CallBalancingConnection.Connection.DispatchDatagram(shortMessageType, receiveStream);
+                           // The sender's virtual connection here carries the reply back; a gateway
+                           // balances calls to a peer only after it has sent the peer its clients.
+                           (m_owner.LookupConnectionForForwarding(gatewayHeader->Subject.ToString()) ?? hubServer.CallBalancingConnection.Connection).DispatchDatagram(shortMessageType, receiveStream);
                         }
                         else
                         {
@@ -2671,7 +2673,7 @@ public class RpcConnection : IDatagramHandler,
                      if (Tag is RpcHubConnection hubConnection && hubConnection.Owner is RpcHubServer hubServer)
                      {
                         shortMessageType = receiveStream.ReadByte() << 8 | receiveStream.ReadByte();
-                        hubServer.CallBalancingConnection.Connection.DispatchDatagram(shortMessageType, receiveStream);
+                        (m_owner.LookupConnectionForForwarding(gatewayHeader->Subject.ToString()) ?? hubServer.CallBalancingConnection.Connection).DispatchDatagram(shortMessageType, receiveStream);
                      }
                      else
                      {
