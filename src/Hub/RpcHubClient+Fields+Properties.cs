@@ -146,6 +146,9 @@ public partial class RpcHubClient : IDisposable, IAsyncDisposable, IHaveRpcReque
         // ClearProxies always keep.
         m_rpcOptions.AddProxies(new RpcProxy<IRpcHubServer> { m_serviceId = RpcHubServerServiceId });
         m_rpcOptions.AddServices(new RpcService<IRpcHubClient,RpcHubClientTarget>() { m_serviceId = RpcHubClientServiceId });
+        // The server's accept data travels in RpcConnectReply.AcceptData, an object field, so the
+        // encoders must know its type.
+        m_rpcOptions.AddEncoderKnownTypes(typeof(RpcHubAcceptData)).AddDecoderKnownTypes(typeof(RpcHubAcceptData));
     }
 
     public override string ToString()
