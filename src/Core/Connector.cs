@@ -120,11 +120,10 @@ namespace Obrotro.Networking.WebSocket.Core
         }
 
         /// <summary>
-        /// Copied from the static default when the instance is created. Because
-        /// DefaultTlsStreamHookAsync dereferences it, a null default breaks every later connector
-        /// that keeps the default hook.
+        /// Copied from the static default when the instance is created; without a default each
+        /// connector gets new options, which DefaultTlsStreamHookAsync and the handshake read.
         /// </summary>
-        internal ConnectOptions m_connectOptions = s_defaultConnectOptions;
+        internal ConnectOptions m_connectOptions = s_defaultConnectOptions ?? new ConnectOptions();
 
         public ConnectOptions ConnectOptions
         {

@@ -61,6 +61,12 @@ namespace Obrotro.Networking.WebSocket.Core
         {
             try
             {
+                // Both ways need the Uri, so it is checked before its scheme is read.
+                if (m_uri == null)
+                    throw new InvalidOperationException(m_stream != null
+                        ? "Uri will be used for composing the websocket http handshake therefore it must be specified when Stream is provided."
+                        : "Either Uri or Stream must be specified.");
+
                 var scheme = m_uri.Scheme;
                 var isSsl = m_isTls(scheme); // Need to check before changing the scheme from wss => http below.
 
@@ -71,25 +77,19 @@ namespace Obrotro.Networking.WebSocket.Core
                     scheme = Uri.UriSchemeHttps;
 
                 WebSocketHandshake.ServerResponse serverResponse;
-                if (m_stream != null)
-                {
-                    if (m_uri == null)
-                        throw new InvalidOperationException("Uri will be used for composing the websocket http handshake therefore it must be specified when Stream is provided.");
-                }
-                else if (m_uri != null)
+                if (m_stream == null)
                 {
                     var pipeName = (m_uri.IsDefaultPort
                                    ? scheme + "/" + m_uri.AbsolutePath.Substring(1).Trim('/')
                                    : $"{scheme}/{m_uri.Port}/{m_uri.AbsolutePath.Substring(1).Trim('/')}");
+                    // Outside Windows a pipe name must be a valid file name, so '/' cannot stay in it.
+                    if (!OperatingSystem.IsWindows())
+                        pipeName = pipeName.Replace('/', '_');
 
                     //create named pipe and connect by name                    
                     var pipe = new NamedPipeClientStream(m_uri.Host, pipeName, PipeDirection.InOut, PipeOptions.WriteThrough | PipeOptions.Asynchronous, m_impersonationLevel);
                     await pipe.ConnectAsync(timeoutToken).ConfigureAwait(false);
                     m_stream = pipe;
-                }
-                else
-                {
-                    throw new InvalidOperationException("Either Uri or Stream must be specified.");
                 }
 
                 // If Hook set

@@ -168,6 +168,8 @@ namespace Obrotro.Networking.WebSocket.Core
                 var decoder = WebSocket.TextEncoding.GetDecoder();
 
                 var bytesRead = await stream.ReadAsync(sArray, sBegin, Math.Min(initialRead, sLength), cancellationToken).ConfigureAwait(false);
+                if (bytesRead == 0)
+                    throw new EndOfStreamException();
                 var offset = sBegin + bytesRead;
                 var last1Byte = sArray[offset - 1];
                 while (true)
@@ -220,6 +222,8 @@ namespace Obrotro.Networking.WebSocket.Core
                     }
 
                     bytesRead = await stream.ReadAsync(sArray, offset, 4, cancellationToken).ConfigureAwait(false);
+                    if (bytesRead == 0)
+                        throw new EndOfStreamException();
                     offset += bytesRead;
                     last1Byte = sArray[offset - 1];
                 }

@@ -374,7 +374,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
         protected virtual async Task<System.Net.WebSockets.WebSocket> ConnectWebSocketAsync(Uri remoteUri, ConnectOptions connectOptions, CancellationToken timeoutToken)
         {
             // A custom connect delegate always receives ConnectOptions carrying the client's bytes
-            // setting. Caller options are sealed with it, otherwise new ones are built.
+            // setting. Caller options are sealed with it, otherwise new ones are built and sealed.
             if (m_options.m_customConnectWebSocketAsync != null)
             {
                 if (connectOptions != null)
@@ -385,7 +385,8 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 {
                     // This replacement is local to this method. ConnectExAsync still passes the
                     // caller's original, possibly null, options to the accepted-event args.
-                    connectOptions = new ConnectOptions() { BytesEnabled = m_options.m_bytesEnabled };
+                    connectOptions = new ConnectOptions();
+                    connectOptions.SealSubProtocols(m_options.m_bytesEnabled);
                 }
 
                 return await m_options.m_customConnectWebSocketAsync(this, remoteUri, connectOptions, timeoutToken).ConfigureAwait(continueOnCapturedContext: false);
