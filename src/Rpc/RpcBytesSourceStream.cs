@@ -10,6 +10,9 @@ namespace Obrotro.Networking.WebSocket.Rpc
     /// </summary>
     public sealed class RpcBytesSourceStream : RpcBytesStream
     {
+        /// <summary>1 while an asynchronous read of this stream is pending.</summary>
+        internal int m_reading;
+
         internal RpcBytesSourceStream(RpcConnection connection, byte id, Stream stream, bool isAsync)
             : base(connection, id, stream, isAsync)
         {

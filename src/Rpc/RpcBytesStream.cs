@@ -112,16 +112,14 @@ namespace Obrotro.Networking.WebSocket.Rpc
         /// <inheritdoc/>
         internal override void BytesReceived(ReceiveStream receiveStream)
         {
-            // Each chunk is chained after the previous one, so copies start in arrival order on
-            // the dispatch scheduler.
+            // Each chunk is chained after the previous one's copy has finished, so copies run
+            // one at a time in arrival order on the dispatch scheduler.
             m_task = m_task.ContinueWith(t1 =>
             {
                 // Waiting on a faulted or cancelled predecessor rethrows its exception, so this
                 // continuation faults as well and the failure carries down the chain.
                 if (t1.IsFaulted || t1.IsCanceled) t1.Wait(); // detect critical exception
-                // The outer task completes once the copy has started, not when it finishes, so
-                // copies of later chunks may overlap.
-                receiveStream.CopySegmentsToAsync(m_stream, CancellationToken.None).ContinueWith(t2 =>
+                return receiveStream.CopySegmentsToAsync(m_stream, CancellationToken.None).ContinueWith(t2 =>
                 {
                     receiveStream.Cleanup();
                     try
@@ -140,7 +138,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                         TrySetException(new[] { e });
                     }
                 }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
-            }, CancellationToken.None, TaskContinuationOptions.None, m_bytesDispatchTaskScheduler);
+            }, CancellationToken.None, TaskContinuationOptions.None, m_bytesDispatchTaskScheduler).Unwrap();
         }
         private readonly TaskScheduler m_bytesDispatchTaskScheduler;
         private Task m_task = Task.CompletedTask;

@@ -672,7 +672,7 @@ public class RpcConnection : IDatagramHandler,
    public IReadOnlyList<RpcBytesSourceStream> GetSourceStreams()
    {
       lock (m_connectionId)
-         return Array.AsReadOnly(m_sourceStreams);
+         return Array.AsReadOnly(m_sourceStreams ?? Array.Empty<RpcBytesSourceStream>());
    }
 
    /// <summary>Adds a RpcBytesSourceStream from which to read and send raw bytes.</summary>
@@ -811,7 +811,7 @@ public class RpcConnection : IDatagramHandler,
       try
       {
          lock (m_sendQueue)
-            return Array.AsReadOnly(m_targetStreams);
+            return Array.AsReadOnly(m_targetStreams ?? Array.Empty<RpcBytesTargetStream>());
       }
       catch (Exception exception)
       {
@@ -2115,6 +2115,10 @@ public class RpcConnection : IDatagramHandler,
 
       if (sourceStream.m_isAsync)
       {
+         // While a read is pending its chunk is still to come; a second read now could overtake it.
+         if (Interlocked.Exchange(ref sourceStream.m_reading, 1) == 1)
+            return null;
+
          ArraySegmentPool.Acquire(out var segment);
          try
          {
@@ -2125,6 +2129,7 @@ public class RpcConnection : IDatagramHandler,
             var readTask = sourceStream.m_stream.ReadAsync(segment.Array, segment.Offset + startingPosition, ArraySegmentPoolSettings.SegmentByteSize - startingPosition);
             if (readTask.IsCompleted)
             {
+               sourceStream.m_reading = 0;
                var count = readTask.ConfigureAwait(false).GetAwaiter().GetResult();
                // A zero-byte read marks the end of the source, and a header-only chunk is still
                // sent.
@@ -2158,10 +2163,15 @@ public class RpcConnection : IDatagramHandler,
                   tc.Add("ConnectionId", m_connectionId);
                   Log.Rpc.TraceError(tc, "RpcConnection.GetNextSourceStream - Error: {0}", exception);
                }
+               // The next read may start only now that this chunk is queued; the empty item wakes
+               // the send worker in case it found this read still pending.
+               sourceStream.m_reading = 0;
+               EnqueueWorkItem(RpcWorkItem.Empty);
             },                     CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
          }
          catch (Exception exception)
          {
+            sourceStream.m_reading = 0;
             ArraySegmentPool.Release(ref segment);
             var tc = new TC(m_owner.m_tcms);
             tc.Add("ConnectionId", m_connectionId);
