@@ -150,7 +150,7 @@ namespace Obrotro.Networking.WebSocket.Tests
                 Assert.Equal(9, calc.EndSum(await callbackDone.Task.Within()));
             }
         }
-    
+
         [Fact]
         public async Task EachConnectionHasItsOwnTargetBesideTheSingleton()
         {

@@ -182,6 +182,9 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     RpcContext._current.Value = null;
                 }
 
+                // An inspector's SetResult replaces Reply.Result, which the caller gets from here.
+                Result = reply.Result;
+
                 // Wakes one thread waiting on this object. It is called while still holding the
                 // lock, so the waiter resumes only after this method returns.
                 Monitor.Pulse(this);

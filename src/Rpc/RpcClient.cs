@@ -2166,15 +2166,15 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 m_resultHandler = rpcCall;
             }
 
-            public RpcConnection Connection { get; }
+            public RpcConnection Connection => ((IRpcCall)m_resultHandler).Connection;
 
-            public IRpcRequestInfo RequestInfo { get; }
+            public IRpcRequestInfo RequestInfo => ((IRpcCall)m_resultHandler).RequestInfo;
 
-            public IRpcReplyInfo ReplyInfo { get; }
+            public IRpcReplyInfo ReplyInfo => ((IRpcCall)m_resultHandler).ReplyInfo;
 
-            public IRpcTimesCallerSide TimesCallerSide { get; }
+            public IRpcTimesCallerSide TimesCallerSide => ((IRpcCall)m_resultHandler).TimesCallerSide;
 
-            public IRpcTimesDispatchSide TimesDispatchSide { get; }
+            public IRpcTimesDispatchSide TimesDispatchSide => ((IRpcCall)m_resultHandler).TimesDispatchSide;
 
             /// <summary>
             /// Cancelling through an enumerated item is reported with the OwnerEnumerateCalls

@@ -96,19 +96,19 @@ public class RpcConnection : IDatagramHandler,
       }
 
       /// <inheritdoc />
-      public RpcConnection Connection { get; }
+      public RpcConnection Connection => ((IRpcCall)m_resultHandler).Connection;
 
       /// <inheritdoc />
-      public IRpcRequestInfo RequestInfo { get; }
+      public IRpcRequestInfo RequestInfo => ((IRpcCall)m_resultHandler).RequestInfo;
 
       /// <inheritdoc />
-      public IRpcReplyInfo ReplyInfo { get; }
+      public IRpcReplyInfo ReplyInfo => ((IRpcCall)m_resultHandler).ReplyInfo;
 
       /// <inheritdoc />
-      public IRpcTimesCallerSide TimesCallerSide { get; }
+      public IRpcTimesCallerSide TimesCallerSide => ((IRpcCall)m_resultHandler).TimesCallerSide;
 
       /// <inheritdoc />
-      public IRpcTimesDispatchSide TimesDispatchSide { get; }
+      public IRpcTimesDispatchSide TimesDispatchSide => ((IRpcCall)m_resultHandler).TimesDispatchSide;
 
       /// <inheritdoc />
       bool IRpcCall.TrySetCanceled(string message)
