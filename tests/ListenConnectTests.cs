@@ -31,7 +31,7 @@ namespace Obrotro.Networking.WebSocket.Tests
         private static Task<IWebSocketListener> TcpListenerAsync(IWebSocketListenerHandler handler, string[] prefixes)
             => Task.FromResult<IWebSocketListener>(new TcpSocketListener(handler, prefixes));
 
-        private static async Task<RpcServer> StartRpcServerAsync(string prefix, bool tcp)
+        internal static async Task<RpcServer> StartRpcServerAsync(string prefix, bool tcp)
         {
             var options = new RpcOptions().AddServices(new RpcService<IShout, Shouter>());
             if (tcp)
@@ -43,7 +43,7 @@ namespace Obrotro.Networking.WebSocket.Tests
             return server;
         }
 
-        private static RpcClient OwnHandshakeClient(Func<Uri, WebSocketConnector, Task> prepare)
+        internal static RpcClient OwnHandshakeClient(Func<Uri, WebSocketConnector, Task> prepare)
         {
             var options = new RpcOptions().AddProxies(new RpcProxy<IShout>());
             options.CustomConnectWebSocketAsync = async (client, uri, connectOptions, token) =>
@@ -55,7 +55,7 @@ namespace Obrotro.Networking.WebSocket.Tests
             return new RpcClient(options);
         }
 
-        private static async Task<string> CallAsync(RpcClient client, Uri uri, ConnectOptions connectOptions = null)
+        internal static async Task<string> CallAsync(RpcClient client, Uri uri, ConnectOptions connectOptions = null)
         {
             var connection = await client.ConnectAsync(uri, connectOptions).Within();
             return await connection.GetChannel<IShout>().ShoutAsync("hi").Within();
@@ -155,7 +155,8 @@ namespace Obrotro.Networking.WebSocket.Tests
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             var connector = new WebSocketConnector { PreferDotNet = false, Uri = TestPorts.WsUri(port) };
             var connect = connector.ConnectAsync(CancellationToken.None);
-            (await listener.AcceptSocketAsync().Within()).Dispose();
+            using var accepted = await listener.AcceptSocketAsync().Within();
+            accepted.Shutdown(SocketShutdown.Send);
             await Assert.ThrowsAsync<EndOfStreamException>(() => connect.Within());
         }
 

@@ -593,43 +593,33 @@ public class WebSocketConnector : Connector
             }
             else if (m_uri != null)
             {
-                // An HTTP proxy from ConnectOptions is tunnelled with a CONNECT request. The raw
-                // connection is recovered from the response content, which must be a
-                // NetworkStream.
+                // An HTTP proxy from ConnectOptions is tunnelled with a CONNECT request sent over a
+                // raw connection to the proxy, which then carries the WebSocket.
                 if (m_connectOptions.Proxy != null)
                 {
-                    using (HttpClientHandler handler = new HttpClientHandler
+                    // The proxy is chosen for the http or https form of the target, mapping wss to
+                    // https and anything else to http.
+                    var uriBuilder = new UriBuilder(m_uri)
                     {
-                        Proxy = m_connectOptions.Proxy,
-                        UseProxy = true
-                    })
-                    using (HttpClient httpClient = new HttpClient(handler))
+                        Scheme = m_uri.Scheme == "wss" ? Uri.UriSchemeHttps : Uri.UriSchemeHttp,
+                    };
+                    var proxyUri = m_connectOptions.Proxy.GetProxy(uriBuilder.Uri);
+
+                    m_socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
+                    await m_socket.ConnectAsync(proxyUri.Host, proxyUri.Port, timeoutToken).ConfigureAwait(false);
+                    m_stream = new NetworkStream(m_socket, true);
+
+                    var target = m_uri.Host + ":" + m_uri.Port;
+                    var request = Encoding.ASCII.GetBytes("CONNECT " + target + " HTTP/1.1\r\nHost: " + target + "\r\n\r\n");
+                    await m_stream.WriteAsync(request, 0, request.Length, timeoutToken).ConfigureAwait(false);
+
+                    // The status is the second word of the proxy's status line.
+                    var proxyResponse = await WebSocketHandshake.ReadHttpAsync(m_stream, timeoutToken, initialRead: 16).ConfigureAwait(false);
+                    var statusCode = int.Parse(proxyResponse.Split(' ')[1]);
+                    if (statusCode < 200 || statusCode > 299)
                     {
-                        // CONNECT is sent to the http or https form of the target, mapping wss to
-                        // https and anything else to http.
-                        var uriBuilder = new UriBuilder(m_uri)
-                        {
-                            Scheme = m_uri.Scheme == "wss" ? Uri.UriSchemeHttps : Uri.UriSchemeHttp,
-                        };
-
-                        using (HttpRequestMessage request = new HttpRequestMessage(s_connectMethod, uriBuilder.Uri))
-                        using (HttpResponseMessage proxyResponse = await httpClient.SendAsync(
-                            request, HttpCompletionOption.ResponseHeadersRead))
-                        {
-                            if (!proxyResponse.IsSuccessStatusCode)
-                            {
-                                throw new InvalidOperationException(
-                                    $"Proxy connection failed with status code: {proxyResponse.StatusCode}");
-                            }
-
-                            if (await proxyResponse.Content.ReadAsStreamAsync() is not NetworkStream networkStream)
-                            {
-                                throw new InvalidOperationException(
-                                    $"The content stream is not a NetworkStream.");
-                            }
-
-                            m_stream = networkStream;
-                    }
+                        throw new InvalidOperationException(
+                            $"Proxy connection failed with status code: {(HttpStatusCode)statusCode}");
                     }
                 }
                 else

@@ -153,7 +153,7 @@ namespace Obrotro.Networking.WebSocket.Core
         /// <param name="cancellationToken"></param>
         /// <param name="initialRead"></param>
         /// <returns></returns>
-        private static async Task<string> ReadHttpAsync(Stream stream, CancellationToken cancellationToken, int initialRead)
+        internal static async Task<string> ReadHttpAsync(Stream stream, CancellationToken cancellationToken, int initialRead)
         {
             ArraySegmentPool.Acquire(out var sSegment);
             var sArray = sSegment.Array;
