@@ -268,7 +268,11 @@ namespace Obrotro.Networking.WebSocket.Hub
             #endregion
         }
 
-        private sealed class RpcHubBytesTarget : IRpcBytesReceiver, IRpcClientBytesService
+        /// <summary>
+        /// The bytes target of every hub connection, client side and server side alike: a hub
+        /// server shares this RpcHubClient's options with its RpcServer.
+        /// </summary>
+        private sealed class RpcHubBytesTarget : IRpcBytesReceiver, IRpcClientBytesService, IRpcServerBytesService
         {
             private RpcHubClient m_rpcHubOwner;
             private RpcHubConnection m_rpcHubConnection;
@@ -281,6 +285,19 @@ namespace Obrotro.Networking.WebSocket.Hub
                     throw new ArgumentNullException("eventArgs");
 
                 m_rpcHubOwner = (RpcHubClient)eventArgs.Connection.Owner.Tag;
+                m_rpcHubConnection = (RpcHubConnection)eventArgs.Connection.Tag;
+            }
+
+            #endregion
+
+            #region IRpcServerBytesService
+
+            void IRpcServerBytesService.Connected(RpcServerConnectedEventArgs eventArgs)
+            {
+                if (eventArgs == null)
+                    throw new ArgumentNullException(nameof(eventArgs));
+
+                m_rpcHubOwner = (RpcHubServer)eventArgs.Connection.Owner.Tag;
                 m_rpcHubConnection = (RpcHubConnection)eventArgs.Connection.Tag;
             }
 

@@ -2265,29 +2265,6 @@ namespace Obrotro.Networking.WebSocket.Hub
                 }
             }
         }
-
-        private sealed class RpcHubBytesTarget : IRpcBytesReceiver, IRpcServerBytesService
-        {
-            private RpcHubServer m_rpcHubOwner;
-            private RpcHubConnection m_rpcHubConnection;
-
-            void IRpcServerBytesService.Connected(RpcServerConnectedEventArgs eventArgs)
-            {
-                if (eventArgs == null)
-                {
-                    throw new ArgumentNullException(nameof(eventArgs));
-                }
-
-                m_rpcHubOwner = (RpcHubServer)eventArgs.Connection.Owner.Tag;
-                m_rpcHubConnection = (RpcHubConnection)eventArgs.Connection.Tag;
-            }
-
-            [MethodImpl(MethodImplOptions.AggressiveInlining)]
-            void IRpcBytesReceiver.BytesReceived(RpcConnection rpcConnection, Stream stream)
-            {
-                m_rpcHubOwner.OnBytesReceived(m_rpcHubConnection, stream);
-            }
-        }
         #endregion
     }
 }

@@ -102,10 +102,12 @@ namespace Obrotro.Networking.WebSocket.Rpc
         {
             try
             {
+                // CloseAsync clears the pool before it drains the queue; what is queued then (an
+                // ack for a reply just received) is still sent, or the drain waits out its timeout.
                 var sendQueueThreadPool = m_sendQueueThreadPool;
-                if (sendQueueThreadPool == null)
+                if (sendQueueThreadPool == null && m_webSocket == null)
                     return;
-                var taskScheduler = sendQueueThreadPool.TaskScheduler;
+                var taskScheduler = sendQueueThreadPool?.TaskScheduler ?? TaskScheduler.Default;
 
                 if (m_acksToSend > 0)
                 {
@@ -188,7 +190,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     {
                         Thread.Sleep(1);
                         if (m_webSocket != null)
-                            sendQueueThreadPool.Enqueue(this);
+                            sendQueueThreadPool?.Enqueue(this);
                     }
                 }
             }
