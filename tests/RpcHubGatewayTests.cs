@@ -72,7 +72,7 @@ namespace Obrotro.Networking.WebSocket.Tests
             }
         }
 
-        internal static async Task<RpcHubServer> StartGatewayAsync(string hostId, int port, int interGatewayPort, Events events, Func<IEnumerable<RpcHubUriInfo>> peers, RpcHubServerOptions options = null, RpcHubInterGatewayOptions interGatewayOptions = null)
+        internal static async Task<RpcHubServer> StartGatewayAsync(string hostId, int port, int interGatewayPort, Events events, RpcHubUriInfo[] peers, RpcHubServerOptions options = null, RpcHubInterGatewayOptions interGatewayOptions = null, RpcHubInterGateway interGateway = null)
         {
             var server = RpcHubServer.GetServerInstance(Guid.NewGuid().ToString("N"));
             server.AddServices(new RpcService<IPeer, Peer>(() => new Peer(hostId, events)));
@@ -82,7 +82,8 @@ namespace Obrotro.Networking.WebSocket.Tests
             options.Urls = new[] { TestPorts.HttpPrefix(port) };
             interGatewayOptions ??= new RpcHubInterGatewayOptions();
             interGatewayOptions.Urls = new[] { TestPorts.HttpPrefix(interGatewayPort) };
-            await server.StartServerAsync(hostId, options, RpcHubInterGateway.GetInterGatewayInstance(Guid.NewGuid().ToString("N")), e => Task.FromResult(peers()), interGatewayOptions).Within();
+            interGateway ??= RpcHubInterGateway.GetInterGatewayInstance(Guid.NewGuid().ToString("N"));
+            await server.StartServerAsync(hostId, options, interGateway, e => Task.FromResult<IEnumerable<RpcHubUriInfo>>(peers), interGatewayOptions).Within();
             return server;
         }
 
@@ -135,7 +136,7 @@ namespace Obrotro.Networking.WebSocket.Tests
         {
             var port = TestPorts.GetFreePort();
             var events = new Events();
-            using var gateway = await StartGatewayAsync("G1", port, TestPorts.GetFreePort(), events, () => Array.Empty<RpcHubUriInfo>());
+            using var gateway = await StartGatewayAsync("G1", port, TestPorts.GetFreePort(), events, Array.Empty<RpcHubUriInfo>());
             Assert.True(gateway.IsGatewayServer);
             using var a = await StartGatewayClientAsync("A", events, port);
 
@@ -154,8 +155,8 @@ namespace Obrotro.Networking.WebSocket.Tests
             var ports = new[] { TestPorts.GetFreePort(), TestPorts.GetFreePort() };
             var peers = Peers(TestPorts.GetFreePort(), TestPorts.GetFreePort());
             var events = new Events();
-            using var g1 = await StartGatewayAsync("G1", ports[0], peers[0].Uri.Port, events, () => peers);
-            using var g2 = await StartGatewayAsync("G2", ports[1], peers[1].Uri.Port, events, () => peers);
+            using var g1 = await StartGatewayAsync("G1", ports[0], peers[0].Uri.Port, events, peers);
+            using var g2 = await StartGatewayAsync("G2", ports[1], peers[1].Uri.Port, events, peers);
             using var a = await StartGatewayClientAsync("A", events, ports[0]);
             using var b = await StartGatewayClientAsync("B", events, ports[1]);
             await events.Wait("A added G2 True");

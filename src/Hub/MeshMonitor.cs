@@ -6,10 +6,10 @@ namespace Obrotro.Networking.WebSocket.Hub
     using Obrotro.Networking.WebSocket.Tracing;
 
     /// <summary>
-    /// Runs the mesh monitoring cycle of an <see cref="RpcHubInterGateway"/>, which raises its MeshChangedAsync event:
-    /// once after the initial delay, then after nodes are added or removed. Each change postpones the next cycle by
-    /// its delay, so a burst of changes gives a single cycle, but never beyond the maximum postponement counted from
-    /// the first change still pending.
+    /// Runs the mesh monitoring cycle of an <see cref="RpcHubInterGateway"/>, which checks its links to the other
+    /// gateways and then raises its MeshChangedAsync event: once after the initial delay, then after nodes are added or
+    /// removed. Each change postpones the next cycle by its delay, so a burst of changes gives a single cycle, but never
+    /// beyond the maximum postponement counted from the first change still pending.
     /// </summary>
     internal sealed class MeshMonitor : IDisposable
     {
@@ -28,7 +28,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             m_nodeAddedDelay = nodeAddedDelay;
             m_nodeRemovedDelay = nodeRemovedDelay;
             m_maxPostponement = maxPostponement;
-            m_timer = new Timer(_ => RunCycle());
+            m_timer = new Timer(_ => _ = RunCycleAsync());
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
                 var meshMonitor = new MeshMonitor(interGateway, nodeAddedDelay, nodeRemovedDelay, maxPostponement);
                 onStarted(meshMonitor);
-                meshMonitor.RunCycle();
+                _ = meshMonitor.RunCycleAsync();
             }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
         }
 
@@ -85,7 +85,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             }
         }
 
-        private void RunCycle()
+        private async Task RunCycleAsync()
         {
             lock (m_lock)
             {
@@ -97,9 +97,20 @@ namespace Obrotro.Networking.WebSocket.Hub
                 m_firstPendingChange = default;
             }
 
+            try
+            {
+                // A run of the inter gateway's timer checks each gateway-to-gateway link and
+                // connects the missing ones; the mesh is reported once it is done.
+                await m_interGateway.m_sequencedTimer.ScheduleInAsync(TimeSpan.Zero, false, true).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                Log.Hub.TraceWarning("MeshMonitor.RunCycle - [HostId='{0}'] Checking the links failed: {1}", m_interGateway.HostId, ex);
+            }
+
             Log.Hub.TraceInformation("MeshMonitor.RunCycle - [HostId='{0}'] Connections={1}", m_interGateway.HostId, m_interGateway.ConnectionsCount);
             // OnMeshChangedAsync traces and swallows the errors of the event handlers.
-            _ = m_interGateway.OnMeshChangedAsync(new RpcHubInterGatewayMeshChangedEventArgs(m_interGateway));
+            await m_interGateway.OnMeshChangedAsync(new RpcHubInterGatewayMeshChangedEventArgs(m_interGateway)).ConfigureAwait(false);
         }
 
         public void Dispose()
