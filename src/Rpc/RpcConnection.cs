@@ -2633,7 +2633,7 @@ public class RpcConnection : IDatagramHandler,
                            m_webSocketTransport.OverwriteHeader(gatewayHeader);
                            if (flags != 0)
                               gatewayHeader->Flags |= flags;
-                           receiveStream.ReuseForSend();
+                           receiveStream.WriteGatewayHeaderAndReuseForSend(headerBytes);
                            target.EnqueueWorkItem(new RpcWorkItem { BytesStream = receiveStream });
                         }
                      }
