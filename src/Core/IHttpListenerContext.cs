@@ -1,5 +1,3 @@
-using System.Security.Principal;
-
 namespace Obrotro.Networking.WebSocket.Core
 {
     /// <summary>
@@ -10,7 +8,5 @@ namespace Obrotro.Networking.WebSocket.Core
         IHttpListenerRequest Request { get; }
 
         IHttpListenerResponse Response { get; }
-
-        IPrincipal User { get; }
     }
 }

@@ -13,10 +13,6 @@ namespace Obrotro.Networking.WebSocket.Core
 
         IPEndPoint RemoteEndPoint { get; }
 
-        IPEndPoint LocalEndPoint { get; }
-
-        bool IsSecureConnection { get; }
-
         bool IsLocal { get; }
 
         NameValueCollection Headers { get; }

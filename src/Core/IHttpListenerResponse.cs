@@ -8,7 +8,5 @@ namespace Obrotro.Networking.WebSocket.Core
         int StatusCode { get; set; }
 
         string StatusDescription { get; set; }
-
-        void Close();
     }
 }

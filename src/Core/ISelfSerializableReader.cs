@@ -23,15 +23,5 @@ namespace Obrotro.Networking.WebSocket.Core
         /// Reads a value written by <see cref="ISelfSerializableWriter.WriteUnknown(object)"/>, with the factory's behaviors.
         /// </summary>
         object ReadUnknown();
-
-        /// <summary>
-        /// Reads a value written by <see cref="ISelfSerializableWriter.WriteUnknown(object, SelfSerializableUnknownBehaviors)"/>.
-        /// </summary>
-        object ReadUnknown(SelfSerializableUnknownBehaviors behavior);
-
-        /// <summary>
-        /// Reads an object written by <see cref="ISelfSerializableWriter.WritePolymorphic"/>: type name then fields.
-        /// </summary>
-        T ReadPolymorphic<T>() where T : class, ISelfSerializable;
     }
 }

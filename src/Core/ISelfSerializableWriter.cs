@@ -24,15 +24,5 @@ namespace Obrotro.Networking.WebSocket.Core
         /// Writes a type tag followed by the value, with the factory's behaviors.
         /// </summary>
         void WriteUnknown(object obj);
-
-        /// <summary>
-        /// Writes a type tag followed by the value, with the given behaviors.
-        /// </summary>
-        void WriteUnknown(object obj, SelfSerializableUnknownBehaviors behavior);
-
-        /// <summary>
-        /// Writes the type name followed by the object's fields, without a tag.
-        /// </summary>
-        void WritePolymorphic(ISelfSerializable selfSerializable);
     }
 }

@@ -51,8 +51,6 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
         public override RpcSemantics Semantic => m_semantic;
 
-        public override Task GetTask() => Tcs.Task;
-
         public override bool TrySetResult(RpcItem reply)
         {
             lock (this)

@@ -1,14 +1,10 @@
 namespace Obrotro.Networking.WebSocket.Rpc
 {
     /// <summary>
-    /// The context of the current call. DispatchSide is null outside a dispatch.
+    /// The context of the current call; its caller side holds the settings of the next outgoing call.
     /// </summary>
     public interface IRpcContext
     {
-        RpcSemantics Semantic { get; }
-
         IRpcContextCallerSide CallerSide { get; }
-
-        IRpcContextDispatchSide DispatchSide { get; }
     }
 }

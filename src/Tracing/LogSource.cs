@@ -100,11 +100,6 @@ namespace Obrotro.Networking.WebSocket.Tracing
             return TraceTcms(TraceEventType.Verbose, "Entry: ", tcms, format, args);
         }
 
-        public TC TraceEntry(string format, object arg0 = null, object arg1 = null, object arg2 = null, object arg3 = null, object arg4 = null, object arg5 = null, object arg6 = null, object arg7 = null, object arg8 = null, string thisModuleTcms = null)
-        {
-            return Trace(TraceEventType.Verbose, "Entry: ", new TC(default(TC.Empty), thisModuleTcms), format, new[] { arg0, arg1, arg2, arg3, arg4, arg5, arg6, arg7, arg8 });
-        }
-
         public TC TraceExit(TC tc, string format, params object[] args)
         {
             return Trace(TraceEventType.Verbose, "Exit: ", tc, format, args);
@@ -113,11 +108,6 @@ namespace Obrotro.Networking.WebSocket.Tracing
         public TC TraceExit(string tcms, string format, params object[] args)
         {
             return TraceTcms(TraceEventType.Verbose, "Exit: ", tcms, format, args);
-        }
-
-        public TC TraceExit(string format, object arg0 = null, object arg1 = null, object arg2 = null, object arg3 = null, object arg4 = null, object arg5 = null, object arg6 = null, object arg7 = null, object arg8 = null, string thisModuleTcms = null)
-        {
-            return Trace(TraceEventType.Verbose, "Exit: ", new TC(default(TC.Empty), thisModuleTcms), format, new[] { arg0, arg1, arg2, arg3, arg4, arg5, arg6, arg7, arg8 });
         }
 
         /// <summary>Traces "Entry: " for the calling method now and "Exit: " when disposed.</summary>
