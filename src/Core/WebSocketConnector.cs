@@ -39,8 +39,6 @@ public class WebSocketConnector : Connector
 
     Func<WebSocketConnector, Stream, Task<Stream>> m_proxyStreamHookAsync = s_defaultProxyStreamHookAsync;
 
-    static readonly HttpMethod s_connectMethod = HttpMethod.Connect;
-
     #region Constructors
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
