@@ -309,7 +309,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             void IRpcBytesReceiver.BytesReceived(RpcConnection rpcConnection, Stream stream)
             {
                 // The hub connection captured in Connected is used, not the rpcConnection
-                // argument, and the result is discarded.
+                // argument.
                 m_rpcHubOwner.OnBytesReceived(m_rpcHubConnection, stream);
             }
 

@@ -175,8 +175,9 @@ namespace Obrotro.Networking.WebSocket.Hub
                             {
                                 using (var semaphore = new SemaphoreSlim(Environment.ProcessorCount * 8))
                                 {
-                                    // Same steps as the sequential loop below, for one uri, with the
-                                    // counters updated atomically since the uris run concurrently.
+                                    // The steps of the sequential loop below, for one uri, with the
+                                    // counters updated atomically since the uris run concurrently; a
+                                    // failed connect also gives its sequence number back.
                                     async Task connectInParallelAsync(RpcHubUriInfo uriInfo)
                                     {
                                         await semaphore.WaitAsync().ConfigureAwait(false);

@@ -59,7 +59,8 @@ namespace Obrotro.Networking.WebSocket.Rpc
             get
             {
                 var current = _current.Value;
-                // Returns null unless the current item's semantic is Sync or higher.
+                // Returns null unless the current item is being dispatched (OneWayDispatch or a
+                // later semantic).
                 return (current == null || current.Semantic < RpcSemantics.OneWayDispatch) ? null : current;
             }
         }
