@@ -3,6 +3,7 @@ namespace Obrotro.Networking.WebSocket.Hub
     using System;
     using System.Threading;
     using System.Threading.Tasks;
+    using Obrotro.Diagnostics.Tracing;
     using Obrotro.Networking.WebSocket.Tracing;
 
     /// <summary>
@@ -105,10 +106,10 @@ namespace Obrotro.Networking.WebSocket.Hub
             }
             catch (Exception ex)
             {
-                Log.Hub.TraceWarning("MeshMonitor.RunCycle - [HostId='{0}'] Checking the links failed: {1}", m_interGateway.HostId, ex);
+                Log.Hub.TraceWarning(new TC(m_interGateway.Tcms), "MeshMonitor.RunCycle - [HostId='{0}'] Checking the links failed: {1}", m_interGateway.HostId, ex);
             }
 
-            Log.Hub.TraceInformation("MeshMonitor.RunCycle - [HostId='{0}'] Connections={1}", m_interGateway.HostId, m_interGateway.ConnectionsCount);
+            Log.Hub.TraceInformation(new TC(m_interGateway.Tcms), "MeshMonitor.RunCycle - [HostId='{0}'] Connections={1}", m_interGateway.HostId, m_interGateway.ConnectionsCount);
             // OnMeshChangedAsync traces and swallows the errors of the event handlers.
             await m_interGateway.OnMeshChangedAsync(new RpcHubInterGatewayMeshChangedEventArgs(m_interGateway)).ConfigureAwait(false);
         }

@@ -500,7 +500,7 @@ namespace Obrotro.Networking.WebSocket.Hub
         /// </summary>
         protected virtual async Task InternalStopAsync(TimeSpan timeout)
         {
-            using var et = Tracing.Log.RpcDebug.TraceEntryExit($"{nameof(RpcHubClient)}.{nameof(InternalStopAsync)}");
+            using var et = Tracing.Log.RpcDebug.TraceEntryExit(new TC(m_tcms), $"{nameof(RpcHubClient)}.{nameof(InternalStopAsync)}");
 
             var tt = new TimeoutTracker(timeout)
                 { MinTimeLeft = Constants.TimeSpanOneSecond };
