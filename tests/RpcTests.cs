@@ -145,9 +145,9 @@ namespace Obrotro.Networking.WebSocket.Tests
                 calc.Notify(new Point { X = 9, Name = "n" });
                 Assert.Equal(9, (await Calc.Notified.Reader.ReadAsync().AsTask().Within()).X);
                 var callbackDone = new TaskCompletionSource<IAsyncResult>(TaskCreationOptions.RunContinuationsAsynchronously);
-                var begun = calc.BeginSum(4, 5, r => callbackDone.TrySetResult(r), "state");
+                var begun = calc.BeginSum(200000000, 5, r => callbackDone.TrySetResult(r), "state");
                 Assert.Equal("state", begun.AsyncState);
-                Assert.Equal(9, calc.EndSum(await callbackDone.Task.Within()));
+                Assert.Equal(200000005, calc.EndSum(await callbackDone.Task.Within()));
             }
         }
 

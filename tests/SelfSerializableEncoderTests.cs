@@ -3,6 +3,7 @@ namespace Obrotro.Networking.WebSocket.Tests
     using System;
     using System.Collections.Generic;
     using System.IO;
+    using System.Text;
 
     using Obrotro.Networking.WebSocket.Core;
     using Obrotro.Networking.WebSocket.Rpc;
@@ -46,6 +47,24 @@ namespace Obrotro.Networking.WebSocket.Tests
             Assert.Equal("op", item.OperationId);
             Assert.Equal("v", item.Headers["h"]);
             Assert.Equal(packet.Items[0].Args, item.Args);
+        }
+
+        [Fact]
+        public void ZigZagIntsRoundTripUpToFiveBytes()
+        {
+            var factory = new SelfSerializableRpcEncodersFactory();
+            factory.Init();
+            var values = new[] { 0, -1, 200000000, int.MaxValue, int.MinValue };
+            var stream = new MemoryStream();
+            var writer = new SelfSerializableBinaryWriter(stream, Encoding.UTF8, factory);
+            foreach (var value in values)
+            {
+                writer.WriteZigZagEncodedInt(value);
+            }
+            writer.Flush();
+
+            var reader = new SelfSerializableBinaryReader(new MemoryStream(stream.ToArray()), Encoding.UTF8, factory);
+            Assert.Equal(values, values.Select(_ => reader.ReadZigZagEncodedInt()));
         }
     }
 }

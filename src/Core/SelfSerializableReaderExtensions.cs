@@ -66,7 +66,7 @@ namespace Obrotro.Networking.WebSocket.Core
 
                 // Allows at most five bytes; the fifth byte reaches shift 28, which covers the top
                 // 4 bits of an int.
-                if (num2 >= 35)
+                if (num2 > 35)
                 {
                     throw new FormatException("Corrupted stream. Max is 5 bytes.");
                 }
@@ -74,7 +74,7 @@ namespace Obrotro.Networking.WebSocket.Core
             while ((b & 0x80) != 0);
 
             // Undoes zigzag: 0→0, 1→-1, 2→1, 3→-2, so small negatives stay short on the wire.
-            return (num >> 1) ^ -(num & 1);
+            return (int)((uint)num >> 1) ^ -(num & 1);
         }
 
         public static long ReadZigZagEncodedLong(this ISelfSerializableReader reader)
