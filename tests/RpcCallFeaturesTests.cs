@@ -190,6 +190,23 @@ namespace Obrotro.Networking.WebSocket.Tests
         }
 
         [Fact]
+        public async Task HeadersARequestOutInspectorSetsReachTheService()
+        {
+            var (server, client, connection, _) = await StartAsync();
+            using (server)
+            using (client)
+            {
+                var seen = new ConcurrentQueue<string>();
+                server.Connections.Values.Single().RequestInInspector = new RpcRequestInInspector(e => seen.Enqueue(e.RequestInfo.OperationId + e.RequestInfo.RequestHeaders["request"]));
+                connection.RequestOutInspector = new RpcRequestOutInspector(e => e.SetOutboundRequestHeaders(new Dictionary<string, string> { ["request"] = "+i" }));
+                var work = connection.GetChannel<IWork>();
+                Assert.Equal("x+i", await Task.Run(() => work.Echo("x")).Within());
+                Assert.Equal("later:y", await work.EchoLaterAsync("y").Within());
+                Assert.Equal(new[] { "Echo+i", "EchoLaterAsync+i" }, seen);
+            }
+        }
+
+        [Fact]
         public async Task CallsInFlightAreListedCancelledAndFailed()
         {
             var (server, client, connection, _) = await StartAsync();

@@ -1115,6 +1115,8 @@ public class RpcConnection : IDatagramHandler,
             }
          }
 
+         requestRpcItem.Headers = resultHandler.m_outboundRequestHeaders;
+
          if (m_requestOutInspector != null)
          {
             try
@@ -1132,7 +1134,6 @@ public class RpcConnection : IDatagramHandler,
             }
          }
 
-         requestRpcItem.Headers = resultHandler.m_outboundRequestHeaders;
          try
          {
             EnqueueWorkItem(resultHandler);      // Sets Stopwatch
@@ -1202,6 +1203,8 @@ public class RpcConnection : IDatagramHandler,
             }
          }
 
+         requestRpcItem.Headers = resultHandler.m_outboundRequestHeaders;
+
          if (m_requestOutInspector != null)
          {
             try
@@ -1219,7 +1222,6 @@ public class RpcConnection : IDatagramHandler,
             }
          }
          
-         requestRpcItem.Headers = resultHandler.m_outboundRequestHeaders;
          // The handler is locked before it is enqueued so a reply cannot Pulse it before
          // Monitor.Wait is entered.
          lock (resultHandler)
@@ -1313,6 +1315,8 @@ public class RpcConnection : IDatagramHandler,
             }
          }
             
+         requestRpcItem.Headers = resultHandler.m_outboundRequestHeaders;
+
          if (m_requestOutInspector != null)
          {
             try
@@ -1330,7 +1334,6 @@ public class RpcConnection : IDatagramHandler,
             }
          }
 
-         requestRpcItem.Headers = resultHandler.m_outboundRequestHeaders;
          m_owner.m_resultHandlers.TryAdd(messageId, resultHandler);
 
          // The RpcWorkItem must be queued first in case the User code immediately invokes one or more SendAsync and we don't want the replies to jump in front of the sends.
@@ -1421,6 +1424,8 @@ public class RpcConnection : IDatagramHandler,
             }
          }
 
+         requestRpcItem.Headers = resultHandler.m_outboundRequestHeaders;
+
          if (m_requestOutInspector != null)
          {
             try
@@ -1438,7 +1443,6 @@ public class RpcConnection : IDatagramHandler,
             }
          }
 
-         requestRpcItem.Headers = resultHandler.m_outboundRequestHeaders;
          m_owner.m_resultHandlers.TryAdd(messageId, resultHandler);
 
          // The RpcWorkItem must be queued first in case the User code immediately invokes one or more SendAsync and we don't want the replies to jump in front of the sends.
