@@ -287,5 +287,33 @@ namespace Obrotro.Networking.WebSocket.Tests
                 Assert.IsType<System.Net.WebSockets.WebSocketException>(error.InnerException);
             }
         }
+
+        [Fact]
+        public async Task OnDemandChannelWithAutoReconnectConnectsAgainWithoutACall()
+        {
+            var (server, client, _, uri) = await StartAsync();
+            using (server)
+            using (client)
+            {
+                var auto = client.GetChannel<IWork>(out var autoConnection, uri, onDemandOptions: new OnDemandOptions { AutoReconnect = true, AutoReconnectDelay = TimeSpan.FromMilliseconds(200) });
+                var plain = client.GetChannel<IWork>(out var plainConnection, uri);
+                Assert.Equal("a", await Task.Run(() => auto.Echo("a")).Within());
+                Assert.Equal("b", await Task.Run(() => plain.Echo("b")).Within());
+                var (autoId, plainId) = (autoConnection.ConnectionId, plainConnection.ConnectionId);
+                var plainDropped = NewSignal();
+                var autoConnected = NewSignal();
+                client.ClientDisconnectedAsync += e => Task.FromResult(e.Connection == plainConnection && plainDropped.TrySetResult(true));
+                client.ClientConnectedAsync += e => Task.FromResult(e.Connection == autoConnection && autoConnected.TrySetResult(true));
+
+                await server.Connections[plainId].DisconnectAsync().Within();
+                await plainDropped.Task.Within();
+                await server.Connections[autoId].DisconnectAsync().Within();
+                await autoConnected.Task.Within();
+                Assert.NotEqual(autoId, autoConnection.ConnectionId);
+                Assert.Contains(autoConnection.ConnectionId, client.Connections.Keys);
+                Assert.DoesNotContain(plainConnection, client.Connections.Values);
+                Assert.Equal("c", await Task.Run(() => auto.Echo("c")).Within());
+            }
+        }
     }
 }

@@ -3153,6 +3153,8 @@ public class RpcConnection : IDatagramHandler,
             else
                FailAllCalls(resultHandlers, disconnectedException);
          }
+
+         OnDisconnected(reason);
       }
       finally
       {
@@ -3160,6 +3162,13 @@ public class RpcConnection : IDatagramHandler,
          exitTc.Add("ConnectionId", m_connectionId);
          Log.Rpc.TraceExit(exitTc, "RpcConnection.InternalDisconnectedAsync");
       }
+   }
+
+   /// <summary>
+   /// Called once the connection is torn down, with the reason the transport or a virtual connection gave.
+   /// </summary>
+   internal virtual void OnDisconnected(DisconnectedReason reason)
+   {
    }
 
    void IDatagramHandler.AddBytesSent(long count)

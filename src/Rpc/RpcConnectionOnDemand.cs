@@ -37,12 +37,10 @@ namespace Obrotro.Networking.WebSocket.Rpc
         {
         }
 
-        internal override async Task<bool> DisconnectAsync(DisconnectedReason reason, TimeSpan timeout, string statusDescription = null)
+        internal override void OnDisconnected(DisconnectedReason reason)
         {
-            // The base disconnect runs first; a reconnect is only scheduled afterwards, and only
+            // The connection is torn down first; a reconnect is only scheduled afterwards, and only
             // for soft failures.
-            bool disconnected = await base.DisconnectAsync(reason, timeout, statusDescription).ConfigureAwait(false);
-
             if (Options.AutoReconnect)
             {
                 switch (reason)
@@ -57,8 +55,6 @@ namespace Obrotro.Networking.WebSocket.Rpc
                         break;
                 }
             }
-
-            return disconnected;
         }
 
         /// <summary>
