@@ -236,8 +236,14 @@ namespace Obrotro.Networking.WebSocket.Tests
             await events.Wait("C1.connected S1");
             Assert.Equal("S1:back", await client.GetChannelRoundRobin<IGreeter>().GreetAsync("back").Within());
 
+            Assert.Equal(new[] { "C1" }, server.Connections.Keys);
+            Assert.Single(server.Connections.Values);
+            events.Forget("S1.disconnected C1");
             await client.StopAsync().Within();
             Assert.Equal(0, client.ConnectionsCount);
+            await events.Wait("S1.disconnected C1");
+            Assert.Empty(server.Connections.Keys);
+            Assert.Empty(server.Connections.Values);
             await client.StartClientAsync("C1", () => Task.FromResult<IEnumerable<Uri>>(new[] { TestPorts.WsUri(port) })).Within();
             Assert.Equal("S1:again", await client.GetChannelRoundRobin<IGreeter>().GreetAsync("again").Within());
 

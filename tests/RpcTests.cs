@@ -187,6 +187,30 @@ namespace Obrotro.Networking.WebSocket.Tests
         }
 
         [Fact]
+        public async Task ConnectionsKeysAndValuesListTheCurrentConnections()
+        {
+            var port = TestPorts.GetFreePort();
+            using var server = NewServer();
+            await server.StartServerAsync(TestPorts.HttpPrefix(port)).Within();
+            using var client = NewClient();
+            var first = await client.ConnectAsync(TestPorts.WsUri(port)).Within();
+            var second = await client.ConnectAsync(TestPorts.WsUri(port)).Within();
+            Assert.Equal(2, client.Connections.Values.Count());
+            Assert.Equal(2, client.Connections.Keys.Count());
+
+            var third = await client.ConnectAsync(TestPorts.WsUri(port)).Within();
+            Assert.Equal(new[] { first, second, third }.Select(c => c.ConnectionId).Order(), client.Connections.Keys.Order());
+            Assert.Contains(third, client.Connections.Values);
+
+            var dropped = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            client.ClientDisconnectedAsync += e => Task.FromResult(dropped.TrySetResult(true));
+            await first.DisconnectAsync().Within();
+            await dropped.Task.Within();
+            Assert.Equal(new[] { second, third }.Select(c => c.ConnectionId).Order(), client.Connections.Keys.Order());
+            Assert.DoesNotContain(first, client.Connections.Values);
+        }
+
+        [Fact]
         public async Task AcceptRejectsOrPassesAcceptData()
         {
             var port = TestPorts.GetFreePort();

@@ -38,11 +38,6 @@ public partial class RpcHubClient : IDisposable, IAsyncDisposable, IHaveRpcReque
     private IWebProxy m_defaultWebProxy;
     internal RpcHubClientOptions m_clientOptions;
     private MovingAverage m_connectedClients;
-    /// <summary>
-    /// Read-only wrapper over m_connectionsByHostId, so callers see live additions and removals but
-    /// cannot modify the map.
-    /// </summary>
-    private readonly IReadOnlyDictionary<string, RpcHubConnection> m_readOnlyConnections;
     private RpcHubConnection m_gatewayConnection;
     private RpcHubConnection m_callBalancingConnection;
     private object m_tag;
@@ -68,7 +63,7 @@ public partial class RpcHubClient : IDisposable, IAsyncDisposable, IHaveRpcReque
 
     // Connections
     internal RpcHubConnection[] m_connections = Array.Empty<RpcHubConnection>();
-    public IReadOnlyDictionary<string, RpcHubConnection> Connections { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => m_readOnlyConnections; }
+    public IReadOnlyDictionary<string, RpcHubConnection> Connections { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new ReadOnlyDictionary<string, RpcHubConnection>(m_connectionsByHostId); } // A new read-only view each read, so Keys and Values are current.
     public int ConnectionsCount { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => m_connections.Length; }
 
     // Events
@@ -138,7 +133,6 @@ public partial class RpcHubClient : IDisposable, IAsyncDisposable, IHaveRpcReque
         
         // connections
         m_connectionsByHostId = new ConcurrentDictionary<string, RpcHubConnection>(StringComparer.Ordinal);
-        m_readOnlyConnections = new ReadOnlyDictionary<string, RpcHubConnection>(m_connectionsByHostId);
 
         // rpc options
         m_rpcOptions = new RpcOptions() { m_bytesService = new RpcBytesService<RpcHubBytesTarget>() };

@@ -61,11 +61,6 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
         [SuppressMessage("Global Code Analysis", "SA1401:FieldsMustBePrivate", Justification = "Optimization. Keeping close to bare metal.")]
         internal ConcurrentDictionary<string, RpcConnection> m_connections;
-        /// <summary>
-        /// The view always wraps the current m_connections. InternalStopAsync replaces both
-        /// together.
-        /// </summary>
-        private ReadOnlyDictionary<string, RpcConnection> m_readOnlyConnections;
 
         [SuppressMessage("Global Code Analysis", "SA1401:FieldsMustBePrivate", Justification = "Optimization. Keeping close to bare metal.")]
         internal RpcBytesService m_bytesService;
@@ -185,7 +180,9 @@ namespace Obrotro.Networking.WebSocket.Rpc
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             get
             {
-                return m_readOnlyConnections;
+                // A new view each read: a ReadOnlyDictionary keeps the first Keys and Values it
+                // gets, and those of a ConcurrentDictionary are snapshots.
+                return new ReadOnlyDictionary<string, RpcConnection>(m_connections);
             }
         }
 
@@ -281,7 +278,6 @@ namespace Obrotro.Networking.WebSocket.Rpc
         public RpcClient(RpcOptions rpcOptions = null)
         {
             m_connections = new ConcurrentDictionary<string, RpcConnection>();
-            m_readOnlyConnections = new ReadOnlyDictionary<string, RpcConnection>(m_connections);
 
             m_options = rpcOptions ?? new RpcOptions();
         }
@@ -1793,9 +1789,6 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 // this stop.
                 var connections = m_connections.Values;
                 m_connections = new ConcurrentDictionary<string, RpcConnection>();
-                // The read-only view wraps a specific map instance, so it has to be rebuilt along
-                // with it.
-                m_readOnlyConnections = new ReadOnlyDictionary<string, RpcConnection>(m_connections);
 
                 List<Exception> exceptions = null;
 
