@@ -160,7 +160,9 @@ namespace Obrotro.Networking.WebSocket.Tests
             using var a = await StartGatewayClientAsync("A", events, ports[0]);
             using var b = await StartGatewayClientAsync("B", events, ports[1]);
             await events.Wait("A added G2 True");
+            await events.Wait("G2 added A True");
             await events.Wait("G1 added B True");
+            await events.Wait("B added G1 True");
 
             await CallAllKindsAsync(a.GetChannelByHostId<IPeer>("G2"), "G2", events, "A to G2");
             await CallAllKindsAsync(g1.Connections["B"].GetChannel<IPeer>(), "B", events, "G1 to B");

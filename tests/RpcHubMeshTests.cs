@@ -41,8 +41,10 @@ namespace Obrotro.Networking.WebSocket.Tests
             Assert.Equal(0, await links.Reader.ReadAsync().AsTask().Within());
 
             events.Forget("B added G1 True");
+            events.Forget("G1 added B True");
             using var g1Again = await StartGatewayAsync("G1", ports[0], peers[0].Uri.Port, events, peers);
             await events.Wait("B added G1 True");
+            await events.Wait("G1 added B True");
             Assert.Equal("hi G1", b.GetChannelByHostId<IPeer>("G1").Name("hi "));
             Assert.Equal(1, await links.Reader.ReadAsync().AsTask().Within());
         }
