@@ -10,11 +10,23 @@ namespace Obrotro.Networking.WebSocket.Tests
     {
         public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
 
+        // Test classes run side by side; a port is handed out once per run, so two tests never
+        // get the same one before either listens.
+        private static readonly HashSet<int> s_handedOut = new HashSet<int>();
+
         public static int GetFreePort()
         {
-            using var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            return ((IPEndPoint)listener.LocalEndpoint).Port;
+            while (true)
+            {
+                using var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                lock (s_handedOut)
+                {
+                    if (s_handedOut.Add(port))
+                        return port;
+                }
+            }
         }
 
         public static string HttpPrefix(int port) => $"http://127.0.0.1:{port}/";

@@ -108,7 +108,7 @@ namespace Obrotro.Networking.WebSocket.Core
             // count.
             if (Interlocked.Increment(ref m_queueCount) == 1)
             {
-                m_sendQueueThreadPool.Enqueue(this);
+                (m_sendQueueThreadPool ?? StaticClrDispatchThreadPool.Instance).Enqueue(this);
             }
         }
 
@@ -294,6 +294,8 @@ namespace Obrotro.Networking.WebSocket.Core
         {
             // Start with the first segment
             var task = m_webSocket.SendAsync(segments[0], sendStream.GetMessageType(), false, CancellationToken.None);
+            // A close in progress has cleared the pool; the rest of the message still goes out.
+            var taskScheduler = m_sendQueueThreadPool?.TaskScheduler ?? TaskScheduler.Default;
 
             // Continue with each successive segment but <i>not</i> the last segment.
             // Note: ContinueWith() is guaranteed not to run too soon: http://msdn.microsoft.com/en-us/library/hh143135.aspx#Anchor_7
@@ -320,7 +322,7 @@ namespace Obrotro.Networking.WebSocket.Core
                                   },
                                   CancellationToken.None,
                                   TaskContinuationOptions.ExecuteSynchronously,
-                                  m_sendQueueThreadPool.TaskScheduler)
+                                  taskScheduler)
                     .Unwrap();
             }
 
@@ -338,7 +340,7 @@ namespace Obrotro.Networking.WebSocket.Core
                               },
                               CancellationToken.None,
                               TaskContinuationOptions.ExecuteSynchronously,
-                              m_sendQueueThreadPool.TaskScheduler)
+                              taskScheduler)
                 .Unwrap();
 
             return task;

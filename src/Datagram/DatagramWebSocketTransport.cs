@@ -97,7 +97,7 @@ namespace Obrotro.Networking.WebSocket.Datagram
                             },
                             CancellationToken.None,
                             TaskContinuationOptions.ExecuteSynchronously,
-                            m_sendQueueThreadPool.TaskScheduler);
+                            m_sendQueueThreadPool?.TaskScheduler ?? TaskScheduler.Default);
                     }
                     catch (Exception e)
                     {

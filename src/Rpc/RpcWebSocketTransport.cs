@@ -95,15 +95,16 @@ namespace Obrotro.Networking.WebSocket.Rpc
             // The transport is enqueued only when the count goes from 0 to 1; while it stays above
             // zero, the running Dispatch chain picks up further work.
             if (Interlocked.Increment(ref m_queueCount) == 1)
-                m_sendQueueThreadPool.Enqueue(this);
+                (m_sendQueueThreadPool ?? StaticClrDispatchThreadPool.Instance).Enqueue(this);
         }
 
         public override void Dispatch()
         {
             try
             {
-                // CloseAsync clears the pool before it drains the queue; what is queued then (an
-                // ack for a reply just received) is still sent, or the drain waits out its timeout.
+                // CloseAsync clears the pool before it drains the queue; what is queued then (a
+                // request, a reply or an ack) is put on the CLR pool by EnqueueStream and SendAck
+                // and still sent here, or the drain waits out its timeout.
                 var sendQueueThreadPool = m_sendQueueThreadPool;
                 if (sendQueueThreadPool == null && m_webSocket == null)
                     return;
