@@ -252,10 +252,10 @@ namespace Obrotro.Networking.WebSocket.Core
 
 		private static bool IncludeInKnownTypes(Type type, KnownTypesOptions knownTypesOptions)
 		{
-			// The callback is invoked, but its result has no effect on the decision made below.
+			// When a callback is supplied, its result decides inclusion.
 			if (knownTypesOptions.IncludeType!=null)
             {
-				knownTypesOptions.IncludeType(type, knownTypesOptions);
+				return knownTypesOptions.IncludeType(type, knownTypesOptions);
 			}
 
 			// Primitives, strings and similar built-in types are always left out.
