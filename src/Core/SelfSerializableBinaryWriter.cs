@@ -179,16 +179,23 @@ namespace Obrotro.Networking.WebSocket.Core
                     }
                     else if (type == typeof(IPAddress))        // 249
                     {
-                        Write((byte)249);
+                        var bytes = ((IPAddress)obj).GetAddressBytes();
                         // The bytes are written with no length prefix, so only 4-byte addresses
-                        // match the reader; an IPv6 address would misalign the rest of the stream.
-                        Write(((IPAddress)obj).GetAddressBytes());
+                        // match the reader; other addresses are rejected before anything is written.
+                        if (bytes.Length != 4)
+                            throw new InvalidOperationException("Only 4-byte IP addresses are supported.");
+                        Write((byte)249);
+                        Write(bytes);
                     }
                     else if (type == typeof(IPEndPoint))       // 248
                     {
-                        Write((byte)248);
                         var v = (IPEndPoint)obj;
-                        Write(v.Address.GetAddressBytes());
+                        var addressBytes = v.Address.GetAddressBytes();
+                        // Only 4-byte addresses match the reader.
+                        if (addressBytes.Length != 4)
+                            throw new InvalidOperationException("Only 4-byte IP addresses are supported.");
+                        Write((byte)248);
+                        Write(addressBytes);
                         // The port is written as an Int32 to match the reader.
                         Write(v.Port);
                     }
