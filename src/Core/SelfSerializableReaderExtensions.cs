@@ -163,8 +163,8 @@ namespace Obrotro.Networking.WebSocket.Core
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static string ReadNullableString(this ISelfSerializableReader reader)
         {
-            // The prefix only marks null when it is 0. The string then carries its own length, so
-            // an empty non-null string is written with prefix 0 and reads back as null.
+            // The prefix only marks null when it is 0. The string then carries its own length, and
+            // an empty non-null string is written with prefix 1.
             int size = reader.Read7BitEncodedInt();
             if (size == 0)
             {

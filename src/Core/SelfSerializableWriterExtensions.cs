@@ -155,9 +155,9 @@ namespace Obrotro.Networking.WebSocket.Core
             else
             {
                 // The prefix only flags non-null and is never used as a length, since
-                // Write(string) adds its own length. An empty string gives prefix 0 and reads back
-                // as null.
-                writer.Write7BitEncodedInt(value.Length);
+                // Write(string) adds its own length. An empty string gets prefix 1 so it is not
+                // read back as null.
+                writer.Write7BitEncodedInt(value.Length == 0 ? 1 : value.Length);
                 writer.Write(value);
             }
         }
