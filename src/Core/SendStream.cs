@@ -280,10 +280,10 @@ namespace Obrotro.Networking.WebSocket.Core
 
             m_length = lengthValue;
 
-            // Shrinking clamps position but leaves segment index/offset untouched.
+            // Shrinking clamps position and recomputes segment index/offset.
             if (m_position > lengthValue)
             {
-                m_position = lengthValue;
+                Position = lengthValue;
             }
         }
 
