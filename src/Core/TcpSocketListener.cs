@@ -125,7 +125,15 @@ public class TcpSocketListener : WebSocketListenerBase, TcpSocketListener.IEndPo
             }
 
             pds.Add((scheme, ep, path));
-            epls.Add(epl);
+            if (epls.Contains(epl))
+            {
+                // This instance already holds a reference on the shared listener.
+                epl.Dispose();
+            }
+            else
+            {
+                epls.Add(epl);
+            }
         }
 
         m_prefixeDetails = pds.CollectionToVector();
@@ -166,6 +174,7 @@ public class TcpSocketListener : WebSocketListenerBase, TcpSocketListener.IEndPo
         {
             Tracing.Log.Core.TraceWarning(m_tcms, $"Rejected because listener is disposed. Returning: {HttpStatusCode.ServiceUnavailable}");
             await WebSocketHandshake.SendPlainTextResponseAsync(stream, (int)HttpStatusCode.ServiceUnavailable, $"Listener has shutdown").ConfigureAwait(false);
+            stream.Dispose();
             return;
         }
 
@@ -181,6 +190,7 @@ public class TcpSocketListener : WebSocketListenerBase, TcpSocketListener.IEndPo
                 // When the handler rejects, it sets the status code on the shared response object,
                 // which is then sent back as is.
                 await WebSocketHandshake.SendPlainTextResponseAsync(stream, httpListenerContext.Response.StatusCode, acceptConnectionEventArgs.RejectMessage ?? "Connection rejected").ConfigureAwait(false);
+                stream.Dispose();
                 return;
             }
         }
@@ -192,6 +202,7 @@ public class TcpSocketListener : WebSocketListenerBase, TcpSocketListener.IEndPo
                 Tracing.Log.Core.TraceError(m_tcms, $"Returning: {HttpStatusCode.InternalServerError}. Error: {e}");
             }
             await WebSocketHandshake.SendPlainTextResponseAsync(stream, (int)HttpStatusCode.InternalServerError, e.Message).ConfigureAwait(false);
+            stream.Dispose();
             return;
         }
 
@@ -228,6 +239,7 @@ public class TcpSocketListener : WebSocketListenerBase, TcpSocketListener.IEndPo
                 Tracing.Log.Core.TraceError(m_tcms, $"Returning: {HttpStatusCode.InternalServerError}. Error: {e}");
             }
             await WebSocketHandshake.SendPlainTextResponseAsync(stream, (int)HttpStatusCode.InternalServerError, e.Message).ConfigureAwait(false);
+            stream.Dispose();
             return;
         }
     }
@@ -326,8 +338,7 @@ public class TcpSocketListener : WebSocketListenerBase, TcpSocketListener.IEndPo
             {
                 try
                 {
-                    // A bind failure is logged and the pump tasks are still started; with no
-                    // listening socket each accept fails and is logged.
+                    // A bind failure is logged and no pump tasks are started for this endpoint.
                     m_tcpListener.Start(backlog);
                 }
                 catch (Exception e)
@@ -337,6 +348,7 @@ public class TcpSocketListener : WebSocketListenerBase, TcpSocketListener.IEndPo
                         Tracing.Log.Core.TraceError(m_tcms, $"Error: {e}");
                     }
                     catch { } // Ignore tracing exceptions
+                    return;
                 }
 
                 for (int i = 0; i < listenerThreads; i++)
@@ -416,14 +428,15 @@ public class TcpSocketListener : WebSocketListenerBase, TcpSocketListener.IEndPo
             // fails.
             while (m_tcpListener != null)
             {
+                Socket socket = null;
                 try
                 {
-                    Socket socket = await m_tcpListener.AcceptSocketAsync().ConfigureAwait(false);
+                    socket = await m_tcpListener.AcceptSocketAsync().ConfigureAwait(false);
                     IPEndPoint localEndPoint = (IPEndPoint)socket.LocalEndPoint;
                     IPEndPoint remoteEndPoint = (IPEndPoint)socket.RemoteEndPoint;
                     bool isLocal = remoteEndPoint.IsLocalEndPoint();
 
-                    Stream stream = new NetworkStream(socket);
+                    Stream stream = new NetworkStream(socket, true);
                     if (m_sslOptions != null)
                     {
                         // The TLS hook runs before any HTTP bytes are read, so the handshake
@@ -440,6 +453,7 @@ public class TcpSocketListener : WebSocketListenerBase, TcpSocketListener.IEndPo
                     {
                         Tracing.Log.Core.TraceWarning(m_tcms, $"Rejected because IsWebSocketRequest is false. Returning: {HttpStatusCode.BadRequest}");
                         await WebSocketHandshake.SendPlainTextResponseAsync(stream, (int)HttpStatusCode.BadRequest, "WebSocket handshake request expected").ConfigureAwait(false);
+                        stream.Dispose();
                         continue;
                     }
 
@@ -470,6 +484,7 @@ public class TcpSocketListener : WebSocketListenerBase, TcpSocketListener.IEndPo
                     {
                         Tracing.Log.Core.TraceWarning(m_tcms, $"Rejected path not found in prefixeDetails. Returning: {HttpStatusCode.NotFound}");
                         await WebSocketHandshake.SendPlainTextResponseAsync(stream, (int)HttpStatusCode.NotFound, "Path not found").ConfigureAwait(false);
+                        stream.Dispose();
                         continue;
                     }
 
@@ -485,6 +500,7 @@ public class TcpSocketListener : WebSocketListenerBase, TcpSocketListener.IEndPo
                 }
                 catch (Exception e)
                 {
+                    socket?.Dispose();
                     // Ignore tracing exceptions for when this object was interupted by a listner dispose
                     if (m_tcpListener != null)
                     {
