@@ -107,8 +107,8 @@ namespace Obrotro.Networking.WebSocket.Datagram
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Task<DatagramConnection> ConnectAsync(Uri remoteUri)
         {
-            // This overload passes CancellationToken.None, so ConnectTimeout does not apply to it.
-            return ConnectAsync(remoteUri, null, CancellationToken.None);
+            // This overload goes through the ConnectOptions overload, so ConnectTimeout applies to it.
+            return ConnectAsync(remoteUri, (ConnectOptions)null);
         }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public async Task<DatagramConnection> ConnectAsync(Uri remoteUri, ConnectOptions connectOptions)

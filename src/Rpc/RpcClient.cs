@@ -285,7 +285,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Task<RpcConnection> ConnectAsync(Uri remoteUri, object connectTag = null)
         {
-            return ConnectAsync(remoteUri, connectOptions: null, CancellationToken.None, connectTag);
+            return ConnectAsync(remoteUri, connectOptions: null, ConnectTimeout, connectTag);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
