@@ -92,7 +92,7 @@ namespace Obrotro.Networking.WebSocket.Datagram
 			set {
 				// Rounds up to a whole segment and then clamps. With a 4096-byte segment, 5000
 				// becomes 8192, and 0 or a negative value becomes the lowest size.
-				value = (int)Math.Ceiling((double)value/(double)ArraySegmentPoolSettings.SegmentByteSize)*ArraySegmentPoolSettings.SegmentByteSize;
+				value = (int)Math.Min((long)Math.Ceiling((double)value/(double)ArraySegmentPoolSettings.SegmentByteSize)*ArraySegmentPoolSettings.SegmentByteSize, HighestMaxMessageSize);
 				s_defaultMaxMessageSize = Math.Min(Math.Max(LowestMaxMessageSize, value), HighestMaxMessageSize);
 			}
 		}
@@ -116,7 +116,7 @@ namespace Obrotro.Networking.WebSocket.Datagram
 				}
 				ThrowIfReadOnly();
 				// Rounded up to the segment size and clamped like DefaultMaxMessageSize.
-				value = (int)Math.Ceiling((double)value/(double)ArraySegmentPoolSettings.SegmentByteSize)*ArraySegmentPoolSettings.SegmentByteSize;
+				value = (int)Math.Min((long)Math.Ceiling((double)value/(double)ArraySegmentPoolSettings.SegmentByteSize)*ArraySegmentPoolSettings.SegmentByteSize, HighestMaxMessageSize);
 				if (value<LowestMaxMessageSize)
 				{
 					value = LowestMaxMessageSize;
