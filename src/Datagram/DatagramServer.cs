@@ -292,7 +292,7 @@ namespace Obrotro.Networking.WebSocket.Datagram
             };
 
             // Interlocked.Exchange lets only one concurrent stop take the listener; the others see
-            // null and do nothing.
+            // null and leave the listener alone.
             if (m_webSocketListener != null)
             {
                 var webSocketListener = Interlocked.Exchange(ref m_webSocketListener, null);
@@ -339,6 +339,10 @@ namespace Obrotro.Networking.WebSocket.Datagram
                         throw exceptions.Count == 1 ? exceptions[0] : new AggregateException(exceptions);
                     }
                 }
+            }
+            else
+            {
+                await base.InternalStopAsync(timeoutTracker.TimeLeft).ConfigureAwait(false);
             }
         }
     }

@@ -624,6 +624,10 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     if (exceptions != null)
                         throw (exceptions.Count == 1) ? exceptions[0] : new AggregateException(exceptions);
                 }
+                else
+                {
+                    await base.InternalStopAsync(timeoutTracker.TimeLeft).ConfigureAwait(false);
+                }
             }
         }
     }
