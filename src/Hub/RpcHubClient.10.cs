@@ -17,6 +17,8 @@ namespace Obrotro.Networking.WebSocket.Hub
         IHaveRpcRequestOutInspector, IHaveRpcRequestInInspector,
         IHaveRpcReplyOutInspector, IHaveRpcReplyInInspector
     {
+        internal bool m_clientOptionsDefaulted;
+
         /// <summary>
         /// Starts the client once per instance. A second call is allowed only on an RpcHubServer
         /// whose m_rpcServer is set, and only with the same hostId and the same options object. If
@@ -40,7 +42,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                         throw new InvalidOperationException("Server and Client must use the same HostId.");
                     // This compares references, not values. The server-side call must pass the
                     // very same options instance, or null on both sides.
-                    if (m_clientOptions != options)
+                    if (options is null ? !m_clientOptionsDefaulted : m_clientOptions != options)
                         throw new InvalidOperationException("Server and Client must use the same Options.");
                 }
                 m_hostId = hostId;
@@ -49,6 +51,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             // handed to the internal RPC client.
             m_tcms = BuildTcms();
             using var _ = Log.Hub.TraceEntryExit(new TC(m_tcms), $"{nameof(RpcHubClient)}.{nameof(StartClientAsync)}");
+            m_clientOptionsDefaulted = options is null;
             m_clientOptions = options ?? RpcHubClientOptions.DefaultRpcHubClientOptions();
             m_getUrisToConnectToAsync = getUrisToConnectToAsync;
             if (!m_clientOptions.UseDefaultWebProxy)

@@ -183,7 +183,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                         {
                             throw new InvalidOperationException("Server and Client must use the same HostId.");
                         }
-                        else if (m_clientOptions != options)
+                        else if (options is null ? !m_clientOptionsDefaulted : m_clientOptions != options)
                         {
                             throw new InvalidOperationException("Server and Client must use the same Options.");
                         }
@@ -202,6 +202,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             {
                 if (options == null)
                 {
+                    m_clientOptionsDefaulted = true;
                     options = RpcHubServerOptions.DefaultRpcHubServerOptions();
                 }
                 // The Options setter stores the value as both the server and the client options.
