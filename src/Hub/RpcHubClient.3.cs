@@ -486,8 +486,8 @@ namespace Obrotro.Networking.WebSocket.Hub
                 }
                 else
                 {
-                    // No gateway cleanup, so the revision stored on the connection is reported.
-                    connectionsRevision = clientConnection.GetConnectionsRevision();
+                    // When nothing was removed, the revision stored on the connection is reported.
+                    connectionsRevision = removedConnections != null ? connectionsRevision : clientConnection.GetConnectionsRevision();
                 }
 
                 Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.RpcClient_ClientDisconnectedAsync - [ConnectionId='{0}', HostId='{1}', Uri='{2}'], ConnectionsRevision={3}, Reason={4}, Description={5}{6}",
