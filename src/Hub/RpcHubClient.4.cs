@@ -341,6 +341,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                     Interlocked.Exchange(ref m_connections, Array.Empty<RpcHubConnection>());
                 }
 
+                if (m_sequencedTimer != null) m_sequencedTimer.DispatchAsync -= OnSequencedTimerAsync;
                 m_sequencedTimer = new SequencedTimer(m_clientOptions.CheckConnectionsIntervalSequencer ?? new FibonacciIntervalSequencer(), m_tcms);
                 m_sequencedTimer.DispatchAsync += OnSequencedTimerAsync;
                 
@@ -402,9 +403,9 @@ namespace Obrotro.Networking.WebSocket.Hub
                     // typeof(T), and a subtype would never be found by its own key.
                     if (instance.GetType() != typeof(T))
                         throw new InvalidOperationException($"Plymorphism not allowed. Instance must be of exactly the same type as typeof(T).");
-                    // Add throws on an existing key; a key whose weak reference is dead is still
-                    // present, so this path fails for a collected instance.
-                    s_instances.Add(key, new WeakReference(instance, true));
+                    // A key whose weak reference is dead is still present, so its entry is
+                    // overwritten with the new instance.
+                    s_instances[key] = new WeakReference(instance, true);
                 }
 
                 return instance;
