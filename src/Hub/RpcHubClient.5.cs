@@ -388,9 +388,9 @@ namespace Obrotro.Networking.WebSocket.Hub
         {
             if (serversList == null)
             {
-                // The properties argument is dereferenced here without a null check; a null value
-                // throws, and the exception reaches the catch in Rebalance.
-                var suggestedRemoteUri = properties.GetValueOrDefault<string>("RemoteUri", true) ?? suggestedServer;
+                // A null properties argument skips the lookup and falls back to the suggested
+                // host id.
+                var suggestedRemoteUri = properties?.GetValueOrDefault<string>("RemoteUri", true) ?? suggestedServer;
                 if (suggestedRemoteUri != null)
                 {
                     try
