@@ -83,6 +83,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                     // unconnected for the next tick.
                                     if (uriInfo.HostId != connection.HostId)
                                     {
+                                        connection.Dispose();
                                         throw new ConnectionRejectedException($"Connection [{connection}] has an unexpected HostId. Expected: '{uriInfo.HostId}'");
                                     }
                                 }
@@ -189,6 +190,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                 // check here is unconditional.
                                 if (item.Key != connection.HostId)
                                 {
+                                    connection.Dispose();
                                     throw new ConnectionRejectedException($"Connection [{connection}] has an unexpected HostId. Expected: '{item.Key}'");
                                 }
                             }

@@ -223,6 +223,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                                     var connection = rpcConnection.Tag as RpcHubConnection;
                                                     if (uriInfo.HostId != connection!.HostId)
                                                     {
+                                                        await rpcConnection.DisconnectAsync().ConfigureAwait(false);
                                                         throw new ConnectionRejectedException($"Connection [{connection}] has an unexpected HostId. Expected: '{uriInfo.HostId}'");
                                                     }
                                                 }
@@ -316,6 +317,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                                     // event and is counted in failedCount.
                                                     if (uriInfo.HostId != connection!.HostId)
                                                     {
+                                                        await rpcConnection.DisconnectAsync().ConfigureAwait(false);
                                                         throw new ConnectionRejectedException($"Connection [{connection}] has an unexpected HostId. Expected: '{uriInfo.HostId}'");
                                                     }
                                                 }
