@@ -1092,7 +1092,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             // The service id depends on which side of the connection this hub is on. A client-side
             // connection calls the server hub service, and a server-side connection calls the
             // client hub service.
-            Properties result = await GetChannelRoundRobin<IRpcHub>(rpcHubConnection.Connection.IsClient ? RpcHubServerServiceId : RpcHubClientServiceId).
+            Properties result = await rpcHubConnection.Connection.GetChannel<IRpcHub>(rpcHubConnection.Connection.IsClient ? RpcHubServerServiceId : RpcHubClientServiceId).
                 ExchangePropertiesAsync(new Properties() { Dictionary = (Dictionary<string, object>)properties }).ConfigureAwait(false);
 
             // The returned dictionary is converted back to DynamicProperties for the caller.
@@ -1143,7 +1143,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             }
 
             // The call is one-way, so no reply is awaited and nothing is returned to the caller.
-            GetChannelRoundRobin<IRpcHub>(rpcHubConnection.Connection.IsClient ? RpcHubServerServiceId : RpcHubClientServiceId).
+            rpcHubConnection.Connection.GetChannel<IRpcHub>(rpcHubConnection.Connection.IsClient ? RpcHubServerServiceId : RpcHubClientServiceId).
                 SendPropertiesOneWay(new Properties() { Dictionary = (Dictionary<string, object>)properties });
         }
 
