@@ -95,7 +95,7 @@ public class RpcHubServerAcceptConnectionEventArgs : EventArgs
         // Reads the flag from the client properties only, so a caller that replaces
         // ClientConnectionProperties after construction changes what this getter returns even
         // though the server copy still carries the flag.
-        get => ClientConnectionProperties.GetValueOrDefault("*GatewayClient", false, true);
+        get => ClientConnectionProperties?.GetValueOrDefault("*GatewayClient", false, true) ?? false;
         private set
         {
             // Setting true writes the flag into both property sets, creating either set when it is
