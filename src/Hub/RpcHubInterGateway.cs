@@ -719,15 +719,15 @@ namespace Obrotro.Networking.WebSocket.Hub
         }
 
         /// <summary>
-        /// This is the other half of the wake-up handshake. The check compares host ids ignoring
-        /// case, while the dialing side selects peers by ordinal order.
+        /// This is the other half of the wake-up handshake. The check compares host ids by
+        /// ordinal order, as the dialing side does when it selects peers.
         /// </summary>
         protected override async Task OnServerAcceptConnectionAsync(RpcHubServerAcceptConnectionEventArgs eventArgs)
         {
             using (Log.Hub.TraceEntryExit())
             {
                 // A peer with a smaller host id connecting to us is a wake-up call: we are the client side towards that peer
-                if (string.Compare(eventArgs.HostId, m_hostId, StringComparison.OrdinalIgnoreCase) < 0)
+                if (string.CompareOrdinal(eventArgs.HostId, m_hostId) < 0)
                 {
                     // Reject the connection, our own client connects to that peer instead
                     eventArgs.Reject((int)HttpStatusCode.Conflict, RpcGatewayServerAcceptConnectionRejectedDescription);
