@@ -395,14 +395,14 @@ namespace Obrotro.Networking.WebSocket.Rpc
         {
             var webSocketTransport = CreateTransport(webSocket);
 
+            var connectHandler = new ConnectHandler(this);
+
             RpcConnectReply reply;
             try
             {
                 // Bytes support depends on the subprotocol the server actually picked. Only an
                 // exact "RpcPlusBytes" enables it.
                 bool bytesEnabled = RpcPlusBytesSubProtocol == webSocket.SubProtocol;
-
-                var connectHandler = new ConnectHandler(this);
 
                 // When the timeout fires, the wait for the server's reply ends. The timeout token
                 // is checked again between the later steps because the event handlers can take a
@@ -510,6 +510,10 @@ namespace Obrotro.Networking.WebSocket.Rpc
             }
             catch (Exception exception)
             {
+                // Datagrams held after the accept packet are released and dropped, since no
+                // connection will be installed.
+                connectHandler.AbandonConnection();
+
                 // If the client was disposed during the connect, the transport is closed with
                 // ClientDisposed, and ObjectDisposedException replaces the original error.
                 if (IsDisposed)
@@ -1259,7 +1263,14 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
         public IEnumerable<IRpcProxyFactory<object>> GetProxyFactories()
         {
-            return m_proxyFactories.Values.Select(factoryAndIndex => factoryAndIndex.Factory);
+            var proxyFactories = m_proxyFactories;
+
+            if (proxyFactories == null)
+            {
+                return Enumerable.Empty<IRpcProxyFactory<object>>();
+            }
+
+            return proxyFactories.Values.Select(factoryAndIndex => factoryAndIndex.Factory);
         }
 
         public IRpcProxyFactory<object> GetProxyFactory(string serviceId)
@@ -2188,8 +2199,9 @@ namespace Obrotro.Networking.WebSocket.Rpc
             private RpcPacket m_acceptPacket;
             private Exception m_disconnectedException;
             /// <summary>
-            /// Completed once by SetConnection. Until then datagrams that follow the accept packet
-            /// are held on the receive thread, not dropped.
+            /// Completed once by SetConnection, or with null by AbandonConnection when the
+            /// handshake fails. Until then datagrams that follow the accept packet are held on the
+            /// receive thread.
             /// </summary>
             private readonly TaskCompletionSource<IDatagramHandler> m_connectionTcs = new TaskCompletionSource<IDatagramHandler>();
 
@@ -2206,6 +2218,11 @@ namespace Obrotro.Networking.WebSocket.Rpc
             {
                 m_connectionTcs.SetResult(connection);
                 return connection;
+            }
+
+            internal void AbandonConnection()
+            {
+                m_connectionTcs.TrySetResult(null);
             }
 
             public void ThrowIfDisconnected()
@@ -2265,9 +2282,10 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 else
                 {
                     // Every datagram after the accept packet is routed here. This blocks the
-                    // transport's receive thread until SetConnection has run, so nothing reaches
-                    // the connection before it is registered and marked connected.
-                    m_connectionTcs.Task.ConfigureAwait(continueOnCapturedContext: false).GetAwaiter().GetResult().DatagramReceived(receiveStream);
+                    // transport's receive thread until SetConnection or AbandonConnection has run,
+                    // so nothing reaches the connection before it is registered and marked
+                    // connected.
+                    m_connectionTcs.Task.ConfigureAwait(continueOnCapturedContext: false).GetAwaiter().GetResult()?.DatagramReceived(receiveStream);
                 }
             }
 
