@@ -116,9 +116,13 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
                             if (retrySequencer == null)
                             {
-                                // With no sequencer, Wait rethrows the first failure and ends the
-                                // continuation, so no retry happens.
-                                task.Wait();
+                                // With no sequencer, no retry happens; the failure is logged and the
+                                // task is cleared so that a later call starts a fresh connect.
+                                lock (SyncRoot) { m_connectTask = null; }
+                                var traceContext = new TC(m_owner.m_tcms, 100, "ConnectOnDemandAsync");
+                                traceContext.Add("ConnectionId", ConnectionId);
+                                LogRpc.Rpc.TraceError(traceContext, "RpcConnectionOnDemand.ConnectOnDemandAsync - Error: {0}", task.Exception);
+                                return;
                             }
 
                             IIntervalSequencer retryIntervalSequencer = retrySequencer();
