@@ -62,7 +62,7 @@ namespace Obrotro.Networking.WebSocket.Hub
         /// segments, 5000 becomes 8192 and 0 becomes 4096. Assigning the current value returns
         /// early, before rounding.
         /// </summary>
-        public int MaxMessageSize { get => m_maxMessageSize; set { if (value == m_maxMessageSize) return; value = (int)Math.Ceiling(value / (double)ArraySegmentPoolSettings.SegmentByteSize) * ArraySegmentPoolSettings.SegmentByteSize; if (value < LowestMaxMessageSize) value = LowestMaxMessageSize; if (value > HighestMaxMessageSize) value = HighestMaxMessageSize; m_maxMessageSize = value; } }
+        public int MaxMessageSize { get => m_maxMessageSize; set { if (value == m_maxMessageSize) return; value = (int)Math.Min((long)Math.Ceiling(value / (double)ArraySegmentPoolSettings.SegmentByteSize) * ArraySegmentPoolSettings.SegmentByteSize, HighestMaxMessageSize); if (value < LowestMaxMessageSize) value = LowestMaxMessageSize; if (value > HighestMaxMessageSize) value = HighestMaxMessageSize; m_maxMessageSize = value; } }
         public static int LowestMaxMessageSize => ArraySegmentPoolSettings.SegmentByteSize;
         public static int HighestMaxMessageSize => Rpc.RpcOptions.HighestMaxMessageSize;
         /// <summary>

@@ -273,7 +273,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
             // value set here is never replaced by the computed default.
             set
             {
-                value = (int)Math.Ceiling((double)value / ArraySegmentPoolSettings.SegmentByteSize) * ArraySegmentPoolSettings.SegmentByteSize;
+                value = (int)Math.Min((long)Math.Ceiling((double)value / ArraySegmentPoolSettings.SegmentByteSize) * ArraySegmentPoolSettings.SegmentByteSize, HighestMaxMessageSize);
                 s_defaultMaxMessageSize = Math.Min(Math.Max(LowestMaxMessageSize, value), HighestMaxMessageSize);
             }
         }
@@ -291,7 +291,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 // Rounds up to a whole number of segments, as DefaultMaxMessageSize does. The
                 // equality check above compares the raw input, so a value that rounds to the
                 // current size is still checked against the read-only state.
-                value = (int)Math.Ceiling((double)value / ArraySegmentPoolSettings.SegmentByteSize) * ArraySegmentPoolSettings.SegmentByteSize;
+                value = (int)Math.Min((long)Math.Ceiling((double)value / ArraySegmentPoolSettings.SegmentByteSize) * ArraySegmentPoolSettings.SegmentByteSize, HighestMaxMessageSize);
 
                 if (value < LowestMaxMessageSize) value = LowestMaxMessageSize;
                 if (value > HighestMaxMessageSize) value = HighestMaxMessageSize;
