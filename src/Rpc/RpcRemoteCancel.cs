@@ -183,11 +183,16 @@ namespace Obrotro.Networking.WebSocket.Rpc
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         Registration Create(string id, IRpcRequestInfo requestInfo, CancellationTokenSource cts, bool isOwner)
         {
-            Registration registration = null;
-            registration = m_ctsById.GetOrAdd(id, i => registration = new Registration(this, i, requestInfo, cts, isOwner));
-            if (registration == null)
+            Registration created = null;
+            var registration = m_ctsById.GetOrAdd(id, i => created = new Registration(this, i, requestInfo, cts, isOwner));
+            if (!ReferenceEquals(registration, created))
             {
-                new InvalidOperationException("Unexpected: " + nameof(id) + " '" + id + "' is already registered.");
+                if (isOwner)
+                {
+                    cts.Dispose();
+                }
+
+                throw new InvalidOperationException("Unexpected: " + nameof(id) + " '" + id + "' is already registered.");
             }
 
             return registration;
