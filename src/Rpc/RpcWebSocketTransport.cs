@@ -174,9 +174,6 @@ namespace Obrotro.Networking.WebSocket.Rpc
                                 // Without batching, one empty message is sent per ack, each
                                 // started from the previous one's continuation.
                                 SendAcks(taskScheduler, acksToSend);
-                                if (Interlocked.Add(ref m_queueCount, -acksToSend) > 0)
-                                    if (!DequeueStreams(taskScheduler))
-                                        Dispatch();
                             }
                         }
                     }
@@ -214,7 +211,13 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 if (t.IsFaulted || t.IsCanceled)
                     t.Wait();
                 if (acksToSend > 1)
+                {
+                    Interlocked.Decrement(ref m_queueCount);
                     SendAcks(taskScheduler, acksToSend - 1);
+                }
+                else if (Interlocked.Decrement(ref m_queueCount) > 0)
+                    if (!DequeueStreams(taskScheduler))
+                        Dispatch();
             }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, taskScheduler);
             // If the chain has already faulted by this point, the fault is rethrown here so that
             // Dispatch's catch reports it.
