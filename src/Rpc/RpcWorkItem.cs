@@ -103,10 +103,10 @@ namespace Obrotro.Networking.WebSocket.Rpc
         /// </summary>
         TimeSpan IRpcTimesCallerSide.TotalLatency => Reply == null ? TimeSpan.Zero : SendStopwatch.Elapsed - Reply.MethodTime;
         /// <summary>
-        /// Subtracts method, dispatch and send times from the local elapsed time. Example: 50 - 9 -
-        /// 12 - 4 gives 25 ms left for the network.
+        /// Subtracts dispatch time (which already includes method time) and send time from the local
+        /// elapsed time. Example: 50 - 12 - 4 gives 34 ms left for the network.
         /// </summary>
-        TimeSpan IRpcTimesCallerSide.NetworkLatency => Reply == null ? TimeSpan.Zero : SendStopwatch.Elapsed - Reply.MethodTime - Reply.DispatchTime - SendTime;
+        TimeSpan IRpcTimesCallerSide.NetworkLatency => Reply == null ? TimeSpan.Zero : SendStopwatch.Elapsed - Reply.DispatchTime - SendTime;
 
         #endregion
 
