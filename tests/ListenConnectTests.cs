@@ -76,13 +76,19 @@ namespace Obrotro.Networking.WebSocket.Tests
             var datagramPort = TestPorts.GetFreePort();
             using var datagramServer = new DatagramServer(new DatagramOptions { CustomCreateWebSocketListenerAsync = TcpListenerAsync });
             datagramServer.DatagramReceived += (sender, e) => e.Connection.Send(e.GetText() + "?");
-            await datagramServer.StartServerAsync(TestPorts.HttpPrefix(datagramPort)).Within();
+            await datagramServer.StartServerAsync(TestPorts.HttpPrefix(datagramPort), TestPorts.HttpPrefix(datagramPort) + "other/").Within();
             using var datagramClient = new DatagramClient();
             var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
             datagramClient.DatagramReceived += (sender, e) => received.TrySetResult(e.GetText());
             var datagramConnection = await datagramClient.ConnectAsync(TestPorts.WsUri(datagramPort)).Within();
             datagramConnection.Send("ping");
             Assert.Equal("ping?", await received.Task.Within());
+
+            // Both prefixes share one socket, and a stop releases it.
+            await datagramServer.StopAsync().Within();
+            var again = new TcpListener(IPAddress.Loopback, datagramPort);
+            again.Start();
+            again.Stop();
         }
 
         [Fact]
@@ -158,6 +164,14 @@ namespace Obrotro.Networking.WebSocket.Tests
             using var accepted = await listener.AcceptSocketAsync().Within();
             accepted.Shutdown(SocketShutdown.Send);
             await Assert.ThrowsAsync<EndOfStreamException>(() => connect.Within());
+
+            // The listener no longer answers: the simplest connect overloads give up after ConnectTimeout.
+            using var rpcClient = new RpcClient { ConnectTimeout = TimeSpan.FromSeconds(1) };
+            var timedOut = await Assert.ThrowsAsync<TimeoutException>(() => rpcClient.ConnectAsync(TestPorts.WsUri(port)).Within());
+            Assert.Contains("ConnectTimeout", timedOut.Message);
+            using var datagramClient = new DatagramClient { ConnectTimeout = TimeSpan.FromSeconds(1) };
+            timedOut = await Assert.ThrowsAsync<TimeoutException>(() => datagramClient.ConnectAsync(TestPorts.WsUri(port)).Within());
+            Assert.Contains("ConnectTimeout", timedOut.Message);
         }
 
         [Fact]

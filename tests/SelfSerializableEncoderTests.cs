@@ -66,5 +66,23 @@ namespace Obrotro.Networking.WebSocket.Tests
             var reader = new SelfSerializableBinaryReader(new MemoryStream(stream.ToArray()), Encoding.UTF8, factory);
             Assert.Equal(values, values.Select(_ => reader.ReadZigZagEncodedInt()));
         }
+
+        [Fact]
+        public void NullableStringsRoundTripWithTheEmptyOneApartFromNull()
+        {
+            var factory = new SelfSerializableRpcEncodersFactory();
+            factory.Init();
+            var values = new[] { null, "", "text" };
+            var stream = new MemoryStream();
+            var writer = new SelfSerializableBinaryWriter(stream, Encoding.UTF8, factory);
+            foreach (var value in values)
+            {
+                writer.WriteNullable(value);
+            }
+            writer.Flush();
+
+            var reader = new SelfSerializableBinaryReader(new MemoryStream(stream.ToArray()), Encoding.UTF8, factory);
+            Assert.Equal(values, values.Select(_ => reader.ReadNullableString()));
+        }
     }
 }
