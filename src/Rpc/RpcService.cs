@@ -1,118 +1,509 @@
-using System;
-
 namespace Obrotro.Networking.WebSocket.Rpc
 {
-    /// <summary>
-    /// This class defines an instance that will serve the JSON-RPC service defined by
-    /// the specified service contract type.
-    /// </summary>
-    public sealed class RpcService<TContract, TService> : RpcService
-        where TContract : class
-        where TService : class, TContract
-    {
-        /// <summary>
-        /// Initializes a new instance of the <see cref="RpcService{TContract, TService}"/> class.
-        /// </summary>
-        public RpcService()
-            : base(typeof(TContract), typeof(TService))
-        {
-        }
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Reflection;
+using System.Reflection.Emit;
+using Obrotro.Networking.WebSocket.Core;
+using Obrotro.Networking.WebSocket.Tracing;
 
-        /// <summary>
-        /// Initializes a new instance of the <see cref="RpcService{TContract, TService}"/> class.
-        /// </summary>
-        /// <param name="serviceInstanceFactory">Function to create instance to serve the requests.</param>
-        public RpcService(Func<object> serviceInstanceFactory)
-            : base(typeof(TContract), typeof(TService), serviceInstanceFactory)
-        {
-        }
-
-        /// <summary>
-        /// Initializes a new instance of the <see cref="RpcService{TContract, TService}"/> class.
-        /// </summary>
-        /// <param name="serviceInstanceFactory">Function to create instance to serve the requests.</param>
-        // ReSharper disable once ConstraintIsStricterThanBaseConstraint
-        public RpcService(Func<RpcConnection, object> serviceInstanceFactory)
-            : base(typeof(TContract), typeof(TService), serviceInstanceFactory)
-        {
-        }
-
-        /// <summary>
-        /// Initializes a new instance of the <see cref="RpcService{TContract, TService}"/> class.
-        /// </summary>
-        /// <param name="serviceInstanceFactory">Function to create instance to serve the requests.</param>
-        // ReSharper disable once ConstraintIsStricterThanBaseConstraint
-        public RpcService(Func<RpcConnection, object, object, object> serviceInstanceFactory)
-            : base(typeof(TContract), typeof(TService), serviceInstanceFactory)
-        {
-        }
-    }
 
     /// <summary>
-    /// This class defines an instance that will serve the JSON-RPC service defined by
-    /// the specified service contract type.
+    /// Describes one service contract and how to build the object that serves it for each
+    /// connection. It becomes read-only once m_operationInvokers is set, which ThrowIfReadOnly
+    /// checks.
     /// </summary>
-    public sealed class RpcService<TContract> : RpcService
-        where TContract : class
+    public class RpcService
     {
-        /// <summary>
-        /// Initializes a new instance of the <see cref="RpcService{TContract}"/> class.
-        /// </summary>
-        /// <param name="shareTargetFrom">Specify a key: targets created for incoming
-        /// connections with the same value of AcceptTag - will the same target.</param>
-        public RpcService(string shareTargetFrom)
-            : base(typeof(TContract), false)
+        static public Type CreateInterceptorClass(Type contractType, Type baseClass, string serviceId = null, Type implementationType = null, string className = null, string interceptorMethodName = "Forward", bool allInterfaceMethods = true)
         {
-            // Null is rejected; a null share key would make this service indistinguishable from
-            // one with no key.
-            if (shareTargetFrom == null)
-                throw new ArgumentNullException(nameof(shareTargetFrom));
+            if (contractType == null)
+            {
+                throw new ArgumentNullException("contractType");
+            }
 
-            m_shareTargetFrom = shareTargetFrom;
+            if (baseClass == null)
+            {
+                throw new ArgumentNullException("baseClass");
+            }
+
+            if (implementationType == null)
+            {
+                implementationType = contractType;
+            }
+
+            if (serviceId == null)
+            {
+                serviceId = contractType.Name;
+            }
+
+            if (className == null)
+            {
+                // The generated name includes a GUID built from the name of every input, so the
+                // same inputs always give the same class name. Any change in contract, base, id,
+                // implementation, method name or flag gives a different name. className is still
+                // null when it goes into the hash.
+                className = "ServiceInterceptor_" + contractType.Name + "_" +
+                    Diagnostics.Tracing.Rfc4122.GenerateGuidFromName(contractType.AssemblyQualifiedName + ":" + baseClass.AssemblyQualifiedName + ":" + serviceId + ":" +
+                        implementationType.AssemblyQualifiedName + ":" + className + ":" + interceptorMethodName + ":" + allInterfaceMethods.ToString()).ToString().Replace('-', '_');
+            }
+
+            // The contract type is used only to build the name and check for null; interception
+            // works on implementationType, which is the contract itself unless another type is
+            // given.
+            return Core.InterceptionCompiler.Instance.CreateInterceptorClass(className, baseClass, implementationType, interceptorMethodName, allInterfaceMethods, false);
+        }
+
+        static public RpcService Intercept(Type contractType, Type baseClass, string serviceId = null, Type implementationType = null, string className = null, string interceptorMethodName = "Forward", bool allInterfaceMethods = true)
+        {
+            // These defaults repeat the ones in CreateInterceptorClass, because serviceId is also
+            // needed here to set ServiceId on the result.
+            if (implementationType == null)
+            {
+                implementationType = contractType;
+            }
+
+            if (serviceId == null)
+            {
+                serviceId = contractType.Name;
+            }
+
+            var interceptorType = CreateInterceptorClass(contractType, baseClass, serviceId, implementationType, className, interceptorMethodName, allInterfaceMethods);
+            // The RpcService constructor compiles a factory for the interceptor type, so the
+            // interceptor must have a constructor taking (), (RpcConnection) or (RpcConnection,
+            // object, object).
+            return new RpcService(contractType, interceptorType) { ServiceId = serviceId };
+        }
+
+        static public RpcService Intercept(Type contractType, Type baseClass, Func<object> interceptedServiceInstanceFactory, string serviceId = null, Type implementationType = null, string className = null, string interceptorMethodName = "Forward", bool allInterfaceMethods = true)
+        {
+            if (implementationType == null)
+            {
+                implementationType = contractType;
+            }
+
+            if (serviceId == null)
+            {
+                serviceId = contractType.Name;
+            }
+
+            var interceptorType = CreateInterceptorClass(contractType, baseClass, serviceId, implementationType, className, interceptorMethodName, allInterfaceMethods);
+            // The factory is compiled once here. The intercepted instance is created on each
+            // GetTarget call, just before the interceptor is built around it.
+            Func<RpcConnection, object, object, object, object> interceptorInstanceFactory = CompileInterceptorInstanceFactory(interceptorType, contractType);
+            return new RpcService(
+                contractType,
+                interceptorType,
+                (connection, acceptData, acceptTag) => interceptorInstanceFactory(connection, acceptData, acceptTag, interceptedServiceInstanceFactory())) { ServiceId = serviceId };
+        }
+
+        static public RpcService Intercept(Type contractType, Type baseClass, Func<RpcConnection, object> interceptedServiceInstanceFactory, string serviceId = null, Type implementationType = null, string className = null, string interceptorMethodName = "Forward", bool allInterfaceMethods = true)
+        {
+            if (implementationType == null)
+            {
+                implementationType = contractType;
+            }
+
+            if (serviceId == null)
+            {
+                serviceId = contractType.Name;
+            }
+
+            var interceptorType = CreateInterceptorClass(contractType, baseClass, serviceId, implementationType, className, interceptorMethodName, allInterfaceMethods);
+            Func<RpcConnection, object, object, object, object> interceptorInstanceFactory = CompileInterceptorInstanceFactory(interceptorType, contractType);
+            return new RpcService(
+                contractType,
+                interceptorType,
+                (connection, acceptData, acceptTag) => interceptorInstanceFactory(connection, acceptData, acceptTag, interceptedServiceInstanceFactory(connection))) { ServiceId = serviceId };
+        }
+
+        static public RpcService Intercept(Type contractType, Type baseClass, Func<RpcConnection, object, object, object> interceptedServiceInstanceFactory, string serviceId = null, Type implementationType = null, string className = null, string interceptorMethodName = "Forward", bool allInterfaceMethods = true)
+        {
+            if (implementationType == null)
+            {
+                implementationType = contractType;
+            }
+
+            if (serviceId == null)
+            {
+                serviceId = contractType.Name;
+            }
+
+            var interceptorType = CreateInterceptorClass(contractType, baseClass, serviceId, implementationType, className, interceptorMethodName, allInterfaceMethods);
+            Func<RpcConnection, object, object, object, object> interceptorInstanceFactory = CompileInterceptorInstanceFactory(interceptorType, contractType);
+            return new RpcService(
+                contractType,
+                interceptorType,
+                (connection, acceptData, acceptTag) => interceptorInstanceFactory(connection, acceptData, acceptTag, interceptedServiceInstanceFactory(connection, acceptData, acceptTag))) { ServiceId = serviceId };
         }
 
         /// <summary>
-        /// Initializes a new instance of the <see cref="RpcService{TContract}"/> class.
+        /// Both type arguments become the contract and base types. The Type arguments in the
+        /// overloads below are ignored.
         /// </summary>
-        /// <param name="serviceInstance">Instance to serve all requests.</param>
-        public RpcService(TContract serviceInstance)
-            : base(typeof(TContract), false)
-        {
-            if (serviceInstance == null)
-                throw new ArgumentNullException(nameof(serviceInstance));
+        static public RpcService Intercept<TContract, TBase>(string serviceId = null, Type implementationType = null, string className = null, string interceptorMethodName = "Forward", bool allInterfaceMethods = true)
+            => Intercept(typeof(TContract), typeof(TBase), serviceId, implementationType, className, interceptorMethodName, allInterfaceMethods);
 
-            // ServiceType records the runtime type of the instance, not TContract, so a derived
-            // implementation is described by its own type.
-            ServiceType = serviceInstance.GetType(); 
-            m_serviceInstance = serviceInstance;
-        }
+        static public RpcService Intercept<TContract, TBase>(Type contractType, Type baseClass, Func<object> interceptedServiceInstanceFactory, string serviceId = null, Type implementationType = null, string className = null, string interceptorMethodName = "Forward", bool allInterfaceMethods = true)
+            => Intercept(typeof(TContract), typeof(TBase), interceptedServiceInstanceFactory, serviceId, implementationType, className, interceptorMethodName, allInterfaceMethods);
+
+        static public RpcService Intercept<TContract, TBase>(Type contractType, Type baseClass, Func<RpcConnection, object> interceptedServiceInstanceFactory, string serviceId = null, Type implementationType = null, string className = null, string interceptorMethodName = "Forward", bool allInterfaceMethods = true)
+            => Intercept(typeof(TContract), typeof(TBase), interceptedServiceInstanceFactory, serviceId, implementationType, className, interceptorMethodName, allInterfaceMethods);
+
+        static public RpcService Intercept<TContract, TBase>(Type contractType, Type baseClass, Func<RpcConnection, object, object, object> interceptedServiceInstanceFactory, string serviceId = null, Type implementationType = null, string className = null, string interceptorMethodName = "Forward", bool allInterfaceMethods = true)
+            => Intercept(typeof(TContract), typeof(TBase), interceptedServiceInstanceFactory, serviceId, implementationType, className, interceptorMethodName, allInterfaceMethods);
+
 
         /// <summary>
-        /// Gets the key used to share targets between connections.
+        /// Passing true sets DisposeTarget by default. Base setup and the interface check run
+        /// before serviceType is checked.
         /// </summary>
-        // ReSharper disable once ConvertToAutoPropertyWhenPossible
-        public string? ShareTargetFrom
+        public RpcService(Type contractType, Type serviceType)
+            : this(contractType, true)
+        {
+            if (serviceType == null)
+            {
+                throw new System.ArgumentNullException("serviceType");
+            }
+
+            ServiceType = serviceType;
+            // This throws InvalidOperationException here, not on the first call, if the type has
+            // none of the supported constructors.
+            m_serviceInstanceFactory = CompileServiceInstanceFactory(m_serviceType);
+        }
+
+        public RpcService(Type contractType, Type serviceType, Func<object> serviceInstanceFactory)
+            : this(contractType, true)
+        {
+            if (serviceType == null)
+            {
+                throw new System.ArgumentNullException("serviceType");
+            }
+
+            if (serviceInstanceFactory == null)
+            {
+                throw new System.ArgumentNullException("serviceInstanceFactory");
+            }
+
+            ServiceType = serviceType;
+            // The factory ignores the connection and accept values, so one factory call makes one
+            // instance per GetTarget.
+            m_serviceInstanceFactory = (connection, acceptData, acceptTag) => serviceInstanceFactory();
+        }
+
+        public RpcService(Type contractType, Type serviceType, Func<RpcConnection, object> serviceInstanceFactory)
+            : this(contractType, true)
+        {
+            if (serviceType == null)
+            {
+                throw new System.ArgumentNullException("serviceType");
+            }
+
+            if (serviceInstanceFactory == null)
+            {
+                throw new System.ArgumentNullException("serviceInstanceFactory");
+            }
+
+            ServiceType = serviceType;
+            m_serviceInstanceFactory = (connection, acceptData, acceptTag) => serviceInstanceFactory(connection);
+        }
+
+        public RpcService(Type contractType, Type serviceType, Func<RpcConnection, object, object, object> serviceInstanceFactory)
+            : this(contractType, true)
+        {
+            if (serviceType == null)
+            {
+                throw new System.ArgumentNullException("serviceType");
+            }
+
+            if (serviceInstanceFactory == null)
+            {
+                throw new System.ArgumentNullException("serviceInstanceFactory");
+            }
+
+            ServiceType = serviceType;
+            m_serviceInstanceFactory = serviceInstanceFactory;
+        }
+
+        internal RpcService(Type contractType, bool disposeTarget = true)
+        {
+            if (contractType == null)
+            {
+                throw new ArgumentNullException("contractType");
+            }
+
+            if (!contractType.IsInterface)
+            {
+                throw new ArgumentException("contractType must be an interface", "contractType");
+            }
+
+            m_contractType = contractType;
+            // This only supplies a default. ServiceId may replace it until the service is bound.
+            m_serviceId = contractType.Name;                // Default to the interface name as the service name
+            m_disposeTarget = disposeTarget;
+        }
+
+        private RpcService()
+        {
+        }
+
+        public Type ContractType
         {
             get
             {
-                return m_shareTargetFrom;
+                return m_contractType;
             }
         }
 
-        /// <summary>
-        /// Gets the target that serves the requests of a connection.
-        /// </summary>
-        /// <param name="rpcConnection">The RPC connection.</param>
-        /// <param name="acceptData">The accept data.</param>
-        /// <param name="acceptTag">The accept tag.</param>
-        /// <returns>RPC target instance.</returns>
-        // ReSharper disable once PossibleNullReferenceException
-        internal override object GetTarget(RpcConnection rpcConnection, object? acceptData, object? acceptTag)
+        public Type ServiceType
         {
-            // The single instance is returned for every connection, so it serves concurrent
-            // connections and must tolerate that. When built with a share key there is no instance
-            // and this returns null.
-            return m_serviceInstance!;
+            get
+            {
+                return m_serviceType;
+            }
+
+            internal set
+            {
+                if (value == null)
+                {
+                    throw new System.ArgumentNullException("value");
+                }
+
+                // The service type must implement the contract, and the constructors check this
+                // before they set any factory.
+                if (!m_contractType.IsAssignableFrom(value))
+                {
+                    throw new System.ArgumentException("The specified service instance must implement TContract", "value");
+                }
+
+                m_serviceType = value;
+            }
         }
+
+        public string ServiceId
+        {
+            get
+            {
+                return m_serviceId;
+            }
+
+            set
+            {
+                if (value == null)
+                {
+                    throw new System.ArgumentNullException("value");
+                }
+
+                // Ids beginning with "*" are rejected and can never be set through this property.
+                if (value.StartsWith("*", StringComparison.Ordinal))
+                {
+                    throw new ArgumentException("ServiceId cannot start with \"*\".", "value");
+                }
+
+                // The value is checked before the read-only check, so a bad value throws
+                // ArgumentException even after the service is bound.
+                ThrowIfReadOnly();
+                m_serviceId = value;
+            }
+        }
+
+        public bool DisposeTarget
+        {
+            get
+            {
+                return m_disposeTarget;
+            }
+
+            set
+            {
+                ThrowIfReadOnly();
+                m_disposeTarget = value;
+            }
+        }
+
+        public object Tag
+        {
+            get;
+            set;
+        }
+
+        /// <summary>
+        /// Each call asks the factory again. Whether instances are cached or shared
+        /// (m_serviceInstance, m_sharedTargetService) depends on the caller.
+        /// </summary>
+        internal virtual object GetTarget(RpcConnection rpcConnection, object acceptData, object acceptTag)
+        {
+            return m_serviceInstanceFactory(rpcConnection, acceptData, acceptTag);
+        }
+
+        // Figures out how to instantiate the service object and returns
+        // a pre-compiled lambda delegate to that target instantiator
+        static private Func<RpcConnection, object, object, object> CompileServiceInstanceFactory(Type targetType)
+        {
+            // The method is owned by targetType and set to skip visibility checks, so non-public
+            // constructors can still be called.
+            var dynamicMethod = new DynamicMethod(
+                targetType.FullName + ".CreateInstance",
+                typeof(object),
+                new Type[] { typeof(RpcConnection), typeof(object), typeof(object) },
+                targetType,
+                skipVisibility: true);
+            ILGenerator ilGen = dynamicMethod.GetILGenerator();
+
+            // Try binding to service target constructors in our order of preference.
+            var targetConstructor = targetType.GetConstructor(
+                BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance,
+                null,
+                new Type[] { typeof(RpcConnection), typeof(object), typeof(object) },
+                null);
+
+            // Constructors are tried from the most arguments to the fewest. The first match
+            // decides which arguments get pushed before Newobj.
+            if (targetConstructor != null)
+            {
+                ilGen.Emit(OpCodes.Ldarg_0);    // arg0: RpcConnection
+                ilGen.Emit(OpCodes.Ldarg_1);    // arg1: acceptData
+                ilGen.Emit(OpCodes.Ldarg_2);    // arg2: acceptTag
+            }
+            else
+            {
+                targetConstructor = targetType.GetConstructor(
+                    BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance,
+                    null,
+                    new Type[] { typeof(RpcConnection) },
+                    null);
+
+                // Arguments 1 and 2 are left unused here; the delegate signature stays the same
+                // for every constructor choice.
+                if (targetConstructor != null)
+                {
+                    ilGen.Emit(OpCodes.Ldarg_0);    // arg0: RpcConnection
+                }
+                else
+                {
+                    targetConstructor = targetType.GetConstructor(
+                        BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance,
+                        null,
+                        System.Type.EmptyTypes,
+                        null);
+
+                    if (targetConstructor == null)
+                    {
+                        throw new InvalidOperationException(
+                            string.Format(CultureInfo.CurrentCulture,
+                                "Class: '{0}' should have at least one of: \n" +
+                                "   .ctor()\n" +
+                                "   .ctor(RpcConnection rpcConnection)\n" +
+                                "   .ctor(RpcConnection rpcConnection, object acceptData, object acceptTag)",
+                            targetType.FullName));
+                    }
+                }
+            }
+            // The constructor's arguments are already on the stack from whichever branch matched.
+            ilGen.Emit(OpCodes.Newobj, targetConstructor);
+            ilGen.Emit(OpCodes.Ret);
+
+            System.Delegate generatedDelegate = dynamicMethod.CreateDelegate(typeof(Func<RpcConnection, object, object, object>));
+
+            return (Func<RpcConnection, object, object, object>)generatedDelegate;
+
+        }
+
+        // Figures out how to instantiate the interceptor target and returns
+        // a pre-compiled lambda delegate to that target instantiator
+        static private Func<RpcConnection, object, object, object, object> CompileInterceptorInstanceFactory(Type targetType, Type interceptedContractType)
+        {
+            // Create a dynamic method with the signature: object (RpcConnection, object, object, object interceptedTarget)
+            var dynamicMethod = new DynamicMethod(
+                targetType.FullName + ".CreateInstance",
+                typeof(object),
+                new Type[] { typeof(RpcConnection), typeof(object), typeof(object), typeof(object) },
+                targetType,
+                skipVisibility: true);
+            ILGenerator ilGen = dynamicMethod.GetILGenerator();
+
+            // Try binding to interceptor target constructors in our order of preference.
+            var targetConstructor = targetType.GetConstructor(
+                BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance,
+                null,
+                new Type[] { typeof(RpcConnection), typeof(object), typeof(object), interceptedContractType},
+                null);
+
+            if (targetConstructor != null)
+            {
+                ilGen.Emit(OpCodes.Ldarg_0);    // arg0: RpcConnection
+                ilGen.Emit(OpCodes.Ldarg_1);    // arg1: acceptData
+                ilGen.Emit(OpCodes.Ldarg_2);    // arg2: acceptTag
+                ilGen.Emit(OpCodes.Ldarg_3);    // arg3: T interceptedTarget
+            }
+            else
+            {
+                targetConstructor = targetType.GetConstructor(
+                    BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance,
+                    null,
+                    new Type[] { typeof(RpcConnection), interceptedContractType },
+                    null);
+
+                if (targetConstructor != null)
+                {
+                    ilGen.Emit(OpCodes.Ldarg_0);    // arg0: RpcConnection
+                    // Ldarg_3 skips the accept values. The intercepted target is always the fourth
+                    // delegate argument.
+                    ilGen.Emit(OpCodes.Ldarg_3);    // arg1: T interceptedTarget
+                }
+                else
+                {
+                    targetConstructor = targetType.GetConstructor(
+                        BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance,
+                        null,
+                        new Type[] { interceptedContractType },
+                        null);
+
+                    if (targetConstructor != null)
+                    {
+                        ilGen.Emit(OpCodes.Ldarg_3);    // arg0: T interceptedTarget
+                    }
+                    else
+                    {
+                        throw new InvalidOperationException(
+                            string.Format(CultureInfo.CurrentCulture,
+                                "Class: '{0}' should have at least one of: \n" +
+                                "   .ctor({1} implementation)\n" +
+                                "   .ctor(RpcConnection rpcConnection, {1} implementation)\n" +
+                                "   .ctor(RpcConnection rpcConnection, object acceptData, object acceptTag, {1} implementation)",
+                            targetType.FullName,
+                            interceptedContractType.Name));
+                    }
+                }
+            }
+            ilGen.Emit(OpCodes.Newobj, targetConstructor);
+            ilGen.Emit(OpCodes.Ret);
+
+            System.Delegate generatedDelegate = dynamicMethod.CreateDelegate(typeof(Func<RpcConnection, object, object, object, object>));
+
+            return (Func<RpcConnection, object, object, object, object>)generatedDelegate;
+        }
+
+        private void ThrowIfReadOnly()
+        {
+            // Binding sets the invoker table, and after that ServiceId and DisposeTarget are
+            // fixed.
+            if (m_operationInvokers != null)
+            {
+                throw new InvalidOperationException("This RpcService object is has already been bound");
+            }
+        }
+
+        private readonly Type m_contractType;
+        private Type m_serviceType;
+        internal string m_serviceId;
+        internal int m_serviceIndex;
+        internal Func<RpcConnection, object, object, object> m_serviceInstanceFactory;
+        internal object m_serviceInstance;
+        internal Dictionary<string, OperationInvoker> m_operationInvokers;
+        internal string m_shareTargetFrom;
+        internal RpcService m_sharedTargetService;
+        private bool m_disposeTarget;
     }
 }

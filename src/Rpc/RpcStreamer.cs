@@ -1,425 +1,242 @@
-namespace Obrotro.Networking.WebSocket.Rpc
-{
 using System;
-using System.Collections.Generic;
-using System.Runtime.Serialization;
 using System.Threading.Tasks;
 using Obrotro.Networking.WebSocket.Core;
 using Obrotro.Networking.WebSocket.Tracing;
 
+namespace Obrotro.Networking.WebSocket.Rpc
+{
     /// <summary>
-    /// The DataMember attributes describe the data contract form of this message. Serialize and
-    /// Deserialize write their own compact form, and both methods must keep the same field order.
+    /// Base for a peer that both serves and calls the streamer contract. Subclasses hook each
+    /// transfer through the virtual On* methods, and applications hook it through the matching
+    /// events.
     /// </summary>
-    [DataContract(Namespace = "http://schemas.obrotro.com/Obrotro.Networking.WebSocket")]
-    public class RpcStreamingSource : DataContract, ISelfSerializable
+    public abstract class RpcStreamer : IDisposable
     {
-        [DataMember(Order = 1)]
-        public string Key { get; set; }
+        protected RpcService Inbound { get; set; }
+        protected RpcProxy Outbound { get; set; }
 
-        [DataMember(Order = 2, IsRequired = false, EmitDefaultValue = false)]
-        public object Properties { get; set; }
+        public event AsyncEventHandler<GetSourcesEventArgs> BeginHandleGetSourcesAsync;
 
-        public void Serialize(ISelfSerializableWriter writer)
+        public event AsyncEventHandler<GetSourcesEventArgs> EndHandleGetSourcesAsync;
+
+        public event AsyncEventHandler<SendStreamsEventArgs> BeginHandleSendStreamsAsync;
+
+        public event AsyncEventHandler<SendStreamsEventArgs> EndHandleSendStreamsAsync;
+
+        public event EventHandler<BytesReadEventArgs> BytesRead;
+
+        public event AsyncEventHandler<ReceiveStreamsEventArgs> BeginReceiveStreamsAsync;
+
+        public event AsyncEventHandler<ReceiveStreamsEventArgs> EndReceiveStreamsAsync;
+
+        public event EventHandler<BytesWrittenEventArgs> BytesWritten;
+
+        public RpcStreamer(string serviceId = null)
         {
-            writer.Write((string)Key);
-            writer.WriteUnknown((object)Properties);
+            using (Log.RpcDebug.TraceEntryExit())
+            {
+                // The factory hands this streamer and the connection to each RpcStreamerService it
+                // creates, so every per-connection service reaches this instance.
+                Inbound = new RpcService<IRpcStreamer, RpcStreamerService>(c => new RpcStreamerService(this, c));
+                Outbound = new RpcProxy<IRpcStreamer>();
+                // When serviceId is null, both sides keep their own default id. Otherwise the
+                // service and the proxy share the given id.
+                if (serviceId != null)
+                    Inbound.ServiceId = Outbound.ServiceId = serviceId;
+            }
         }
-
-        public void Deserialize(ISelfSerializableReader reader)
-        {
-            Key = reader.ReadString();
-            Properties = reader.ReadUnknown();
-        }
-    }
-
-    [DataContract(Namespace = "http://schemas.obrotro.com/Obrotro.Networking.WebSocket")]
-    public class RpcStreamingGetSourcesRequest : DataContract, ISelfSerializable
-    {
-        [DataMember(Order = 1, IsRequired = false, EmitDefaultValue = false)]
-        public object Criteria { get; set; }
 
         /// <summary>
-        /// Other may be null, and WriteNullable is expected to record that so the reader gets null
-        /// back.
+        /// This virtual method receives control before BeginHandleGetSourcesAsync event handlers are called
         /// </summary>
-        [DataMember(Order = 2, IsRequired = false, EmitDefaultValue = false)]
-        public DynamicProperties Other { get; set; } = null;
-
-        public void Serialize(ISelfSerializableWriter writer)
+        /// <param name="eventArgs">The arguments that the event handlers receive</param>
+        /// <returns>An awaitable task</returns>
+        protected internal virtual async Task OnBeginHandleGetSourcesAsync(GetSourcesEventArgs eventArgs)
         {
-            writer.WriteUnknown((object)Criteria);
-            writer.WriteNullable(Other);
-        }
-
-        public void Deserialize(ISelfSerializableReader reader)
-        {
-            Criteria = reader.ReadUnknown();
-            Other = reader.ReadNullable<DynamicProperties>();
-        }
-    }
-
-    [DataContract(Namespace = "http://schemas.obrotro.com/Obrotro.Networking.WebSocket")]
-    public class RpcStreamingGetSourcesReply : DataContract, ISelfSerializable
-    {
-        [DataMember(Order = 1, IsRequired = false, EmitDefaultValue = false)]
-        public List<RpcStreamingSource> Sources { get; set; }
-
-        [DataMember(Order = 2, IsRequired = false, EmitDefaultValue = false)]
-        public object Properties { get; set; }
-
-        [DataMember(Order = 3, IsRequired = false, EmitDefaultValue = false)]
-        public DynamicProperties Other { get; set; } = null;
-
-        public void Serialize(ISelfSerializableWriter writer)
-        {
-            // Serialize sources
-
-            if (Sources == null)
+            using (Log.RpcDebug.TraceEntryExit())
             {
-                // A single zero byte is the same as a 7-bit encoded count of 0, so null and empty
-                // lists look the same on the wire. Both are read back as a null Sources.
-                writer.Write((byte)0);
-            }
-            else
-            {
-                // Each source is written one after another with no length prefix, so the reader
-                // must read exactly Count entries in order.
-                writer.Write7BitEncodedInt(Sources.Count);
-                foreach (var source in Sources)
-                {
-                    source.Serialize(writer);
-                }
-            }
-
-            // Serialize properties
-
-            writer.WriteUnknown((object)Properties);
-
-            // Serialize other
-
-            writer.WriteNullable(Other);
-        }
-
-        public void Deserialize(ISelfSerializableReader reader)
-        {
-            // Read sources
-
-            var sourcesCount = reader.Read7BitEncodedInt();
-            // The loop runs only when the count is positive, so a zero count leaves Sources unset.
-            if (sourcesCount > 0)
-            {
-                var sources = new List<RpcStreamingSource>();
-                do
-                {
-                    var source = new RpcStreamingSource();
-                    source.Deserialize(reader);
-                    sources.Add(source);
-                } while (--sourcesCount > 0);
-                Sources = sources;
-            }
-
-            // Read properties
-
-            Properties = reader.ReadUnknown();
-
-            // Read other
-
-            Other = reader.ReadNullable<DynamicProperties>();
-        }
-    }
-
-    [DataContract(Namespace = "http://schemas.obrotro.com/Obrotro.Networking.WebSocket")]
-    public class RpcStreamingTarget : DataContract, ISelfSerializable
-    {
-        [DataMember(Order = 1)]
-        public string Key { get; set; }
-
-        [DataMember(Order = 2)]
-        public int Id { get; set; }
-
-        [DataMember(Order = 3, IsRequired = false, EmitDefaultValue = false)]
-        public object Properties { get; set; }
-
-        public void Serialize(ISelfSerializableWriter writer)
-        {
-            writer.Write(Key);
-            // Id is cut down to one byte on the wire, so only 0 to 255 come back as sent; for
-            // example, 256 is read back as 0.
-            writer.Write((byte)Id);
-            writer.WriteUnknown((object)Properties);
-        }
-
-        public void Deserialize(ISelfSerializableReader reader)
-        {
-            Key = reader.ReadString();
-            // ReadByte gives 0 to 255, so a negative Id sent as -1 comes back as 255.
-            Id = reader.ReadByte();
-            Properties = reader.ReadUnknown();
-        }
-    }
-
-    [DataContract(Namespace = "http://schemas.obrotro.com/Obrotro.Networking.WebSocket")]
-    public class RpcStreamingCancelledTarget : DataContract, ISelfSerializable
-    {
-        [DataMember(Order = 1)]
-        public string Key { get; set; }
-
-        [DataMember(Order = 2)]
-        public int Id { get; set; }
-
-        [DataMember(Order = 3, IsRequired = false, EmitDefaultValue = false)]
-        public string Reason { get; set; }
-
-        public void Serialize(ISelfSerializableWriter writer)
-        {
-            writer.Write(Key);
-            writer.Write((byte)Id);
-            // Reason is written as a plain string, unlike Properties in the other messages.
-            writer.Write(Reason);
-        }
-
-        public void Deserialize(ISelfSerializableReader reader)
-        {
-            Key = reader.ReadString();
-            Id = reader.ReadByte();
-            Reason = reader.ReadString();
-        }
-    }
-
-    [DataContract(Namespace = "http://schemas.obrotro.com/Obrotro.Networking.WebSocket")]
-    public class RpcStreamingSendStreamsRequest : DataContract, ISelfSerializable
-    {
-        [DataMember(Order = 1, IsRequired = false, EmitDefaultValue = false)]
-        public List<RpcStreamingTarget> Targets { get; set; }
-
-        [DataMember (Order = 2, IsRequired = false, EmitDefaultValue = false)]
-        public object Properties { get; set; }
-
-        [DataMember(Order = 3, IsRequired = false, EmitDefaultValue = false)]
-        public DynamicProperties Other { get; set; } = null;
-
-        public void Serialize(ISelfSerializableWriter writer)
-        {
-            // Serialize targets
-
-            if (Targets == null)
-            {
-                writer.Write((byte)0);
-            }
-            else
-            {
-                writer.Write7BitEncodedInt(Targets.Count);
-                foreach (var target in Targets)
-                {
-                    target.Serialize(writer);
-                }
-            }
-
-            // Serialize properties
-
-            writer.WriteUnknown((object)Properties);
-
-            // Serialize other
-
-            writer.WriteNullable(Other);
-        }
-
-        public void Deserialize(ISelfSerializableReader reader)
-        {
-            // Read targets
-
-            var targetsCount = reader.Read7BitEncodedInt();
-            if (targetsCount > 0)
-            {
-                var targets = new List<RpcStreamingTarget>();
-                do
-                {
-                    var target = new RpcStreamingTarget();
-                    target.Deserialize(reader);
-                    targets.Add(target);
-                } while (--targetsCount > 0);
-                Targets = targets;
-            }
-
-            // Read properties
-
-            Properties = reader.ReadUnknown();
-
-            // Read other
-
-            Other = reader.ReadNullable<DynamicProperties>();
-        }
-    }
-
-    [DataContract(Namespace = "http://schemas.obrotro.com/Obrotro.Networking.WebSocket")]
-    public class RpcStreamingSendStreamsReply : DataContract, ISelfSerializable
-    {
-        [DataMember(Order = 1, IsRequired = false, EmitDefaultValue = false)]
-        public List<RpcStreamingCancelledTarget> CancelledTargets { get; set; }
-
-        public void Serialize(ISelfSerializableWriter writer)
-        {
-            // Serialize cancelled targets
-
-            if (CancelledTargets == null)
-            {
-                // The return skips nothing else, because this reply has only the one field.
-                writer.Write((byte)0);
-                return;
-            }
-
-            writer.Write7BitEncodedInt(CancelledTargets.Count);
-            foreach (var target in CancelledTargets)
-            {
-                target.Serialize(writer);
-            }
-        }
-
-        public void Deserialize(ISelfSerializableReader reader)
-        {
-            // Read cancelled targets
-
-            var targetsCount = reader.Read7BitEncodedInt();
-            if (targetsCount > 0)
-            {
-                var targets = new List<RpcStreamingCancelledTarget>();
-                do
-                {
-                    var target = new RpcStreamingCancelledTarget();
-                    target.Deserialize(reader);
-                    targets.Add(target);
-                } while (--targetsCount > 0);
-                CancelledTargets = targets;
-            }
-        }
-    }
-
-    /// <summary>
-    /// Connects one connection's streaming RPC calls to the RpcStreamer's handlers, and passes
-    /// shared event args between the begin and end steps.
-    /// </summary>
-    internal class RpcStreamerService : IRpcStreamer, IDisposable
-    {
-        internal RpcStreamerService(RpcStreamer rpcStreamer, RpcConnection connection)
-        {
-            using (Tracing.Log.RpcDebug.TraceEntryExit(new Diagnostics.Tracing.TC(), "RpcStreamerService.Ctor"))
-            {
-                m_streamer = rpcStreamer;
-                m_connection = connection;
-            }
-        }
-
-        async Task<RpcStreamingGetSourcesReply> IRpcStreamer.GetSourcesAsync(RpcStreamingGetSourcesRequest request)
-        {
-            using (Tracing.Log.RpcDebug.TraceEntryExit(new Diagnostics.Tracing.TC(), "RpcStreamerService.GetSourcesAsync"))
-            {
-                var eventArgs = new GetSourcesEventArgs() { Connection = m_connection, Request = request };
+                // Handler exceptions are logged and swallowed, so a failing hook does not fault
+                // the task returned to the caller.
                 try
                 {
-                    // The end handler runs in finally, so it still runs when the begin handler
-                    // throws, and the exception is rethrown after it finishes.
-                    await m_streamer.OnBeginHandleGetSourcesAsync(eventArgs).ConfigureAwait(false);
+                    // The delegate is copied once so that a handler removed on another thread
+                    // between the null check and the call cannot cause a null dereference.
+                    var handler = BeginHandleGetSourcesAsync;
+                    if (handler != null)
+                        await handler.InvokeAsync(eventArgs).ConfigureAwait(false);
                 }
-                finally
+                catch (Exception ex)
                 {
-                    await m_streamer.OnEndHandleGetSourcesAsync(eventArgs).ConfigureAwait(false);
+                    Log.Hub.TraceError("RpcStreamer.OnBeginHandleGetSourcesAsync - Error: {0}", ex);
                 }
-
-                // The reply object created by the event args is returned, including whatever the
-                // handlers added to it.
-                return eventArgs.Reply;
             }
         }
 
-        async Task<RpcStreamingSendStreamsReply> IRpcStreamer.SendStreamsAsync(RpcStreamingSendStreamsRequest request)
+        /// <summary>
+        /// This virtual method receives control before EndHandleGetSourcesAsync event handlers are called
+        /// </summary>
+        /// <param name="eventArgs">The arguments that the event handlers receive</param>
+        /// <returns>An awaitable task</returns>
+        protected internal virtual async Task OnEndHandleGetSourcesAsync(GetSourcesEventArgs eventArgs)
         {
-            using (Tracing.Log.RpcDebug.TraceEntryExit(new Diagnostics.Tracing.TC(), "RpcStreamerService.SendStreamsAsync"))
+            using (Log.RpcDebug.TraceEntryExit())
             {
-                var eventArgs = new SendStreamsEventArgs() { Connection = m_connection, Request = request };
                 try
                 {
-                    await m_streamer.OnBeginHandleSendStreamsAsync(eventArgs).ConfigureAwait(false);
+                    var handler = EndHandleGetSourcesAsync;
+                    if (handler != null)
+                        await handler.InvokeAsync(eventArgs).ConfigureAwait(false);
                 }
-                finally
+                catch (Exception ex)
                 {
-                    await m_streamer.OnEndHandleSendStreamsAsync(eventArgs).ConfigureAwait(false);
+                    Log.Hub.TraceError("RpcStreamer.OnEndHandleGetSourcesAsync - Error: {0}", ex);
                 }
-
-                // The reply's CancelledTargets is null unless a handler fills it, and it is then
-                // sent as a count of 0.
-                return eventArgs.Reply;
             }
         }
 
+        /// <summary>
+        /// This virtual method receives control before BeginHandleSendStreamsAsync event handlers are called
+        /// </summary>
+        /// <param name="eventArgs">The arguments that the event handlers receive</param>
+        /// <returns>An awaitable task</returns>
+        protected internal virtual async Task OnBeginHandleSendStreamsAsync(SendStreamsEventArgs eventArgs)
+        {
+            using (Log.RpcDebug.TraceEntryExit())
+            {
+                try
+                {
+                    var handler = BeginHandleSendStreamsAsync;
+                    if (handler != null)
+                        await handler.InvokeAsync(eventArgs).ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    Log.Hub.TraceError("RpcStreamer.OnBeginHandleSendStreamsAsync - Error: {0}", ex);
+                }
+            }
+        }
+
+        /// <summary>
+        /// This virtual method receives control before EndHandleSendStreamsAsync event handlers are called
+        /// </summary>
+        /// <param name="eventArgs">The arguments that the event handlers receive</param>
+        /// <returns>An awaitable task</returns>
+        protected internal virtual async Task OnEndHandleSendStreamsAsync(SendStreamsEventArgs eventArgs)
+        {
+            using (Log.RpcDebug.TraceEntryExit())
+            {
+                try
+                {
+                    var handler = EndHandleSendStreamsAsync;
+                    if (handler != null)
+                        await handler.InvokeAsync(eventArgs).ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    Log.Hub.TraceError("RpcStreamer.OnEndHandleSendStreamsAsync - Error: {0}", ex);
+                }
+            }
+        }
+
+        /// <summary>
+        /// This virtual method receives control after each non-zero read call from a RpcBytesSourceStream that was not suppressed.
+        /// </summary>
+        /// <param name="rpcBytesSourceStream">The RpcBytesSourceStream instance that performed the read operation</param>
+        /// <param name="byteCount">The amount of bytes read.</param>
+        protected virtual void OnBytesRead(RpcBytesSourceStream rpcBytesSourceStream, int byteCount)
+        {
+            // Handlers run inline on the reading path, so a slow handler slows every read.
+            BytesRead?.Invoke(this, new BytesReadEventArgs(rpcBytesSourceStream, byteCount));
+        }
+
+        /// <summary>
+        /// This virtual method receives control before BeginReceiveStreamsAsync event handlers are called
+        /// </summary>
+        /// <param name="eventArgs">The arguments that the event handlers receive</param>
+        /// <returns>An awaitable task</returns>
+        protected internal virtual async Task OnBeginReceiveStreamsAsync(ReceiveStreamsEventArgs eventArgs)
+        {
+            using (Log.RpcDebug.TraceEntryExit())
+            {
+                try
+                {
+                    var handler = BeginReceiveStreamsAsync;
+                    if (handler != null)
+                        await handler.InvokeAsync(eventArgs).ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    Log.Hub.TraceError("RpcStreamer.OnBeginReceiveStreamsAsync - Error: {0}", ex);
+                }
+            }
+        }
+
+        /// <summary>
+        /// This virtual method receives control before EndReceiveStreamsAsync event handlers are called
+        /// </summary>
+        /// <param name="eventArgs">The arguments that the event handlers receive</param>
+        /// <returns>An awaitable task</returns>
+        protected internal virtual async Task OnEndReceiveStreamsAsync(ReceiveStreamsEventArgs eventArgs)
+        {
+            using (Log.RpcDebug.TraceEntryExit())
+            {
+                try
+                {
+                    var handler = EndReceiveStreamsAsync;
+                    if (handler != null)
+                        await handler.InvokeAsync(eventArgs).ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    Log.Hub.TraceError("RpcStreamer.OnEndReceiveStreamsAsync - Error: {0}", ex);
+                }
+            }
+        }
+
+        /// <summary>
+        /// This virtual method receives control after each non-zero write call from a RpcBytesTargetStream.
+        /// </summary>
+        /// <param name="rpcBytesTargetStream">The RpcBytesTargetStream instance that performed the write operation</param>
+        /// <param name="byteCount">The amount of bytes written.</param>
+        protected virtual void OnBytesWritten(RpcBytesTargetStream rpcBytesTargetStream, int byteCount)
+        {
+            // Handlers run inline on the writing path; unlike the async hooks, an exception here
+            // is not caught.
+            BytesWritten?.Invoke(this, new BytesWrittenEventArgs(rpcBytesTargetStream, byteCount));
+        }
+
+        /// <summary>
+        /// SuppressFinalize sits in finally so the finalizer is skipped even if Dispose(true)
+        /// throws.
+        /// </summary>
         public void Dispose()
         {
-            using (Tracing.Log.RpcDebug.TraceEntryExit(new Diagnostics.Tracing.TC(), "RpcStreamingService.Dispose"))
+            try
             {
-                try
-                {
-                    Dispose(true);
-                }
-                finally
-                {
-                    // SuppressFinalize sits in finally, so the finalizer is skipped even when
-                    // Dispose(true) throws.
-                    GC.SuppressFinalize(this);
-                }
+                Dispose(true);
             }
-        }
-
-        ~RpcStreamerService()
-        {
-            using (Tracing.Log.RpcDebug.TraceEntryExit(new Diagnostics.Tracing.TC(), "RpcStreamingService.~RpcStreamingService"))
+            finally
             {
-                Dispose(false);
+                GC.SuppressFinalize(this);
             }
         }
 
         /// <summary>
-        /// Nothing is released here, because the streamer and the connection are not owned by this
-        /// object.
+        /// This runs only when Dispose was never called, because Dispose suppresses finalization.
         /// </summary>
+        ~RpcStreamer()
+        {
+            Dispose(false);
+        }
+
         protected virtual void Dispose(bool disposing)
         {
-            using (Tracing.Log.RpcDebug.TraceEntryExit(new Diagnostics.Tracing.TC(), "RpcStreamingService.Dispose({0})", disposing))
+            // disposing is false when called from the finalizer; overrides must then leave other
+            // managed objects alone, since they may already be finalized.
+            using (Log.RpcDebug.TraceEntryExit("RpcStreamer.Dispose({0})", disposing))
             {
+
             }
         }
-
-        private readonly RpcConnection m_connection;
-        private readonly RpcStreamer m_streamer;
-    }
-
-    public class GetSourcesEventArgs : EventArgs
-    {
-        internal GetSourcesEventArgs()
-        {
-            // Sources starts out as an empty list, so handlers can add to it without checking for
-            // null.
-            Reply = new RpcStreamingGetSourcesReply()
-            {
-                Sources = new List<RpcStreamingSource>()
-            };
-        }
-
-        public RpcConnection Connection { get; internal set; }
-        public RpcStreamingGetSourcesRequest Request { get; internal set; }
-        public RpcStreamingGetSourcesReply Reply { get; private set; }
-        public bool IsHandled { get; private set; }
-    }
-
-    public class SendStreamsEventArgs : EventArgs
-    {
-        internal SendStreamsEventArgs()
-        {
-            Reply = new RpcStreamingSendStreamsReply();
-        }
-
-        public RpcConnection Connection { get; internal set; }
-        public RpcStreamingSendStreamsRequest Request { get; internal set; }
-        public RpcStreamingSendStreamsReply Reply { get; private set; }
-        public bool IsHandled { get; private set; }
     }
 }
