@@ -56,7 +56,7 @@ namespace Obrotro.Networking.WebSocket.Core
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             get
             {
-                return m_segmentByteSize;
+                return s_segmentByteSize;
             }
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             set
@@ -70,7 +70,7 @@ namespace Obrotro.Networking.WebSocket.Core
                     if (value < LowestSegmentByteSize)
                         throw new ArgumentOutOfRangeException(nameof(value));
 
-                    m_segmentByteSize = value;
+                    s_segmentByteSize = value;
                 }
             }
         }
@@ -107,7 +107,7 @@ namespace Obrotro.Networking.WebSocket.Core
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             get
             {
-                return m_segmentsCount;
+                return s_segmentsCount;
             }
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             set
@@ -121,7 +121,7 @@ namespace Obrotro.Networking.WebSocket.Core
                     if (value < LowestSegmentsCount)
                         throw new ArgumentOutOfRangeException(nameof(value));
 
-                    m_segmentsCount = value;
+                    s_segmentsCount = value;
                 }
             }
         }
@@ -135,8 +135,8 @@ namespace Obrotro.Networking.WebSocket.Core
                 return typeof(ArraySegmentPoolSettings);
             }
         }
-        internal static int m_segmentByteSize = DefaultSegmentByteSize;
-        internal static int m_segmentsCount = DefaultSegmentsCount;
+        internal static int s_segmentByteSize = DefaultSegmentByteSize;
+        internal static int s_segmentsCount = DefaultSegmentsCount;
     }
 
     /// <summary>
@@ -152,15 +152,15 @@ namespace Obrotro.Networking.WebSocket.Core
             {
                 // With the defaults, one block of 1024 * 4096 = 4,194,304 bytes is allocated, and
                 // the whole size is fixed at this point.
-                s_bytesBlock = new byte[ArraySegmentPoolSettings.m_segmentsCount * ArraySegmentPoolSettings.m_segmentByteSize];
+                s_bytesBlock = new byte[ArraySegmentPoolSettings.s_segmentsCount * ArraySegmentPoolSettings.s_segmentByteSize];
                 s_freeOffsets = new ConcurrentBag<int>();
 
                 // Process instance buffers
-                for (var i = 0; i < ArraySegmentPoolSettings.m_segmentsCount; i++)
+                for (var i = 0; i < ArraySegmentPoolSettings.s_segmentsCount; i++)
                 {
                     // Offsets are multiples of the segment size, for example 0, 4096, 8192, so
                     // segments never overlap.
-                    s_freeOffsets.Add(i * ArraySegmentPoolSettings.m_segmentByteSize);
+                    s_freeOffsets.Add(i * ArraySegmentPoolSettings.s_segmentByteSize);
                 }
 
                 // Later attempts to change the settings throw from this point on.
@@ -203,12 +203,12 @@ namespace Obrotro.Networking.WebSocket.Core
             if (s_freeOffsets.TryTake(out var freeOffset))
             {
                 // We have an offset, allocate a segment
-                segment = new ArraySegment<byte>(s_bytesBlock, freeOffset, ArraySegmentPoolSettings.m_segmentByteSize);
+                segment = new ArraySegment<byte>(s_bytesBlock, freeOffset, ArraySegmentPoolSettings.s_segmentByteSize);
             }
             else
             {
                 // This segment is not a part of the pool, create a new one
-                segment = new ArraySegment<byte>(new byte[ArraySegmentPoolSettings.m_segmentByteSize]);
+                segment = new ArraySegment<byte>(new byte[ArraySegmentPoolSettings.s_segmentByteSize]);
             }
         }
 

@@ -31,17 +31,17 @@ namespace Obrotro.Networking.WebSocket.Core
             var result = new char[stringLength];
             int sourceIndex = startIndex;
 
-            for (int readIndex = 0; readIndex < stringLength; readIndex += 4)
+            for (int resultIndex = 0; resultIndex < stringLength; resultIndex += 4)
             {
                 // Byte to int so we can use div and mod to calculate character codes
                 int intValue = value[sourceIndex++]; 
                 // For 255, the hundreds digit is 2 and the remainder is 55, which gives 5 and 5.
                 int intValue2 = intValue % 100;
 
-                result[readIndex] = (char)('0' + intValue / 100); // Output first digit
-                result[readIndex + 1] = (char)('0' + intValue2 / 10); // Output second digit
-                result[readIndex + 2] = (char)('0' + intValue2 % 10); // Output third digit
-                result[readIndex + 3] = '-';
+                result[resultIndex] = (char)('0' + intValue / 100); // Output first digit
+                result[resultIndex + 1] = (char)('0' + intValue2 / 10); // Output second digit
+                result[resultIndex + 2] = (char)('0' + intValue2 % 10); // Output third digit
+                result[resultIndex + 3] = '-';
             }
 
             // A length of zero yields an empty array, and trimming one character from it would

@@ -24,9 +24,9 @@ namespace Obrotro.Networking.WebSocket.Core
         if (vector.Length == 0)
           return System.Array.Empty<TElement>();
 
-        TElement[] veclonex = new TElement[vector.Length];
-        System.Array.Copy(vector, 0, veclonex, 0, vector.Length);
-        return veclonex;
+        TElement[] copy = new TElement[vector.Length];
+        System.Array.Copy(vector, 0, copy, 0, vector.Length);
+        return copy;
       }
 
       // A collection knows its count up front, so it is copied in one step without growing

@@ -143,11 +143,11 @@ namespace Obrotro.Networking.WebSocket.Core
         {
             // One instance serves as both encoder and decoder; it holds no per-message state, so
             // sharing it is enough.
-            var factory = new SelfSerializableRpcEncoder(StreamHook, Encoding, this);
+            var encoder = new SelfSerializableRpcEncoder(StreamHook, Encoding, this);
             return new RpcEncoders
             {
-                Encoder = factory,
-                Decoder = factory
+                Encoder = encoder,
+                Decoder = encoder
             };
         }
     }

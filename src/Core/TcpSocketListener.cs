@@ -24,7 +24,7 @@ public class TcpSocketListener : WebSocketListenerBase, TcpSocketListener.IEndPo
     /// </summary>
     public static readonly Dictionary<IPEndPoint, SslServerOptions> SslBindings = new Dictionary<IPEndPoint, SslServerOptions>();
 
-    private readonly (string Scheme, IPEndPoint EndPoint, string Path)[] m_prefixeDetails;
+    private readonly (string Scheme, IPEndPoint EndPoint, string Path)[] m_prefixDetails;
     /// <summary>
     /// Shared by every listener instance and keyed by endpoint, so prefixes on the same address and
     /// port share one socket. Always lock this dictionary before touching it.
@@ -36,7 +36,7 @@ public class TcpSocketListener : WebSocketListenerBase, TcpSocketListener.IEndPo
     {
         get
         {
-            return m_prefixeDetails.Select(p => p.Scheme + "://" + p.EndPoint?.ToString() + p.Path);
+            return m_prefixDetails.Select(p => p.Scheme + "://" + p.EndPoint?.ToString() + p.Path);
         }
     }
 
@@ -136,7 +136,7 @@ public class TcpSocketListener : WebSocketListenerBase, TcpSocketListener.IEndPo
             }
         }
 
-        m_prefixeDetails = pds.CollectionToVector();
+        m_prefixDetails = pds.CollectionToVector();
         // Several prefixes can share one endpoint listener, so duplicates are removed to start and
         // release each listener once per instance.
         m_endPointListeners = epls.Distinct().EnumerableToVector();

@@ -85,7 +85,7 @@ namespace Obrotro.Networking.WebSocket.Core
             using (var sw = new StreamWriter(stream, WebSocket.TextEncoding, c_bufferSize, true))
             {
                 await sw.WriteAsync("HTTP/1.1 101 OK\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: ").ConfigureAwait(false);
-                await sw.WriteAsync(CalculatenSecWebSocketAccept(secKey)).ConfigureAwait(false);
+                await sw.WriteAsync(CalculateSecWebSocketAccept(secKey)).ConfigureAwait(false);
                 if (selectedSubProtocol != null)
                 {
                     await sw.WriteAsync("\r\nSec-WebSocket-Protocol: ").ConfigureAwait(false);
@@ -133,7 +133,7 @@ namespace Obrotro.Networking.WebSocket.Core
             return Convert.ToBase64String(buffer);
         }
 
-        private static string CalculatenSecWebSocketAccept(string secWebSocketKey)
+        private static string CalculateSecWebSocketAccept(string secWebSocketKey)
         {
             using (var sha1 = SHA1.Create())
             {
@@ -417,7 +417,7 @@ namespace Obrotro.Networking.WebSocket.Core
                 Success = Status == 101 // Switching Protocol
                           && "Upgrade".Equals(Headers["Connection"], StringComparison.OrdinalIgnoreCase)
                           && "websocket".Equals(Headers["Upgrade"], StringComparison.OrdinalIgnoreCase)
-                          && WebSocketHandshake.CalculatenSecWebSocketAccept(secWebSocketKey) == Headers["Sec-WebSocket-Accept"];
+                          && WebSocketHandshake.CalculateSecWebSocketAccept(secWebSocketKey) == Headers["Sec-WebSocket-Accept"];
             }
 
             public readonly int ContentLength
