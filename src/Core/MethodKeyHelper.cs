@@ -33,7 +33,7 @@ namespace Obrotro.Networking.WebSocket.Core
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static string GetOperationContractName(this MethodInfo methodInfo, out bool isOneWay)
 		{
-			var operationContractAttribute = methodInfo.GetCustomAttribute<OperationContractAttribute>() as OperationContractAttribute;
+			var operationContractAttribute = methodInfo.GetCustomAttribute<OperationContractAttribute>();
 			if (operationContractAttribute == null)
 			{
 				isOneWay = false;
@@ -48,7 +48,7 @@ namespace Obrotro.Networking.WebSocket.Core
 		// used by the method registration logic
 		public static string GetOperationContractName(this MethodInfo methodInfo, bool isSvcUtilGeneratedInterface, out bool isOneWay, out bool isApm)
 		{
-			var operationContractAttribute = methodInfo.GetCustomAttribute<OperationContractAttribute>() as OperationContractAttribute;
+			var operationContractAttribute = methodInfo.GetCustomAttribute<OperationContractAttribute>();
 			if (operationContractAttribute == null)
 			{
 				isOneWay = false;

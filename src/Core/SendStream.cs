@@ -121,11 +121,10 @@ namespace Obrotro.Networking.WebSocket.Core
                     throw new ArgumentException("Invalid SeekOrigin value.", "origin");
             }
 
-            var newPosition = seekTo;
             // No bounds check: a seek past the allocated segments fails only on the next write.
-            m_segmentIndex = (int)(newPosition / ArraySegmentPoolSettings.SegmentByteSize);
-            m_segmentPosition = (int)(newPosition % ArraySegmentPoolSettings.SegmentByteSize);
-            m_position = seekTo = newPosition;
+            m_segmentIndex = (int)(seekTo / ArraySegmentPoolSettings.SegmentByteSize);
+            m_segmentPosition = (int)(seekTo % ArraySegmentPoolSettings.SegmentByteSize);
+            m_position = seekTo;
 
             return seekTo;
         }

@@ -96,9 +96,7 @@ namespace Obrotro.Networking.WebSocket.Core
           {
             Log.Core.TraceWarning(new Diagnostics.Tracing.TC(m_tcms), "WebSocketListener.ListenerPumpAsync - Rejected because IsWebSocketRequest is false. Returning: {0}", httpListenerContext.Response.StatusCode);
 
-            var message = "WebSocket handshake request expected";
-
-            await SendPlainTextResponseAsync(httpListenerContext, (int)HttpStatusCode.BadRequest, message).ConfigureAwait(false);
+            await SendPlainTextResponseAsync(httpListenerContext, (int)HttpStatusCode.BadRequest, "WebSocket handshake request expected").ConfigureAwait(false);
 
             continue;
           }
@@ -111,9 +109,7 @@ namespace Obrotro.Networking.WebSocket.Core
           {
             Log.Core.TraceWarning(new Diagnostics.Tracing.TC(m_tcms), "WebSocketListener.ListenerPumpAsync - Rejected because listener is disposed. Returning: {0}", httpListenerContext.Response.StatusCode);
 
-            var message = "Listener has shutdown";
-
-            await SendPlainTextResponseAsync(httpListenerContext, (int)HttpStatusCode.ServiceUnavailable, message).ConfigureAwait(false);
+            await SendPlainTextResponseAsync(httpListenerContext, (int)HttpStatusCode.ServiceUnavailable, "Listener has shutdown").ConfigureAwait(false);
 
             continue;
           }

@@ -678,8 +678,7 @@ namespace Obrotro.Networking.WebSocket.Core
 
             try
             {
-                var webSocketState = webSocket.State;
-                return webSocketState;
+                return webSocket.State;
             }
             catch (ObjectDisposedException)
             {
