@@ -143,7 +143,7 @@ namespace Obrotro.Networking.WebSocket.Datagram
 				// The partly filled stream is released before rethrowing so a failed fill callback
 				// does not leave it behind.
 				sendStream?.Cleanup();
-				ThrowObjectDisposedExceptionIApplicable(exception);
+				ThrowObjectDisposedExceptionIfApplicable(exception);
 				throw;
 			}
 		}
@@ -160,7 +160,7 @@ namespace Obrotro.Networking.WebSocket.Datagram
 			catch (Exception exception)
 			{
 				sendStream?.Cleanup();
-				ThrowObjectDisposedExceptionIApplicable(exception);
+				ThrowObjectDisposedExceptionIfApplicable(exception);
 				throw;
 			}
 		}
@@ -189,7 +189,7 @@ namespace Obrotro.Networking.WebSocket.Datagram
 					catch (Exception ex)
 					{
 						sendStream?.Cleanup();
-						ThrowObjectDisposedExceptionIApplicable(ex);
+						ThrowObjectDisposedExceptionIfApplicable(ex);
 						throw;
 					}
 				}, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
@@ -198,7 +198,7 @@ namespace Obrotro.Networking.WebSocket.Datagram
 			{
 				// Covers a fill delegate that throws synchronously before returning a task.
 				sendStream?.Cleanup();
-				ThrowObjectDisposedExceptionIApplicable(exception);
+				ThrowObjectDisposedExceptionIfApplicable(exception);
 				throw;
 			}
 		}
@@ -210,7 +210,7 @@ namespace Obrotro.Networking.WebSocket.Datagram
 			}
 			catch (Exception exception)
 			{
-				ThrowObjectDisposedExceptionIApplicable(exception);
+				ThrowObjectDisposedExceptionIfApplicable(exception);
 				throw;
 			}
 		}
@@ -222,7 +222,7 @@ namespace Obrotro.Networking.WebSocket.Datagram
 			}
 			catch (Exception exception)
 			{
-				ThrowObjectDisposedExceptionIApplicable(exception);
+				ThrowObjectDisposedExceptionIfApplicable(exception);
 				throw;
 			}
 		}
@@ -236,11 +236,11 @@ namespace Obrotro.Networking.WebSocket.Datagram
 			}
 			catch (Exception exception)
 			{
-				ThrowObjectDisposedExceptionIApplicable(exception);
+				ThrowObjectDisposedExceptionIfApplicable(exception);
 				throw;
 			}
 		}
-		private void ThrowObjectDisposedExceptionIApplicable(Exception exception)
+		private void ThrowObjectDisposedExceptionIfApplicable(Exception exception)
 		{
 			WebSocketTransport webSocketTransport = m_webSocketTransport;
 			// A NullReferenceException after the transport was cleared or its send queue was shut

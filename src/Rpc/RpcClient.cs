@@ -363,8 +363,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
             }
 
             var webSocket = await ConnectWebSocketAsync(remoteUri, connectOptions, timeoutToken).ConfigureAwait(continueOnCapturedContext: false);
-            var rpcConnAndArgs = await AttachConnectedWebSocketAsync(webSocket, remoteUri, connectOptions, timeoutToken, connectTag, rpcConnectionOnDemand).ConfigureAwait(continueOnCapturedContext: false);
-            return rpcConnAndArgs;
+            return await AttachConnectedWebSocketAsync(webSocket, remoteUri, connectOptions, timeoutToken, connectTag, rpcConnectionOnDemand).ConfigureAwait(continueOnCapturedContext: false);
         }
 
         protected virtual async Task<System.Net.WebSockets.WebSocket> ConnectWebSocketAsync(Uri remoteUri, ConnectOptions connectOptions, CancellationToken timeoutToken)

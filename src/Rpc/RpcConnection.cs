@@ -340,7 +340,7 @@ public class RpcConnection : IDatagramHandler,
    /// <summary>Gets bool that indicates if this instance was created in the Disconnected state and will connect when first required.</summary>
    public virtual bool IsOnDemand => false;  // Always false except for RpcConnectionOnDemand! It would be awkward to cast if this bool were not here.
 
-   /// <summary>Blocks the caller until either the connection is connected or throws OpertationCancelledException because the cancellation token was cancelled.</summary>
+   /// <summary>Blocks the caller until either the connection is connected or throws OperationCanceledException because the cancellation token was cancelled.</summary>
    /// <param name="cancellationToken"></param>
    /// <returns>True unless the cancellation token was cancelled.</returns>
    public async Task<bool> WaitUntilConnectedAsync(CancellationToken cancellationToken = default)
@@ -588,7 +588,7 @@ public class RpcConnection : IDatagramHandler,
       catch (Exception exception)
       {
          sendStream?.Cleanup();
-         ThrowObjectDisposedExceptionIApplicable(exception);
+         ThrowObjectDisposedExceptionIfApplicable(exception);
          throw;
       }
    }
@@ -617,7 +617,7 @@ public class RpcConnection : IDatagramHandler,
       catch (Exception exception)
       {
          sendStream?.Cleanup();
-         ThrowObjectDisposedExceptionIApplicable(exception);
+         ThrowObjectDisposedExceptionIfApplicable(exception);
          throw;
       }
    }
@@ -654,7 +654,7 @@ public class RpcConnection : IDatagramHandler,
             catch (Exception exception)
             {
                sendStream?.Cleanup();
-               ThrowObjectDisposedExceptionIApplicable(exception);
+               ThrowObjectDisposedExceptionIfApplicable(exception);
                throw;
             }
          }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default).Unwrap();
@@ -662,7 +662,7 @@ public class RpcConnection : IDatagramHandler,
       catch (Exception exception)
       {
          sendStream?.Cleanup();
-         ThrowObjectDisposedExceptionIApplicable(exception);
+         ThrowObjectDisposedExceptionIfApplicable(exception);
          throw;
       }
    }
@@ -815,7 +815,7 @@ public class RpcConnection : IDatagramHandler,
       }
       catch (Exception exception)
       {
-         ThrowObjectDisposedExceptionIApplicable(exception);
+         ThrowObjectDisposedExceptionIfApplicable(exception);
          throw;
       }
    }
@@ -890,7 +890,7 @@ public class RpcConnection : IDatagramHandler,
       }
       catch (Exception exception)
       {
-         ThrowObjectDisposedExceptionIApplicable(exception);
+         ThrowObjectDisposedExceptionIfApplicable(exception);
          throw;
       }
    }
@@ -934,7 +934,7 @@ public class RpcConnection : IDatagramHandler,
       }
       catch (Exception exception)
       {
-         ThrowObjectDisposedExceptionIApplicable(exception);
+         ThrowObjectDisposedExceptionIfApplicable(exception);
          throw;
       }
    }
@@ -1068,7 +1068,7 @@ public class RpcConnection : IDatagramHandler,
       return true;
    }
 
-   private void ThrowObjectDisposedExceptionIApplicable(Exception exception)
+   private void ThrowObjectDisposedExceptionIfApplicable(Exception exception)
    {
       if (exception is NullReferenceException || exception is ArgumentNullException)
       {
@@ -1149,7 +1149,7 @@ public class RpcConnection : IDatagramHandler,
       }
       catch (Exception exception)
       {
-         ThrowObjectDisposedExceptionIApplicable(exception);
+         ThrowObjectDisposedExceptionIfApplicable(exception);
          throw;
       }
    }
@@ -1263,7 +1263,7 @@ public class RpcConnection : IDatagramHandler,
       }
       catch (Exception exception)
       {
-         ThrowObjectDisposedExceptionIApplicable(exception);
+         ThrowObjectDisposedExceptionIfApplicable(exception);
          throw;
       }
 
@@ -1367,7 +1367,7 @@ public class RpcConnection : IDatagramHandler,
       }
       catch (Exception exception)
       {
-         ThrowObjectDisposedExceptionIApplicable(exception);
+         ThrowObjectDisposedExceptionIfApplicable(exception);
          throw;
       }
    }
@@ -1474,7 +1474,7 @@ public class RpcConnection : IDatagramHandler,
       }
       catch (Exception exception)
       {
-         ThrowObjectDisposedExceptionIApplicable(exception);
+         ThrowObjectDisposedExceptionIfApplicable(exception);
          throw;
       }
    }
@@ -1486,7 +1486,7 @@ public class RpcConnection : IDatagramHandler,
 
       try
       {
-         // The following TimeOutException that is passed to cancellation needs to be consumed by the user code before it hits the Rpc stack.
+         // The following TimeoutException that is passed to cancellation needs to be consumed by the user code before it hits the Rpc stack.
          var exceptionMessage = string.Format(CultureInfo.InvariantCulture, "RpcConnection.TimeoutAsyncCall - [MessageId={0}, ServiceId=\"{1}\", OperationId=\"{2}\"] Timed out!", resultHandler.Request.MessageId, resultHandler.Request.ServiceId, resultHandler.Request.OperationId);
          m_owner.m_resultHandlers?.TryRemove(resultHandler.Request.MessageId, out _);
          resultHandler.TrySetException(null, new TimeoutException(exceptionMessage));
@@ -1525,7 +1525,7 @@ public class RpcConnection : IDatagramHandler,
       {
          var sendRequestCount  = 0;
          var sendReplyCount    = 0;
-         var maxMaxBatchSize = m_owner.m_options.m_maxBatchSize;
+         var maxBatchSize = m_owner.m_options.m_maxBatchSize;
 
          // Each dequeued item is counted once in m_queueCount. An item that is neither a reply nor
          // a request is still counted in count through rpcItems? No: it is skipped, so the count
@@ -1549,7 +1549,7 @@ public class RpcConnection : IDatagramHandler,
                   rpcWorkItem.SendTime = rpcWorkItem.SendStopwatch.Elapsed; 
                }
 
-               if (rpcItems.Count >= maxMaxBatchSize)
+               if (rpcItems.Count >= maxBatchSize)
                   break;
             } while (m_sendQueue.TryDequeue(out rpcWorkItem));
          }
@@ -1774,7 +1774,7 @@ public class RpcConnection : IDatagramHandler,
             sendReplyCount  = 0;
             var sendMessageCount = 0;
             var rpcPlusBytesCount = 0;
-            var maxMaxBatchSize = m_owner.m_options.m_maxBatchSize;
+            var maxBatchSize = m_owner.m_options.m_maxBatchSize;
 
             rpcItems = new(m_sendQueue.Count);
             SegmentedStream rpcPlusBytesStream = null;
@@ -1785,7 +1785,7 @@ public class RpcConnection : IDatagramHandler,
                   ++sendReplyCount;
                   rpcItems.Add(rpcWorkItem.Reply);
                   rpcWorkItem.Reply.DispatchTime = rpcWorkItem.ReplyStopwatch.Elapsed;
-                  if (rpcItems.Count == maxMaxBatchSize)
+                  if (rpcItems.Count == maxBatchSize)
                      break;
                }
                else if (rpcWorkItem.Request != null)
@@ -1793,7 +1793,7 @@ public class RpcConnection : IDatagramHandler,
                   ++sendRequestCount;
                   rpcItems.Add(rpcWorkItem.Request);
                   rpcWorkItem.SendTime = rpcWorkItem.SendStopwatch.Elapsed; 
-                  if (rpcItems.Count == maxMaxBatchSize)
+                  if (rpcItems.Count == maxBatchSize)
                      break;
                }
                else if (rpcWorkItem.BytesStream != null)
@@ -1803,7 +1803,7 @@ public class RpcConnection : IDatagramHandler,
                   else
                      rpcPlusBytesStream = rpcPlusBytesStream.Next = rpcWorkItem.BytesStream;
                   ++sendMessageCount;
-                  if (sendMessageCount == maxMaxBatchSize)
+                  if (sendMessageCount == maxBatchSize)
                      break;
                }
                else
@@ -2333,14 +2333,14 @@ public class RpcConnection : IDatagramHandler,
                      var pendingAcks = m_pendingAcks;
                      m_pendingAcks -= count;
                      
-                     var new_m_pendingAcks = m_pendingAcks;
-                     if (new_m_pendingAcks <= m_maxPendingAcks && pendingAcks > m_maxPendingAcks)
+                     var newPendingAcks = m_pendingAcks;
+                     if (newPendingAcks <= m_maxPendingAcks && pendingAcks > m_maxPendingAcks)
                      {
                         var queueCount = Interlocked.Add(ref m_queueCount, TwoB);
                         Monitor.Exit(m_notifyAckedQueue);
                         locked = false;
 
-                        RpcPlusBytesFlowControlOpened(new_m_pendingAcks, queueCount);
+                        RpcPlusBytesFlowControlOpened(newPendingAcks, queueCount);
                      }
                   }
                   finally
@@ -2354,8 +2354,8 @@ public class RpcConnection : IDatagramHandler,
                   var pendingAcks = Interlocked.Add(ref m_pendingAcks, -count);
                   // Interlocked.Add returns the value after the subtraction, so adding count back
                   // gives the value before it.
-                  var new_pendingAcks = pendingAcks + count;
-                  if (pendingAcks <= m_maxPendingAcks && new_pendingAcks > m_maxPendingAcks)
+                  var previousPendingAcks = pendingAcks + count;
+                  if (pendingAcks <= m_maxPendingAcks && previousPendingAcks > m_maxPendingAcks)
                      RpcOpenFlowControl(pendingAcks);
                }
                Interlocked.Add(ref m_owner.m_transportBytesReceived, 1);
@@ -3671,7 +3671,7 @@ public class RpcConnection : IDatagramHandler,
             return null;
          }
 
-         var exception = (object) m_owner.ConvertExceptionToResult(this, rpcException);
+         var exceptionResult = m_owner.ConvertExceptionToResult(this, rpcException);
          foreach (var recoveredRpcItem in recoveredRpcItems)
          {
             var rpcItem = new RpcItem
@@ -3694,7 +3694,7 @@ public class RpcConnection : IDatagramHandler,
                   {
                      MessageId = recoveredRpcItem.MessageId,
                      ItemType  = RpcItemType.Fault,
-                     Result    = exception
+                     Result    = exceptionResult
                   }
                };
                EnqueueWorkItem(workItem);

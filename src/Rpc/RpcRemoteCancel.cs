@@ -315,9 +315,9 @@ namespace Obrotro.Networking.WebSocket.Rpc
         public sealed class Registration : IRpcRemoteCancelRegistrationInfo, IDisposable
         {
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
-            internal Registration(RpcRemoteCancel emoteCancel, string id, IRpcRequestInfo requestInfo, CancellationTokenSource cts, bool isOwner = true)
+            internal Registration(RpcRemoteCancel remoteCancel, string id, IRpcRequestInfo requestInfo, CancellationTokenSource cts, bool isOwner = true)
             {
-                m_remoteCancel = emoteCancel;
+                m_remoteCancel = remoteCancel;
                 m_id = id;
                 if (requestInfo != null)
                 {
@@ -507,15 +507,15 @@ namespace Obrotro.Networking.WebSocket.Rpc
             var count = reader.Read7BitEncodedInt();
             if (count > 0)
             {
-                var registratons = new List<RpcRemoteCancelRegistration>();
+                var registrations = new List<RpcRemoteCancelRegistration>();
                 for (var i = 0; i < count; i++)
                 {
                     var registration = new RpcRemoteCancelRegistration();
                     registration.Deserialize(reader);
-                    registratons.Add(registration);
+                    registrations.Add(registration);
                 }
 
-                Registrations = registratons.ToArray();
+                Registrations = registrations.ToArray();
             }
         }
     }
