@@ -667,8 +667,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 generator.Emit(OpCodes.Newobj, ctor);
                 generator.Emit(OpCodes.Ret);
 
-                var funcDelegate = method.CreateDelegate(typeof(Func<object>));
-                return (Func<object>)funcDelegate;
+                return (Func<object>)method.CreateDelegate(typeof(Func<object>));
             }
 
             /// <summary>
@@ -724,8 +723,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
                 generator.Emit(OpCodes.Ret);
 
-                var funcDelegate = method.CreateDelegate(typeof(Func<RpcConnection, TimeSpan, object[], object>));
-                return (Func<RpcConnection, TimeSpan, object[], object>)funcDelegate;
+                return (Func<RpcConnection, TimeSpan, object[], object>)method.CreateDelegate(typeof(Func<RpcConnection, TimeSpan, object[], object>));
             }
 
             /// <summary>
@@ -778,8 +776,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
                 generator.Emit(OpCodes.Ret);
 
-                var funcDelegate = method.CreateDelegate(typeof(Func<RpcConnection, TimeSpan, object[], object>));
-                return (Func<RpcConnection, TimeSpan, object[], object>)funcDelegate;
+                return (Func<RpcConnection, TimeSpan, object[], object>)method.CreateDelegate(typeof(Func<RpcConnection, TimeSpan, object[], object>));
             }
         }
 

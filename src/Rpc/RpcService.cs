@@ -404,9 +404,7 @@ using Obrotro.Networking.WebSocket.Tracing;
             ilGen.Emit(OpCodes.Newobj, targetConstructor);
             ilGen.Emit(OpCodes.Ret);
 
-            System.Delegate generatedDelegate = dynamicMethod.CreateDelegate(typeof(Func<RpcConnection, object, object, object>));
-
-            return (Func<RpcConnection, object, object, object>)generatedDelegate;
+            return (Func<RpcConnection, object, object, object>)dynamicMethod.CreateDelegate(typeof(Func<RpcConnection, object, object, object>));
 
         }
 
@@ -480,9 +478,7 @@ using Obrotro.Networking.WebSocket.Tracing;
             ilGen.Emit(OpCodes.Newobj, targetConstructor);
             ilGen.Emit(OpCodes.Ret);
 
-            System.Delegate generatedDelegate = dynamicMethod.CreateDelegate(typeof(Func<RpcConnection, object, object, object, object>));
-
-            return (Func<RpcConnection, object, object, object, object>)generatedDelegate;
+            return (Func<RpcConnection, object, object, object, object>)dynamicMethod.CreateDelegate(typeof(Func<RpcConnection, object, object, object, object>));
         }
 
         private void ThrowIfReadOnly()

@@ -22,8 +22,8 @@ using Obrotro.Networking.WebSocket.Tracing;
 
         public void Serialize(ISelfSerializableWriter writer)
         {
-            writer.Write((string)Key);
-            writer.WriteUnknown((object)Properties);
+            writer.Write(Key);
+            writer.WriteUnknown(Properties);
         }
 
         public void Deserialize(ISelfSerializableReader reader)
@@ -48,7 +48,7 @@ using Obrotro.Networking.WebSocket.Tracing;
 
         public void Serialize(ISelfSerializableWriter writer)
         {
-            writer.WriteUnknown((object)Criteria);
+            writer.WriteUnknown(Criteria);
             writer.WriteNullable(Other);
         }
 
@@ -94,7 +94,7 @@ using Obrotro.Networking.WebSocket.Tracing;
 
             // Serialize properties
 
-            writer.WriteUnknown((object)Properties);
+            writer.WriteUnknown(Properties);
 
             // Serialize other
 
@@ -147,7 +147,7 @@ using Obrotro.Networking.WebSocket.Tracing;
             // Id is cut down to one byte on the wire, so only 0 to 255 come back as sent; for
             // example, 256 is read back as 0.
             writer.Write((byte)Id);
-            writer.WriteUnknown((object)Properties);
+            writer.WriteUnknown(Properties);
         }
 
         public void Deserialize(ISelfSerializableReader reader)
@@ -218,7 +218,7 @@ using Obrotro.Networking.WebSocket.Tracing;
 
             // Serialize properties
 
-            writer.WriteUnknown((object)Properties);
+            writer.WriteUnknown(Properties);
 
             // Serialize other
 
