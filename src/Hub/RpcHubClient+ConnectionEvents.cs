@@ -211,22 +211,22 @@ namespace Obrotro.Networking.WebSocket.Hub
                     // A wrong type in AcceptData, ConnectTag or AcceptTag throws
                     // InvalidCastException; it is logged and rethrown below.
                     RpcHubAcceptData          serverAcceptData = (RpcHubAcceptData)eventArgs.AcceptData;
-                    RpcHubClientConnectingEventArgs asyncEa    = (RpcHubClientConnectingEventArgs)eventArgs.ConnectTag;
-                    RpcHubConnection          newConnection1   = new RpcHubConnection(
+                    RpcHubClientConnectingEventArgs connectingEventArgs    = (RpcHubClientConnectingEventArgs)eventArgs.ConnectTag;
+                    RpcHubConnection          newConnection   = new RpcHubConnection(
                         RpcHubVersionFromString(serverAcceptData.RpcHubVersion),
                         this,
                         eventArgs.Connection,
                         serverAcceptData.HostId,
                         eventArgs.RequestUri,
                         (DynamicProperties)serverAcceptData.ConnectionProperties,
-                        asyncEa.ConnectSequence,
-                        asyncEa.ConnectTime);
+                        connectingEventArgs.ConnectSequence,
+                        connectingEventArgs.ConnectTime);
                     // The disconnect handler reads this Tag to find the hub connection, so it must
                     // be set before the connection can drop.
-                    eventArgs.Connection.Tag = newConnection1;
-                    Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.RpcClient_ClientConnectingAsync - [HostId='{0}', ConnectionId='{1}', Uri='{2}']", newConnection1.HostId, newConnection1.ConnectionId, newConnection1.RequestUri);
+                    eventArgs.Connection.Tag = newConnection;
+                    Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.RpcClient_ClientConnectingAsync - [HostId='{0}', ConnectionId='{1}', Uri='{2}']", newConnection.HostId, newConnection.ConnectionId, newConnection.RequestUri);
 
-                    RpcHubClientAcceptTag asyncTag = (RpcHubClientAcceptTag)eventArgs.AcceptTag;
+                    RpcHubClientAcceptTag acceptTag = (RpcHubClientAcceptTag)eventArgs.AcceptTag;
                     long connectionsRevision;
                     RpcHubConnection existingRpcHubConnection;
                     RpcHubConnection removedConnection;
@@ -237,25 +237,25 @@ namespace Obrotro.Networking.WebSocket.Hub
                     {
                         // The key is the HostId, this may replace an existing connection object that wasn't disconnected/removed
                         // e.g. when the client fails to SEND a websocket disconnect, but the server disconnected already.
-                        asyncTag.ConnectionsRevision = connectionsRevision = ++m_connectionsRevision;
+                        acceptTag.ConnectionsRevision = connectionsRevision = ++m_connectionsRevision;
 
                         // Only one connection per HostId is kept; a leftover one for the same host
                         // is replaced.
-                        if (m_connectionsByHostId.TryGetValue(newConnection1.HostId, out existingRpcHubConnection))
+                        if (m_connectionsByHostId.TryGetValue(newConnection.HostId, out existingRpcHubConnection))
                         {
-                            m_connectionsByHostId.TryRemove(newConnection1.HostId, out removedConnection);
+                            m_connectionsByHostId.TryRemove(newConnection.HostId, out removedConnection);
                             // m_connections is an array snapshot rebuilt after every change, so
                             // readers can enumerate it without the lock.
                             Interlocked.Exchange(ref m_connections, m_connectionsByHostId.Select(i => i.Value).ToArray());
                             // Marking the old connection as replaced first makes its later
                             // disconnect event skip the map, so it cannot remove the new entry
                             // under the same HostId.
-                            existingRpcHubConnection.MarkAsReplaced(newConnection1, asyncTag.ConnectionsRevision);
-                            asyncTag.ReplacedConnectionId = existingRpcHubConnection.ConnectionId;
+                            existingRpcHubConnection.MarkAsReplaced(newConnection, acceptTag.ConnectionsRevision);
+                            acceptTag.ReplacedConnectionId = existingRpcHubConnection.ConnectionId;
 
                             Log.Hub.TraceWarning(new TC(m_tcms),
                                 "RpcHubClient.RpcClient_ClientConnectingAsync - Existing connection found for HostId '{0}': [ConnectionId='{1}'] being replaced by: [ConnectionId='{2}'] ConnectionsRevision={3}",
-                                newConnection1.HostId, asyncTag.ReplacedConnectionId, newConnection1.ConnectionId, asyncTag.ConnectionsRevision);
+                                newConnection.HostId, acceptTag.ReplacedConnectionId, newConnection.ConnectionId, acceptTag.ConnectionsRevision);
 
                             // The disconnect runs outside the lock and is not awaited; the
                             // continuation only runs when it faulted or was cancelled.
@@ -288,7 +288,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                             );
                         }
                         // The HostId was removed above if present, so this add succeeds.
-                        m_connectionsByHostId.TryAdd(newConnection1.HostId, newConnection1);
+                        m_connectionsByHostId.TryAdd(newConnection.HostId, newConnection);
                         Interlocked.Exchange(ref m_connections, m_connectionsByHostId.Select(i => i.Value).ToArray());
                     }
 
@@ -296,22 +296,22 @@ namespace Obrotro.Networking.WebSocket.Hub
                     {
                         // Property handling runs on the pool and is not awaited, so a slow handler
                         // does not delay the connect.
-                        _ = Task.Run(() => OnPropertiesReceivedOneWayAsync(newConnection1, (DynamicProperties)serverAcceptData.Properties, PropertiesReceivedScenario.OnConnected));
+                        _ = Task.Run(() => OnPropertiesReceivedOneWayAsync(newConnection, (DynamicProperties)serverAcceptData.Properties, PropertiesReceivedScenario.OnConnected));
                     }
 
                     if (m_serversList != null)
                     {
                         // A host found in the servers list gets that URI in place of the one used
                         // to connect.
-                        if (m_serversList.TryGetValue(newConnection1.HostId, out Uri uri))
+                        if (m_serversList.TryGetValue(newConnection.HostId, out Uri uri))
                         {
-                            _ = newConnection1.RequestUri;                  // original redirect URI
-                            newConnection1.RequestUri = uri;                // call balance URI
+                            _ = newConnection.RequestUri;                  // original redirect URI
+                            newConnection.RequestUri = uri;                // call balance URI
                         }
                     }
 
                     // The connected handler reads the new connection back from this tag.
-                    asyncTag.RpcHubConnection = newConnection1;
+                    acceptTag.RpcHubConnection = newConnection;
                 }
                 catch (Exception e)
                 {
@@ -334,10 +334,10 @@ namespace Obrotro.Networking.WebSocket.Hub
             using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.RpcClient_ClientConnectedAsync"))
             {
                 // The eventArgs provides information to identify which connection is connecting.
-                RpcHubClientAcceptTag clientAnno = (RpcHubClientAcceptTag)eventArgs.AcceptTag;
-                RpcHubConnection newHubConnection = clientAnno.RpcHubConnection;
+                RpcHubClientAcceptTag acceptTag = (RpcHubClientAcceptTag)eventArgs.AcceptTag;
+                RpcHubConnection newHubConnection = acceptTag.RpcHubConnection;
                 // Derived classes see the connection before gateway routing is set up.
-                await OnClientConnectedAsync( new RpcHubClientConnectedEventArgs( newHubConnection, clientAnno.RpcHubClientConnectionAcceptedEventArgs, clientAnno.ConnectionsRevision, clientAnno.ReplacedConnectionId  ) ).ConfigureAwait( false );
+                await OnClientConnectedAsync( new RpcHubClientConnectedEventArgs( newHubConnection, acceptTag.RpcHubClientConnectionAcceptedEventArgs, acceptTag.ConnectionsRevision, acceptTag.ReplacedConnectionId  ) ).ConfigureAwait( false );
 
                 // A gateway connection gets a second, virtual connection over the same transport
                 // for call balancing.

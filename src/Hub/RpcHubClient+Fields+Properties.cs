@@ -48,7 +48,7 @@ public partial class RpcHubClient : IDisposable, IAsyncDisposable, IHaveRpcReque
     private int m_connectSequence = -1;
 
     public RpcHubClientOptions Options { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => m_clientOptions; [MethodImpl(MethodImplOptions.AggressiveInlining)] protected set => m_clientOptions = value; }
-    public static Version RpcHubVersion { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => m_rpcHubVersion; }
+    public static Version RpcHubVersion { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => s_rpcHubVersion; }
 
     public string InstanceName { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => m_instanceName; }
     /// <summary>

@@ -32,7 +32,7 @@ namespace Obrotro.Networking.WebSocket.Hub
         /// Read once from the assembly's file version. The assembly must carry
         /// AssemblyFileVersionAttribute, or the type initializer throws.
         /// </summary>
-        internal readonly static Version m_rpcHubVersion = new Version(((AssemblyFileVersionAttribute)Attribute.GetCustomAttribute(typeof(RpcHubClient).Assembly, typeof(AssemblyFileVersionAttribute))).Version);
+        internal readonly static Version s_rpcHubVersion = new Version(((AssemblyFileVersionAttribute)Attribute.GetCustomAttribute(typeof(RpcHubClient).Assembly, typeof(AssemblyFileVersionAttribute))).Version);
         private static readonly Version s_youngVirtualConnectionFlagVersion = new Version(7, 43, 26204, 3032);
 
         // We want to fail a virtual connection and it's actual RPC connection with a specific VirtualConnectionFaultedException 
@@ -97,14 +97,14 @@ namespace Obrotro.Networking.WebSocket.Hub
                 rpcHubVersion = new Version(str);
                 // A matching string returns the shared static instance instead of the newly parsed
                 // one.
-                if (rpcHubVersion == m_rpcHubVersion)
+                if (rpcHubVersion == s_rpcHubVersion)
                 {
-                    rpcHubVersion = m_rpcHubVersion;
+                    rpcHubVersion = s_rpcHubVersion;
                 }
             }
             catch
             {
-                rpcHubVersion = m_rpcHubVersion;
+                rpcHubVersion = s_rpcHubVersion;
             }
 
             return rpcHubVersion;

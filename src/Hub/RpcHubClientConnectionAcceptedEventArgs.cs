@@ -116,9 +116,9 @@ namespace Obrotro.Networking.WebSocket.Hub
                     {
                         if (m_rpcHubAcceptData.Properties == null)
                         {
-                            var connectionProperties = new DynamicProperties();
+                            var acceptProperties = new DynamicProperties();
                             Thread.MemoryBarrier();
-                            m_rpcHubAcceptData.Properties = connectionProperties;
+                            m_rpcHubAcceptData.Properties = acceptProperties;
                         }
                     }
                 }

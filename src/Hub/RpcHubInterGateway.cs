@@ -568,9 +568,9 @@ namespace Obrotro.Networking.WebSocket.Hub
                 }
 
                 // Let the Timer manage the load reporting
-                StringBuilder strA = ThreadStaticStringBuilder.Acquire();
-                KeyValuePair<string, IEnumerable<KeyValuePair<string, int>>>[] loadByServer = GetLoadSummary(strA, out int totalPeers, out int totalClients, out IDictionary<string, int> countsByGroup);
-                string serverLoadSummary = strA.ReleaseToString();
+                StringBuilder sb = ThreadStaticStringBuilder.Acquire();
+                KeyValuePair<string, IEnumerable<KeyValuePair<string, int>>>[] loadByServer = GetLoadSummary(sb, out int totalPeers, out int totalClients, out IDictionary<string, int> countsByGroup);
+                string serverLoadSummary = sb.ReleaseToString();
                 // The summary is stored only when its text changes. It is raised as an event only
                 // when this gateway is alone or sorts first by host id, so one gateway in the mesh
                 // reports each change.
@@ -1102,7 +1102,7 @@ namespace Obrotro.Networking.WebSocket.Hub
         internal (int Total, int SmallestLoad) GetTotalGatewayClients(string groupName)
         {
             Log.Hub.TraceEntry("RpcHubInterGateway.GetTotalGatewayClients - [GroupName={0}]", groupName);
-            int xTotalGatewayClients = 0;
+            int peersTotalGatewayClients = 0;
             int smallestTotalGatewayClients = int.MaxValue;
             foreach (RpcHubConnection connection in m_connections)
             {
@@ -1113,11 +1113,11 @@ namespace Obrotro.Networking.WebSocket.Hub
                     {
                         if (kv.Key == groupName)
                         {
-                            xTotalGatewayClients += kv.Value;        // Add up to aggregate the global count
+                            peersTotalGatewayClients += kv.Value;        // Add up to aggregate the global count
                             if (kv.Value < smallestTotalGatewayClients)
                                 smallestTotalGatewayClients = kv.Value;// Find least loaded peer
 
-                            Log.Hub.TraceVerbose("RpcHubInterGateway.GetTotalGatewayClients - [GroupName={0}, HostId='{1}, Load={2}, PeersTotal={3}, SmallestLoad={4}]", groupName, connection.HostId, kv.Value, xTotalGatewayClients, smallestTotalGatewayClients);
+                            Log.Hub.TraceVerbose("RpcHubInterGateway.GetTotalGatewayClients - [GroupName={0}, HostId='{1}, Load={2}, PeersTotal={3}, SmallestLoad={4}]", groupName, connection.HostId, kv.Value, peersTotalGatewayClients, smallestTotalGatewayClients);
                             break;
                         }
                     }
@@ -1128,7 +1128,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             int totalCount;
             m_connectedClientsByGroup.TryGetValue(groupName, out totalCount);
             int thisTotalGatewayClients = totalCount;
-            int total = thisTotalGatewayClients + xTotalGatewayClients;
+            int total = thisTotalGatewayClients + peersTotalGatewayClients;
 
             // Check smallest load peer including my self
             if (thisTotalGatewayClients < smallestTotalGatewayClients)
@@ -1138,7 +1138,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
             // Own load trace
             Log.Hub.TraceVerbose("RpcHubInterGateway.GetTotalGatewayClients - [GroupName={0}, HostId='{1}, Load={2}, PeersTotal={3}, SmallestLoad={4}]", groupName, m_hostId, thisTotalGatewayClients, total, smallestTotalGatewayClients);
-            Log.Hub.TraceExit("RpcHubInterGateway.GetTotalGatewayClients - [GroupName={0}, Peers={1}, Mine={2}, Total={3}, SmallestLoad={4}]", groupName, xTotalGatewayClients, thisTotalGatewayClients, total, smallestTotalGatewayClients);
+            Log.Hub.TraceExit("RpcHubInterGateway.GetTotalGatewayClients - [GroupName={0}, Peers={1}, Mine={2}, Total={3}, SmallestLoad={4}]", groupName, peersTotalGatewayClients, thisTotalGatewayClients, total, smallestTotalGatewayClients);
             return (Total: total, SmallestLoad: smallestTotalGatewayClients);
         }
 

@@ -1526,9 +1526,9 @@ namespace Obrotro.Networking.WebSocket.Hub
                         // updates above have been sent.
                         StaticThreadPoolDeferredScheduler.Instance.ScheduleIn(TimeSpanOneSecond, state =>
                         {
-                            if (m_rpcServer is GatewayRpcServer interGateway)
+                            if (m_rpcServer is GatewayRpcServer gatewayRpcServer)
                             {
-                                interGateway.AddCallBalancingConnetion(newInterGatewayConnection.Connection);
+                                gatewayRpcServer.AddCallBalancingConnection(newInterGatewayConnection.Connection);
                             }
                         });
                     }
@@ -1545,11 +1545,11 @@ namespace Obrotro.Networking.WebSocket.Hub
 
             using (Log.Hub.TraceEntryExit(tc: new TC(m_tcms, 2487), $"{nameof(RpcHubServer)}.{nameof(MulticastRemovedVirtualServerToAllGatewayClients)} - Removed: [{{0}}]", removedInterGatewayConnection))
             {
-                if (m_interGateway != null && m_rpcServer is GatewayRpcServer interGateway)
+                if (m_interGateway != null && m_rpcServer is GatewayRpcServer gatewayRpcServer)
                 {
                     // The peer is removed from forwarding rotation immediately, before the tables
                     // are updated.
-                    interGateway.RemoveCallBalancingConnetion(removedInterGatewayConnection.Connection);
+                    gatewayRpcServer.RemoveCallBalancingConnection(removedInterGatewayConnection.Connection);
                 }
 
                 var connections = m_connections;
@@ -1722,17 +1722,17 @@ namespace Obrotro.Networking.WebSocket.Hub
                 // rebalanced.
                 if (myGatewayClients >= 2)
                 {
-                    var (meshClients, meshServers) = m_interGateway.GetTotalGatewayClients(item.Key);
-                    // selfGate counts the inter-gateway connections plus this server. A value of 1
+                    var (meshClients, smallestLoad) = m_interGateway.GetTotalGatewayClients(item.Key);
+                    // gatewayCount counts the inter-gateway connections plus this server. A value of 1
                     // means there are no peers.
-                    int selfGate = m_interGateway.m_connections.Length + 1;
+                    int gatewayCount = m_interGateway.m_connections.Length + 1;
                     // Fair share per gateway in the group. For example, meshClients = 10 and
-                    // selfGate = 3 (2 peers plus this server) give perServer = 3, remainder = 1
+                    // gatewayCount = 3 (2 peers plus this server) give perServer = 3, remainder = 1
                     // and maxLoad = 4.
-                    int perServer = Math.DivRem(meshClients, selfGate, out var remainder);
+                    int perServer = Math.DivRem(meshClients, gatewayCount, out var remainder);
                     int maxLoad = remainder > 0 ? perServer + 1 : perServer;
 
-                    if (selfGate == 1)
+                    if (gatewayCount == 1)
                     {
                         Log.Hub.TraceEntryExit(tc: new TC(m_tcms, 2692), $"{nameof(RpcHubServer)}.{nameof(RebalanceGatewayClients)} - [Group='{{0}}'] No peers to rebalance to", item.Key);
                     }
@@ -1740,9 +1740,9 @@ namespace Obrotro.Networking.WebSocket.Hub
                     {
                         // Rebalance when this server holds more than maxLoad. It also rebalances
                         // when it sits exactly at maxLoad while the division is uneven and
-                        // meshServers is below perServer. With the numbers above, 5 clients
-                        // triggers, and 4 triggers only if meshServers < 3.
-                        if (myGatewayClients > maxLoad || (remainder > 0 && myGatewayClients == maxLoad && meshServers < perServer))
+                        // smallestLoad is below perServer. With the numbers above, 5 clients
+                        // triggers, and 4 triggers only if smallestLoad < 3.
+                        if (myGatewayClients > maxLoad || (remainder > 0 && myGatewayClients == maxLoad && smallestLoad < perServer))
                         {
                             // Intent is advertised only once, for the first group that needs
                             // rebalancing. If a peer id comes back, another gateway holds
@@ -1755,11 +1755,11 @@ namespace Obrotro.Networking.WebSocket.Hub
                                     Log.Hub.TraceEntryExit(tc: new TC(m_tcms, 2709), $"{nameof(RpcHubServer)}.{nameof(RebalanceGatewayClients)} - Yield to peer '{{0}}'", peerId);
                                     return false;
                                 }
-                                Log.Hub.TraceInformation(tc: new TC(m_tcms, 2713), $"{nameof(RpcHubServer)}.{nameof(RebalanceGatewayClients)} - [Group='{{0}}'] Advertised rebalance intent. [MeshClients={{1}}, MeshServers={{2}}, MyGatewayClients={{3}}] need REBALANCE.", item.Key, meshClients, selfGate, myGatewayClients);
+                                Log.Hub.TraceInformation(tc: new TC(m_tcms, 2713), $"{nameof(RpcHubServer)}.{nameof(RebalanceGatewayClients)} - [Group='{{0}}'] Advertised rebalance intent. [MeshClients={{1}}, MeshServers={{2}}, MyGatewayClients={{3}}] need REBALANCE.", item.Key, meshClients, gatewayCount, myGatewayClients);
                             }
                             else
                             {
-                                Log.Hub.TraceInformation(tc: new TC(m_tcms, 2722), $"{nameof(RpcHubServer)}.{nameof(RebalanceGatewayClients)} - [Group='{{0}}'] [MeshClients={{1}}, MeshServers={{2}}, MyGatewayClients={{3}}] need REBALANCE.", item.Key, meshClients, selfGate, myGatewayClients);
+                                Log.Hub.TraceInformation(tc: new TC(m_tcms, 2722), $"{nameof(RpcHubServer)}.{nameof(RebalanceGatewayClients)} - [Group='{{0}}'] [MeshClients={{1}}, MeshServers={{2}}, MyGatewayClients={{3}}] need REBALANCE.", item.Key, meshClients, gatewayCount, myGatewayClients);
 
                             }
                             // Only the predicate-filtered sequence is stored. It is re-enumerated
@@ -1769,7 +1769,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                         }
                         else
                         {
-                            Log.Hub.TraceVerbose(tc: new TC(m_tcms, 2734), $"{nameof(RpcHubServer)}.{nameof(RebalanceGatewayClients)} - [Group='{{0}}'] [MeshClients={{1}}, MeshServers={{2}}, MyGatewayClients={{3}}] rebalance not needed.", item.Key, meshClients, selfGate, myGatewayClients);
+                            Log.Hub.TraceVerbose(tc: new TC(m_tcms, 2734), $"{nameof(RpcHubServer)}.{nameof(RebalanceGatewayClients)} - [Group='{{0}}'] [MeshClients={{1}}, MeshServers={{2}}, MyGatewayClients={{3}}] rebalance not needed.", item.Key, meshClients, gatewayCount, myGatewayClients);
                         }
                     }
                 }
@@ -1835,19 +1835,19 @@ namespace Obrotro.Networking.WebSocket.Hub
                                 continue;
                             }
 
-                            var (meshClients, meshServers) = m.GetTotalGatewayClients(item.Key);
-                            int selfGate = m.m_connections.Length + 1;
-                            int perServer = Math.DivRem(meshClients, selfGate, out var remainder);
+                            var (meshClients, smallestLoad) = m.GetTotalGatewayClients(item.Key);
+                            int gatewayCount = m.m_connections.Length + 1;
+                            int perServer = Math.DivRem(meshClients, gatewayCount, out var remainder);
                             int maxLoad = remainder > 0 ? perServer + 1 : perServer;
 
-                            if (selfGate == 1)
+                            if (gatewayCount == 1)
                             {
                                 Log.Hub.TraceEntryExit(tc: new TC(m_tcms, 2802), $"{nameof(RpcHubServer)}.{nameof(RebalanceGatewayClients)} - [Group='{{0}}'] No peers to rebalance to", item.Key);
                                 continue;
                             }
                             else
                             {
-                                if (myGatewayClients > maxLoad || (remainder > 0 && myGatewayClients == maxLoad && meshServers < perServer))
+                                if (myGatewayClients > maxLoad || (remainder > 0 && myGatewayClients == maxLoad && smallestLoad < perServer))
                                 {
                                     var leastLoadedServer = m.GetLeastLoadedServer(item.Key);
                                     // A client is moved only if the suggested server is strictly
@@ -1861,7 +1861,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
                                         // Only one gateway client per group is asked to move in
                                         // each pass: the first one in the group.
-                                        var sampleInterGatewayConnection = item.Value.First(c => c.IsGatewayClient);
+                                        var gatewayClientToMove = item.Value.First(c => c.IsGatewayClient);
                                         // The least-loaded host must still have a live
                                         // inter-gateway connection here, because its RequestUri or
                                         // custom properties are sent to the client.
@@ -1869,7 +1869,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                         {
                                             if (m_serverOptions.GetRebalanceRequestProperties != null)
                                             {
-                                                request.Properties = (Dictionary<string, object>)m_serverOptions.GetRebalanceRequestProperties(sampleInterGatewayConnection, leastLoadedServerConnection);
+                                                request.Properties = (Dictionary<string, object>)m_serverOptions.GetRebalanceRequestProperties(gatewayClientToMove, leastLoadedServerConnection);
                                             }
                                             else
                                             {
@@ -1884,10 +1884,10 @@ namespace Obrotro.Networking.WebSocket.Hub
                                             rebalanceSentTc.Add("EventName", "RebalanceSent");
                                             Log.Hub.TraceInformation(tc: rebalanceSentTc,
                                                 $"{nameof(RpcHubServer)}.{nameof(RebalanceGatewayClients)} - [Group='{{0}}'] {nameof(request.SuggestedServer)}:'{{1}}', {nameof(request.Properties)}: [{{2}}], Calling RebalanceOneWay on [{{3}}]",
-                                                item.Key, request.SuggestedServer, (DynamicProperties)request.Properties, sampleInterGatewayConnection
+                                                item.Key, request.SuggestedServer, (DynamicProperties)request.Properties, gatewayClientToMove
                                             );
 
-                                            sampleInterGatewayConnection.GetChannel<IRpcGatewayClient>(RpcGatewayClientServiceId).RebalanceOneWay(request);
+                                            gatewayClientToMove.GetChannel<IRpcGatewayClient>(RpcGatewayClientServiceId).RebalanceOneWay(request);
                                         }
                                         else
                                         {
@@ -1901,7 +1901,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                 }
                                 else
                                 {
-                                    Log.Hub.TraceVerbose(tc: new TC(m_tcms, 2877), $"{nameof(RpcHubServer)}.{nameof(RebalanceGatewayClients)} - [Group='{{0}}'] [MeshClients={{1}}, MeshServers={{2}}, MyGatewayClients={{3}}] rebalance not needed.", item.Key, meshClients, selfGate, myGatewayClients);
+                                    Log.Hub.TraceVerbose(tc: new TC(m_tcms, 2877), $"{nameof(RpcHubServer)}.{nameof(RebalanceGatewayClients)} - [Group='{{0}}'] [MeshClients={{1}}, MeshServers={{2}}, MyGatewayClients={{3}}] rebalance not needed.", item.Key, meshClients, gatewayCount, myGatewayClients);
                                 }
                             }
                         }
@@ -2079,7 +2079,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                 return n >= interGatewayConnections.Length ? null : interGatewayConnections[n];
             }
 
-            internal void AddCallBalancingConnetion(RpcConnection connection)
+            internal void AddCallBalancingConnection(RpcConnection connection)
             {
                 lock (This)
                 {
@@ -2090,7 +2090,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                 }
             }
 
-            internal void RemoveCallBalancingConnetion(RpcConnection connection)
+            internal void RemoveCallBalancingConnection(RpcConnection connection)
             {
                 lock (This)
                 {
