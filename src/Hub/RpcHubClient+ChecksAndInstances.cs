@@ -153,7 +153,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                     // We allow a grace period before disregarding a reported-dangling connection. This is because the
                     // peer node throttles these notifications, so it may still notice later on that the connection in
                     // fact is closed so we close it too. Otherwise this connection will stick around forever.
-                    StaticThreadPoolDeferredScheduler.Instance.ScheduleIn(TimeSpan.FromSeconds(10), _ =>
+                    StaticThreadPoolDeferredScheduler.Instance.ScheduleIn(Constants.TimeSpanTenSeconds, _ =>
                     {
                         foreach (var virtualConnection in danglingConnections)
                         {

@@ -92,7 +92,7 @@ namespace Obrotro.Networking.WebSocket.Hub
         /// </summary>
         public TimeSpan ConnectTimeout { get => m_connectTimeout; set { if (value < LowestConnectTimeout) value = LowestConnectTimeout; if (value > HighestConnectTimeout) value = HighestConnectTimeout; m_connectTimeout = value; } }
         public static TimeSpan LowestConnectTimeout => RpcClient.LowestConnectTimeout;
-        public static TimeSpan HighestConnectTimeout { get; } = TimeSpan.FromMilliseconds(int.MaxValue);
+        public static TimeSpan HighestConnectTimeout => RpcClient.HighestConnectTimeout;
         public bool UseDefaultWebProxy { get; set; } = DefaultUseDefaultWebProxy;
         public bool ShuffleBaseUris { get; set; } = DefaultShuffleBaseUris;
         /// <summary>
