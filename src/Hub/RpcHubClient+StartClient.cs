@@ -36,7 +36,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             {
                 if (m_hostId is not null)
                 {
-                    if (this is not RpcHubServer { m_rpcServer: not null } rpcHubClientServerInConnectedMode)
+                    if (this is not RpcHubServer { m_rpcServer: not null })
                         throw new InvalidOperationException("Already started.");
                     if (m_hostId != hostId)
                         throw new InvalidOperationException("Server and Client must use the same HostId.");

@@ -36,7 +36,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             if (m_connectionsByHostId.TryGetValue(hostId, out RpcHubConnection connection))
             {
                 rpcHubConnection = connection;
-                return (TContract)connection.Connection.GetChannel<TContract>(serviceId);
+                return connection.Connection.GetChannel<TContract>(serviceId);
             }
 
             // An out parameter must be assigned on every path, including the path that throws.

@@ -240,8 +240,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                 // list again when it is started with a null list.
                 try
                 {
-                    var intergateWayUris = await getInterGatewayUris(null).ConfigureAwait(false);
-                    uriInfos = intergateWayUris.ToVector();
+                    uriInfos = (await getInterGatewayUris(null).ConfigureAwait(false)).ToVector();
                 }
                 catch (Exception ex)
                 {
@@ -266,8 +265,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                 // Define Get URIs to connect to, restricted to the peers with a smaller host id
                 RpcHubGetUrisToConnectTo rpcHubGetUrisToConnectTo = async (e) =>
                 {
-                    var urIs = await getInterGatewayUris(null).ConfigureAwait(false);
-                    return urIs.Where(uriInfo => string.CompareOrdinal(uriInfo.HostId, hostId) < 0);
+                    return (await getInterGatewayUris(null).ConfigureAwait(false)).Where(uriInfo => string.CompareOrdinal(uriInfo.HostId, hostId) < 0);
                 };
 
                 await StartClientAsync(hostId, rpcHubGetUrisToConnectTo, interGatewayOptions, interGatewayOptions.WaitForFirstClientRun).ConfigureAwait(false);
@@ -487,8 +485,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             for (int i = 0; i < snapConnections.Length; i++)
             {
                 RpcHubConnection connection = snapConnections[i];
-                RpcInterGatewayVirtualConnectionInfo virtualConnectionInfo = new RpcInterGatewayVirtualConnectionInfo(connection.HostId, connection.ConnectionId, connection.RpcHubVersion.ToString(), connection.ConnectSequence, connection.ConnectTime);
-                added[i] = virtualConnectionInfo;
+                added[i] = new RpcInterGatewayVirtualConnectionInfo(connection.HostId, connection.ConnectionId, connection.RpcHubVersion.ToString(), connection.ConnectSequence, connection.ConnectTime);
             }
             RpcGatewayClientUpdateConnectionsRequest request = new RpcGatewayClientUpdateConnectionsRequest
             {
@@ -1125,9 +1122,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             }
 
             // Add my own load
-            int totalCount;
-            m_connectedClientsByGroup.TryGetValue(groupName, out totalCount);
-            int thisTotalGatewayClients = totalCount;
+            m_connectedClientsByGroup.TryGetValue(groupName, out int thisTotalGatewayClients);
             int total = thisTotalGatewayClients + peersTotalGatewayClients;
 
             // Check smallest load peer including my self
