@@ -66,8 +66,18 @@ namespace Obrotro.Networking.WebSocket.Tests
         {
             var port = TestPorts.GetFreePort();
             using var server = await StartRpcServerAsync(TestPorts.HttpPrefix(port), tcp: true);
+            var cookies = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            server.ServerConnectedAsync += e => { cookies.TrySetResult(string.Join(",", e.Context.CookieCollection.Cast<Cookie>())); return Task.CompletedTask; };
+            // Clients that connect and send nothing, one for each pump, hold up no other.
+            var silent = new List<TcpClient>();
+            for (var i = 0; i < WebSocketListenerBase.DefaultListenerThreads; i++)
+            {
+                silent.Add(new TcpClient());
+                await silent[i].ConnectAsync(IPAddress.Loopback, port).Within();
+            }
             using var client = new RpcClient(new RpcOptions().AddProxies(new RpcProxy<IShout>()));
-            Assert.Equal("HI!", await CallAsync(client, TestPorts.WsUri(port)));
+            Assert.Equal("HI!", await CallAsync(client, TestPorts.WsUri(port), new ConnectOptions().SetRequestHeader("Cookie", "a=1; b=2")));
+            Assert.Equal("a=1,b=2", await cookies.Task.Within());
 
             using var http = new HttpClient();
             var response = await http.GetAsync($"http://127.0.0.1:{port}/").Within();
@@ -83,6 +93,8 @@ namespace Obrotro.Networking.WebSocket.Tests
             var datagramConnection = await datagramClient.ConnectAsync(TestPorts.WsUri(datagramPort)).Within();
             datagramConnection.Send("ping");
             Assert.Equal("ping?", await received.Task.Within());
+
+            silent.ForEach(client => client.Dispose());
 
             // Both prefixes share one socket, and a stop releases it.
             await datagramServer.StopAsync().Within();
@@ -130,7 +142,9 @@ namespace Obrotro.Networking.WebSocket.Tests
                     connector.Uri = uri;
                     return;
                 }
-                var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                // A dual-mode socket's remote end point is the IPv6 form of 127.0.0.1, which the
+                // TcpSocketListener takes as a Host.
+                var socket = tcp ? new Socket(SocketType.Stream, ProtocolType.Tcp) : new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 await socket.ConnectAsync(IPAddress.Loopback, port);
                 if (way == "socket")
                 {

@@ -13,6 +13,25 @@ namespace Obrotro.Networking.WebSocket.Tests
 
     public class ProxyTests
     {
+        /// <summary>A stream over another that gives back at most one byte a read.</summary>
+        private sealed class ByteAtATimeStream(Stream inner) : Stream
+        {
+            public override bool CanRead => true;
+            public override bool CanSeek => false;
+            public override bool CanWrite => true;
+            public override long Length => throw new NotSupportedException();
+            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+            public override void Flush() => inner.Flush();
+            public override int Read(byte[] buffer, int offset, int count) => inner.Read(buffer, offset, Math.Min(count, 1));
+            public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) => inner.ReadAsync(buffer, offset, Math.Min(count, 1), cancellationToken);
+            public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default) => inner.ReadAsync(buffer[..Math.Min(buffer.Length, 1)], cancellationToken);
+            public override void Write(byte[] buffer, int offset, int count) => inner.Write(buffer, offset, count);
+            public override ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default) => inner.WriteAsync(buffer, cancellationToken);
+            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+            public override void SetLength(long value) => throw new NotSupportedException();
+            protected override void Dispose(bool disposing) => inner.Dispose();
+        }
+
         [Fact]
         public async Task Socks5ProxyMapsTheTicketToTheServer()
         {
@@ -26,6 +45,8 @@ namespace Obrotro.Networking.WebSocket.Tests
                 connector.Uri = uri;
                 connector.ProxyUri = new Uri($"socks5://127.0.0.1:{proxy.Port}");
                 connector.ProxyArgsUnsecureString = "StaTicket=" + ticket;
+                // The proxy's replies and the handshake reach the connector a byte at a time.
+                connector.ProxyStreamHookAsync = (_, stream) => Task.FromResult<Stream>(new ByteAtATimeStream(stream));
                 return Task.CompletedTask;
             });
             Assert.Equal("HI!", await CallAsync(client, TestPorts.WsUri(port)));

@@ -2,6 +2,7 @@ namespace Obrotro.Networking.WebSocket.Tests
 {
     using System.Collections.Concurrent;
     using System.Reflection;
+    using System.Runtime.CompilerServices;
     using System.ServiceModel;
 
     using Obrotro.Networking.WebSocket.Rpc;
@@ -240,6 +241,20 @@ namespace Obrotro.Networking.WebSocket.Tests
             }
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static WeakReference CallCompletedUnder(RpcConnection connection, CancellationToken token)
+        {
+            WeakReference call = null;
+            connection.RequestOutInspector = new RpcRequestOutInspector(e => call = new WeakReference(e));
+            var work = connection.GetChannel<IWork>();
+            RpcContext.CallerSide.CancellationToken = token;
+            work.Echo("x");
+            connection.RequestOutInspector = null;
+            // The pools may still hold the last call sent; another call takes its place.
+            work.Echo("z");
+            return call;
+        }
+
         [Fact]
         public async Task CancellingACallCancelsTheTokenTheServiceRegistered()
         {
@@ -253,6 +268,13 @@ namespace Obrotro.Networking.WebSocket.Tests
                 Work.RemoteCancel = remoteCancel;
                 var work = connection.GetChannel<IWork>();
                 using var cts = new CancellationTokenSource();
+
+                // A call that completes under a token that lives on leaves nothing registered on it.
+                var completed = await Task.Run(() => CallCompletedUnder(connection, cts.Token)).Within();
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                Assert.False(completed.IsAlive);
+
                 var call = Task.Run(() =>
                 {
                     RpcContext.CallerSide.CancellationToken = cts.Token;

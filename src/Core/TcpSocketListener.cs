@@ -425,13 +425,17 @@ public class TcpSocketListener : WebSocketListenerBase, TcpSocketListener.IEndPo
         private async Task ListenerPumpAsync()
         {
             // Stopping the listener nulls the field, which ends the loop after the pending accept
-            // fails.
-            while (m_tcpListener != null)
+            // fails. Once a socket is accepted, a new pump accepts the next one and this one ends
+            // after handing on or refusing its socket, so a slow or silent client holds up no other.
+            var accepted = false;
+            while (!accepted && m_tcpListener != null)
             {
                 Socket socket = null;
                 try
                 {
                     socket = await m_tcpListener.AcceptSocketAsync().ConfigureAwait(false);
+                    accepted = true;
+                    Task.Run(() => ListenerPumpAsync());
                     IPEndPoint localEndPoint = (IPEndPoint)socket.LocalEndPoint;
                     IPEndPoint remoteEndPoint = (IPEndPoint)socket.RemoteEndPoint;
                     bool isLocal = remoteEndPoint.IsLocalEndPoint();
@@ -494,8 +498,8 @@ public class TcpSocketListener : WebSocketListenerBase, TcpSocketListener.IEndPo
                         new TcpSocketListenerRequest(url, remoteEndPoint, localEndPoint, false, isLocal, request.Headers),
                         new TcpSocketListenerResponse("OK", (int)HttpStatusCode.OK),
                         null);
-                    // Handled on a separate task so this pump can accept the next socket right
-                    // away.
+                    // Handled on a separate task, so this pump ends without waiting on the
+                    // connection.
                     Task.Run(() => subscriber.HandleConnectionAsync(stream, request, httpListenerContext));
                 }
                 catch (Exception e)

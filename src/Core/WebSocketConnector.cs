@@ -585,8 +585,9 @@ public class WebSocketConnector : Connector
                 {
                     var endpoint = (IPEndPoint)m_socket.RemoteEndPoint;
                     // Without a Uri, a ws URI is built from the socket's remote endpoint so the
-                    // handshake still has a Host and a path.
-                    m_uri = new Uri($"ws://{endpoint.Address}:{endpoint.Port}");
+                    // handshake still has a Host and a path. The end point's own text brackets an
+                    // IPv6 address.
+                    m_uri = new Uri($"ws://{endpoint}");
                 }
             }
             else if (m_uri != null)
@@ -822,7 +823,7 @@ public class WebSocketConnector : Connector
         // The greeting offers one method, "no authentication". The proxy answers with 2 bytes:
         // version and chosen method.
         await stream.WriteAsync(buffer, 0, 3, timeoutToken).ConfigureAwait(false);
-        await stream.ReadAsync(buffer, 0, 2, timeoutToken).ConfigureAwait(false);
+        await stream.ReadExactlyAsync(buffer, 0, 2, timeoutToken).ConfigureAwait(false);
 
         if (buffer[0] != 0x05)
         {
@@ -891,7 +892,7 @@ public class WebSocketConnector : Connector
 
         // The reply header is version, status, reserved and address type. The address that follows
         // depends on the address type.
-        await stream.ReadAsync(buffer, 0, 4, timeoutToken).ConfigureAwait(false);
+        await stream.ReadExactlyAsync(buffer, 0, 4, timeoutToken).ConfigureAwait(false);
 
         if (buffer[0] != 0x05)
         {
@@ -957,34 +958,36 @@ public class WebSocketConnector : Connector
         {
             case 0x01:
                 addressType = "IPv4";
-                await stream.ReadAsync(buffer, 0, 4, timeoutToken).ConfigureAwait(false);
+                await stream.ReadExactlyAsync(buffer, 0, 4, timeoutToken).ConfigureAwait(false);
                 address = new IPAddress(buffer.Take(4).ToArray()).ToString();
                 break;
 
             case 0x03:
                 addressType = "Domain name";
-                await stream.ReadAsync(buffer, 0, 1, timeoutToken).ConfigureAwait(false);
+                await stream.ReadExactlyAsync(buffer, 0, 1, timeoutToken).ConfigureAwait(false);
                 var len = buffer[0];
 
                 // A domain name longer than the scratch buffer gets its own array, since the
                 // length byte can be as large as 255.
                 byte[] buffer2 = len > buffer.Length ? new byte[len] : buffer;
 
-                await stream.ReadAsync(buffer2, 0, len, timeoutToken).ConfigureAwait(false);
+                await stream.ReadExactlyAsync(buffer2, 0, len, timeoutToken).ConfigureAwait(false);
                 address = Encoding.UTF8.GetString(buffer2, 0, len);
                 break;
 
             case 0x04:
                 addressType = "IPv6";
-                await stream.ReadAsync(buffer, 0, 16, timeoutToken).ConfigureAwait(false);
-                address = new IPAddress(buffer.Take(16).ToArray()).ToString();
+                // The scratch buffer can be shorter than the 16 address bytes when the ticket is short.
+                byte[] buffer16 = buffer.Length < 16 ? new byte[16] : buffer;
+                await stream.ReadExactlyAsync(buffer16, 0, 16, timeoutToken).ConfigureAwait(false);
+                address = new IPAddress(buffer16.Take(16).ToArray()).ToString();
                 break;
 
             default:
                 throw new InvalidOperationException($"[SOCKS5] Unknown address type: {buffer[3]:X2}");
         }
 
-        await stream.ReadAsync(buffer, 0, 2, timeoutToken).ConfigureAwait(false);
+        await stream.ReadExactlyAsync(buffer, 0, 2, timeoutToken).ConfigureAwait(false);
         // The bound port is read big-endian, the same way the request port is written.
         port = (ushort)((buffer[0] << 8) | buffer[1]);
 

@@ -184,11 +184,11 @@ namespace Obrotro.Networking.WebSocket.Core
                     {
                         if (sArray[offset - 3] == 13)
                         {
-                            bytesRead = await stream.ReadAsync(sArray, offset, 1, cancellationToken).ConfigureAwait(false);
+                            bytesRead = await stream.ReadAtLeastAsync(sArray.AsMemory(offset, 1), 1, true, cancellationToken).ConfigureAwait(false);
                             offset += bytesRead;
                             break;
                         }
-                        bytesRead = await stream.ReadAsync(sArray, offset, 3, cancellationToken).ConfigureAwait(false);
+                        bytesRead = await stream.ReadAtLeastAsync(sArray.AsMemory(offset, 3), 3, true, cancellationToken).ConfigureAwait(false);
                         offset += bytesRead;
                         if (sArray[offset - 1] == 10)
                             break;
@@ -199,7 +199,7 @@ namespace Obrotro.Networking.WebSocket.Core
                         {
                             break;
                         }
-                        bytesRead = await stream.ReadAsync(sArray, offset, 2, cancellationToken).ConfigureAwait(false);
+                        bytesRead = await stream.ReadAtLeastAsync(sArray.AsMemory(offset, 2), 2, true, cancellationToken).ConfigureAwait(false);
                         offset += bytesRead;
                         if (sArray[offset - 1] == 10)
                             break;
@@ -335,7 +335,9 @@ namespace Obrotro.Networking.WebSocket.Core
                         Headers.Add(field, value);
                 }
 
-                var cookieString = Headers["Cookie"];
+                // The header's values were split on commas and spaces above; joined with a space, the
+                // "; " between cookies comes back.
+                var cookieString = Headers.GetValues("Cookie") is { } cookieValues ? string.Join(" ", cookieValues) : null;
                 if (cookieString != null)
                 {
                     match = s_cookieRegex.Match(cookieString);

@@ -461,6 +461,9 @@ namespace Obrotro.Networking.WebSocket.Core
                                             await datagramHandler.DisconnectedAsync(DisconnectedReason.ExceededMaxSizeReceiving).ConfigureAwait(false);
                                     }
 
+                                    // No segment was acquired for this index, so the release in
+                                    // finally starts at the last one.
+                                    --segmentIndex;
                                     return;
                                 }
 

@@ -2,6 +2,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
 {
     using System;
     using System.Collections.Generic;
+    using System.Threading;
     using System.Threading.Tasks;
     using Obrotro.Networking.WebSocket.Core;
     using Obrotro.Networking.WebSocket.Tracing;
@@ -20,6 +21,11 @@ namespace Obrotro.Networking.WebSocket.Rpc
         /// The timeout of the call, canceled when the call completes.
         /// </summary>
         public IDeferredSchedulerWorkItem WorkItem;
+
+        /// <summary>
+        /// The call's registration on the RpcContext's cancellation token, removed when the call completes.
+        /// </summary>
+        public CancellationTokenRegistration CancellationRegistration;
 
         private readonly RpcSemantics m_semantic;
 
@@ -118,7 +124,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
         /// <summary>
         /// Target is the one-shot "completed" flag, as in ResultHandler. Completing also stops the
-        /// timeout.
+        /// timeout and removes the cancellation registration.
         /// </summary>
         private bool TryComplete()
         {
@@ -127,6 +133,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 return false;
             }
             Target = string.Empty;
+            CancellationRegistration.Unregister();
             var workItem = WorkItem;
             if (workItem != null)
             {

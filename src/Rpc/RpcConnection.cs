@@ -1168,6 +1168,7 @@ public class RpcConnection : IDatagramHandler,
       var messageId = Interlocked.Increment(ref m_owner.m_messageId).ToString(CultureInfo.InvariantCulture);
 
       var currentRpcContext = RpcContext._current.Value;
+      CancellationTokenRegistration cancellationRegistration = default;
 
       try
       {
@@ -1181,9 +1182,9 @@ public class RpcConnection : IDatagramHandler,
                sendTimeout = currentRpcContext.m_sendTimeout.Value;
             if (currentRpcContext.m_cancellationToken != null)
             {
-               // The registration is not disposed. An already cancelled token runs the callback at
-               // once, which sets m_exception, and that exception is then thrown.
-               currentRpcContext.m_cancellationToken.Register(() => resultHandler.TrySetCanceled(RpcContextCallerSideCancellationToken, RpcCallCancellationSource.RpcContextCallerSide), false);
+               // The registration is disposed when Send returns. An already cancelled token runs the
+               // callback at once, which sets m_exception, and that exception is then thrown.
+               cancellationRegistration = currentRpcContext.m_cancellationToken.Register(() => resultHandler.TrySetCanceled(RpcContextCallerSideCancellationToken, RpcCallCancellationSource.RpcContextCallerSide), false);
                if (currentRpcContext.m_cancellationToken.IsCancellationRequested)
                   throw resultHandler.m_exception;
             }
@@ -1266,6 +1267,10 @@ public class RpcConnection : IDatagramHandler,
          ThrowObjectDisposedExceptionIfApplicable(exception);
          throw;
       }
+      finally
+      {
+         cancellationRegistration.Dispose();
+      }
 
       throw new TimeoutException(string.Format(CultureInfo.InvariantCulture, "RpcConnection.Send - [MessageId={0}, ServiceId='{1}', OperationId='{2}'] Timed out!", messageId, serviceId, operationId));
    }
@@ -1297,7 +1302,7 @@ public class RpcConnection : IDatagramHandler,
             if (currentRpcContext.m_cancellationToken != null)
             {
                resultHandler.m_cancellationToken = currentRpcContext.m_cancellationToken;
-               currentRpcContext.m_cancellationToken.Register(() => resultHandler.TrySetCanceled(RpcContextCallerSideCancellationToken, RpcCallCancellationSource.RpcContextCallerSide), false);
+               resultHandler.CancellationRegistration = currentRpcContext.m_cancellationToken.Register(() => resultHandler.TrySetCanceled(RpcContextCallerSideCancellationToken, RpcCallCancellationSource.RpcContextCallerSide), false);
             }
             if (!currentRpcContext.m_sticky)
             {
@@ -1407,7 +1412,7 @@ public class RpcConnection : IDatagramHandler,
             if (currentRpcContext.m_sendTimeout.HasValue)
                sendTimeout = currentRpcContext.m_sendTimeout.Value;
             if (currentRpcContext.m_cancellationToken != null)
-               currentRpcContext.m_cancellationToken.Register(() => resultHandler.TrySetCanceled(RpcContextCallerSideCancellationToken, RpcCallCancellationSource.RpcContextCallerSide), false);
+               resultHandler.CancellationRegistration = currentRpcContext.m_cancellationToken.Register(() => resultHandler.TrySetCanceled(RpcContextCallerSideCancellationToken, RpcCallCancellationSource.RpcContextCallerSide), false);
             if (!currentRpcContext.m_sticky)
             {
                // NOTE: The RpcWorkItem passed here will be reused on **this** thread to quickly continue the call.
@@ -2724,10 +2729,12 @@ public class RpcConnection : IDatagramHandler,
    private void GatewayDestinationNotFoundRetry(RpcHubConnection rpcHubConnection, ReceiveStream receiveStream, string destinationId, int secondShort)
    {
       // The stream must outlive this callback, so the retry task takes ownership and cleans it up
-      // in finally.
+      // in finally, unless the dispatch hands it on to raw bytes or a target stream, whose
+      // dispatcher cleans it up.
       receiveStream.IsSegmentsOwner = true;
       Task.Run(() =>
       {
+         var handedOn = false;
          try
          {
             RpcConnection destination = null;
@@ -2748,7 +2755,9 @@ public class RpcConnection : IDatagramHandler,
             if (destination != null && !destination.IsClosedOrClosing)
             {
                receiveStream.PositionAfterGatewayHeader();
+               receiveStream.IsSegmentsOwner = false;
                destination.DispatchDatagram(secondShort, receiveStream);
+               handedOn = receiveStream.IsSegmentsOwner;
             }
             else
             {
@@ -2769,7 +2778,8 @@ public class RpcConnection : IDatagramHandler,
          }
          finally
          {
-            receiveStream.Cleanup();
+            if (!handedOn)
+               receiveStream.Cleanup();
          }
       });
    }
