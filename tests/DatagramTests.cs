@@ -9,8 +9,15 @@ namespace Obrotro.Networking.WebSocket.Tests
 
     using Xunit;
 
+    [Collection(nameof(SegmentPoolCollection))]
     public class DatagramTests
     {
+        /// <summary>The segment pool is shared by the process, so the tests that count it run alone.</summary>
+        [CollectionDefinition(nameof(SegmentPoolCollection), DisableParallelization = true)]
+        public sealed class SegmentPoolCollection
+        {
+        }
+
         public sealed class EchoReceiver : DatagramReceiver
         {
             private readonly DatagramConnection m_connection;
@@ -65,6 +72,28 @@ namespace Obrotro.Networking.WebSocket.Tests
                 Assert.False(blob.IsText);
                 Assert.Equal(new byte[] { 3, 2, 1 }, blob.Data);
             }
+        }
+
+        [Fact]
+        public async Task OversizedDatagramDisconnectsAndGivesItsSegmentsBack()
+        {
+            var port = TestPorts.GetFreePort();
+            using var server = new DatagramServer(new DatagramOptions { MaxMessageSize = 8 * ArraySegmentPoolSettings.SegmentByteSize });
+            var serverDisconnected = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            server.DisconnectedAsync += e => { serverDisconnected.TrySetResult(true); return Task.CompletedTask; };
+            await server.StartServerAsync(TestPorts.HttpPrefix(port)).Within();
+            using var client = new DatagramClient();
+            var connection = await client.ConnectAsync(TestPorts.WsUri(port)).Within();
+            var available = ArraySegmentPool.AvailableSegments;
+
+            connection.Send(new byte[9 * ArraySegmentPoolSettings.SegmentByteSize]);
+            await serverDisconnected.Task.Within();
+            // Both receive pumps end and give back their own segment as well.
+            await Task.Run(async () =>
+            {
+                while (ArraySegmentPool.AvailableSegments < available)
+                    await Task.Delay(10);
+            }).Within();
         }
 
         [Fact]
