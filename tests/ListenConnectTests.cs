@@ -94,7 +94,7 @@ namespace Obrotro.Networking.WebSocket.Tests
             datagramConnection.Send("ping");
             Assert.Equal("ping?", await received.Task.Within());
 
-            silent.ForEach(client => client.Dispose());
+            silent.ForEach(silentClient => silentClient.Dispose());
 
             // Both prefixes share one socket, and a stop releases it.
             await datagramServer.StopAsync().Within();
